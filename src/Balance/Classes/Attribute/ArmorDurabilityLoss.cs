@@ -1,0 +1,11 @@
+/*
+ * Keyed value shown as a rounded percentage, so -0.15 displays as -15%.
+ */
+namespace IxdeTo.Balance.Classes.Attribute;
+
+public class ArmorDurabilityLoss(double value) : Attribute(value)
+{
+    public override string Key => "armorDurabilityLoss";
+
+    public override string DisplayValue() => (Value * 100).ToString("0") + "%";
+}
