@@ -6,6 +6,7 @@
  * only for entities that were tracked, so an entity is never despawned twice.
  */
 using HarmonyLib;
+using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.Server;
 

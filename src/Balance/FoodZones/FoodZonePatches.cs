@@ -97,7 +97,7 @@ public static class FoodZonePatches
             var contents = __instance.GetContent(slot.Itemstack);
             if (contents?.Collectible == null) return;
 
-            __state = EatContext.Push(FoodQuality.OfStack(byEntity.World, contents), drink: true);
+            __state = EatContext.Push(FoodQuality.OfStack(byEntity.World, contents), drinking: true);
         }
 
         [HarmonyFinalizer]
@@ -195,7 +195,7 @@ public static class FoodZonePatches
 
             var contents = block.GetNonEmptyContents(byEntity.World, stack);
             // The finish flag marks this context as coming from finishing a meal.
-            __state = EatContext.Push(FoodQuality.OfMeal(byEntity.World, stack, contents), finish: true);
+            __state = EatContext.Push(FoodQuality.OfMeal(byEntity.World, stack, contents), meal: true);
         }
 
         [HarmonyFinalizer]

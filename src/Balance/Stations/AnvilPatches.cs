@@ -5,7 +5,6 @@
  * point refuses it.
  */
 using HarmonyLib;
-using IxdeTo.Balance.Collectibles;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Util;
@@ -106,6 +105,6 @@ public static class AnvilPatches
             ? station.OwnerNearby
             : station.IsOwner(byPlayer.PlayerUID);
 
-        station.Wear(overdriven: byPlayer == null, owner);
+        station.Wear(automated: byPlayer == null, owner);
     }
 }

@@ -40,6 +40,6 @@ public static class BellowsPatches
 
         var station = __instance.GetBehavior<BEBehaviorOwnedStation>();
 
-        station?.Wear(overdriven: false, station.IsOwner(byPlayer.PlayerUID));
+        station?.Wear(automated: false, station.IsOwner(byPlayer.PlayerUID));
     }
 }

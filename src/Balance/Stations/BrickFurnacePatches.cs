@@ -194,7 +194,7 @@ public static class BrickFurnacePatches
 
             // Wear happens only after a successful refuel, and ownership comes from the last user
             // because no player is passed in.
-            station?.Wear(overdriven: false, station.LastUserIsOwner);
+            station?.Wear(automated: false, station.LastUserIsOwner);
         }
     }
 }

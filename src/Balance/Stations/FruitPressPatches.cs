@@ -75,7 +75,7 @@ public static class FruitPressPatches
 
         // Starting the screw on mash that still holds juice wears the press once.
         if (packetid == ScrewStartPacket && HasJuice(__instance))
-            station.Wear(overdriven: false, station.IsOwner(fromPlayer.PlayerUID));
+            station.Wear(automated: false, station.IsOwner(fromPlayer.PlayerUID));
 
         return true;
     }

@@ -55,7 +55,7 @@ public static class LoomPatches
         if (__instance.GetBehavior<BEBehaviorOwnedStation>() is { } station)
         {
             // A null player gives a null UID, which is passed on to IsOwner unchanged.
-            station.Wear(machine: false, station.IsOwner(byPlayer?.PlayerUID));
+            station.Wear(automated: false, station.IsOwner(byPlayer?.PlayerUID));
         }
     }
 

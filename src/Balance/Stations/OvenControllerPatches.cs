@@ -72,7 +72,7 @@ public static class OvenControllerPatches
             var station = __instance.GetBehavior<BEBehaviorOwnedStation>();
 
             // Ownership comes from the last user, because no player is passed in.
-            station?.Wear(overdriven: false, station.LastUserIsOwner);
+            station?.Wear(automated: false, station.LastUserIsOwner);
         }
     }
 }

@@ -79,7 +79,7 @@ public static class PulverizerPatches
         if (__instance.GetBehavior<BEBehaviorOwnedStation>() is { } station)
         {
             // This is a machine wear, and it passes whether the owner is nearby.
-            station.Wear(machine: true, station.OwnerNearby);
+            station.Wear(automated: true, station.OwnerNearby);
         }
     }
 }

@@ -95,6 +95,6 @@ public static class QuernPatches
             ? station.OwnerNearby
             : ___playersGrinding.Keys.Any(station.IsOwner);
 
-        station.Wear(overdriven: manual, owner);
+        station.Wear(automated: manual, owner);
     }
 }

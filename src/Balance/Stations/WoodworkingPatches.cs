@@ -98,7 +98,7 @@ public static class WoodworkingPatches
 			var station = __instance.GetBehavior<BEBehaviorOwnedStation>();
 
 			// Always counted as overdriven, with ownership decided by OwnerNearby.
-			station?.Wear(overdriven: true, station.OwnerNearby);
+			station?.Wear(automated: true, station.OwnerNearby);
 		}
 
 		/// <summary>

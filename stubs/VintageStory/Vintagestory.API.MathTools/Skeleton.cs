@@ -1,0 +1,19 @@
+// Stand-in for the game's Vintagestory.API.MathTools types (plain skeleton, filled from the mod's calls).
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Client;
+using Vintagestory.API.Server;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Config;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+namespace Vintagestory.API.MathTools;
+
+
+public class BlockPos { }
+public class Vec2d { }
+public class Vec3d { }
+public class Vec3i { }
+public class Vec4f { }
+public class Cuboidf { }
