@@ -1,10 +1,11 @@
 /*
  * The mod's entry point. Start registers the block, entity, item and collectible classes under
- * string codes on both sides. StartClientSide and StartServerSide both call Register, which builds
- * a Registry, loads the config, hands both to Patcher and StationRules, applies the Harmony
- * patches and registers the eight settler classes. AssetsFinalize runs only on the server: it
- * loads the config again, pushes each section into static holders, then applies the station,
- * schematic, wear, trait and hammer changes. Dispose removes every patch made under the mod id.
+ * string codes on both sides and applies the Harmony patches, before any OnLoaded runs.
+ * StartClientSide and StartServerSide both call Register, which builds a Registry, loads the
+ * config, hands both to Patcher and StationRules and registers the eight settler classes.
+ * AssetsFinalize runs only on the server: it loads the config again, pushes each section into
+ * static holders, then applies the station, schematic, wear, trait and hammer changes. Dispose
+ * removes every patch made under the mod id.
  */
 using HarmonyLib;
 using IxdeTo.Balance;
@@ -41,6 +42,14 @@ public class IxdeToModSystem : ModSystem
         api.RegisterCollectibleBehaviorClass("IxdeToRepairHammer", typeof(CollectibleBehaviorRepairHammer));
         api.RegisterBlockClass("IxdeToDraftingTable", typeof(BlockDraftingTable));
         api.RegisterBlockEntityClass("IxdeToDraftingTable", typeof(BlockEntityDraftingTable));
+
+        _harmony = new Harmony(Mod.Info.ModID);
+        // Start can run twice in one process, once per side. The first call patches, and the
+        // second sees patches under the same id and skips PatchAll, so nothing is patched twice.
+        if (!Harmony.HasAnyPatches(Mod.Info.ModID))
+        {
+            _harmony.PatchAll();
+        }
     }
 
     public override void AssetsFinalize(ICoreAPI api)
@@ -78,14 +87,6 @@ public class IxdeToModSystem : ModSystem
         Patcher.Config = config;
         Patcher.Registry = _registry;
         StationRules.Config = config.Stations;
-
-        _harmony = new Harmony(Mod.Info.ModID);
-        // Register can run twice in one process, once per side. The first call patches, and the
-        // second sees patches under the same id and skips PatchAll, so nothing is patched twice.
-        if (!Harmony.HasAnyPatches(Mod.Info.ModID))
-        {
-            _harmony.PatchAll();
-        }
 
         // Every class is added to the same Registry built above, in the order listed.
         new CitizenClass().Registry(_registry);

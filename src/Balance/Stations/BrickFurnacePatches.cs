@@ -74,6 +74,8 @@ public static class BrickFurnacePatches
     [HarmonyPatch]
     public static class RefuseWornChimney
     {
+        static bool Prepare() => FurnaceBlock != null;
+
         static IEnumerable<MethodBase> TargetMethods()
         {
             // Smelter types or methods that cannot be found are dropped, so the patch targets only
