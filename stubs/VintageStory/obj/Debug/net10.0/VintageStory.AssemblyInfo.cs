@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("VintagestoryAPI")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+71c77b214600d01bc9fe7817e4ff92445d8f506d")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+28a53c1985b421ff3cf8e05a16a2141cd01f5c96")]
 [assembly: System.Reflection.AssemblyProductAttribute("VintagestoryAPI")]
 [assembly: System.Reflection.AssemblyTitleAttribute("VintagestoryAPI")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

@@ -1,0 +1,19 @@
+// Stand-in for the game's client internals: the client world (ClientMain) with its packet handlers, and the statbar HUD.
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+namespace Vintagestory.Client.NoObf;
+
+public delegate void ServerPacketHandler<T>(T packet);
+
+public class ClientMain
+{
+    // Handlers of server packets, indexed by packet id.
+    public ServerPacketHandler<Packet_Server>[] PacketHandlers = new ServerPacketHandler<Packet_Server>[256];
+}
+
+public class HudStatbar : HudElement
+{
+    public HudStatbar() { }
+
+    public HudStatbar(ICoreClientAPI capi) : base(capi) { }
+}
