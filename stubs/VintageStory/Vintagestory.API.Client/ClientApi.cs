@@ -33,6 +33,7 @@ public interface IClientPlayer : IPlayer { }
 public interface IClientEventAPI : IEventAPI
 {
     event Action<IClientPlayer> PlayerEntitySpawn;
+    event Action BlockTexturesLoaded;
 
     void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
     void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);

@@ -1,12 +1,16 @@
 // Stand-in for the game's client internals: the client world (ClientMain) with its packet handlers, and the statbar HUD.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.Common;
 namespace Vintagestory.Client.NoObf;
 
 public delegate void ServerPacketHandler<T>(T packet);
 
-public class ClientMain
+public class ClientMain(ICoreAPI api) : WorldBase(api), IClientWorldAccessor
 {
+    public override EnumAppSide Side => EnumAppSide.Client;
+    public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
+
     // Handlers of server packets, indexed by packet id.
     public ServerPacketHandler<Packet_Server>[] PacketHandlers = new ServerPacketHandler<Packet_Server>[256];
 }

@@ -39,18 +39,28 @@ public class CharacterSystem : ModSystem
     public List<CharacterClass> characterClasses = new List<CharacterClass>();
     public Dictionary<string, CharacterClass> characterClassesByCode = new Dictionary<string, CharacterClass>();
 
-    // Rebuilds the code lookups from the lists (the stand-in loads no class assets of its own).
+    private ICoreAPI api;
+
+    public override void StartServerSide(ICoreServerAPI api)
+    {
+        this.api = api;
+        api.Event.ServerRunPhase(EnumServerRunPhase.ModsAndConfigReady, loadCharacterClasses);
+    }
+
+    public override void StartClientSide(ICoreClientAPI api)
+    {
+        this.api = api;
+        api.Event.BlockTexturesLoaded += loadCharacterClasses;
+    }
+
+    // Loads the game's own traits and classes from its config assets (none where they are absent).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void loadCharacterClasses()
     {
-        foreach (var trait in traits)
-        {
-            if (trait?.Code != null) TraitsByCode[trait.Code] = trait;
-        }
-        foreach (var characterClass in characterClasses)
-        {
-            if (characterClass?.Code != null) characterClassesByCode[characterClass.Code] = characterClass;
-        }
+        traits = api?.Assets.TryGet(new AssetLocation("game", "config/traits.json"))?.ToObject<List<Trait>>() ?? new List<Trait>();
+        characterClasses = api?.Assets.TryGet(new AssetLocation("game", "config/characterclasses.json"))?.ToObject<List<CharacterClass>>() ?? new List<CharacterClass>();
+        TraitsByCode = traits.ToDictionary(trait => trait.Code);
+        characterClassesByCode = characterClasses.ToDictionary(characterClass => characterClass.Code);
     }
 
     // The player's class (the "characterClass" watched attribute) lists the trait.

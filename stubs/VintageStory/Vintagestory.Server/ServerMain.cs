@@ -10,10 +10,13 @@ using Vintagestory.API.MathTools;
 using Vintagestory.API.Config;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
+using Vintagestory.Common;
 namespace Vintagestory.Server;
 
-public class ServerMain
+public class ServerMain(ICoreAPI api) : WorldBase(api), IServerWorldAccessor
 {
+    public override EnumAppSide Side => EnumAppSide.Server;
+
     public ConcurrentDictionary<int, ConnectedClient> Clients = new();
     public ServerWorldMap WorldMap = new();
     public List<(int ClientId, Packet_Server Packet)> SentPackets = new();
