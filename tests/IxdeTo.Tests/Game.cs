@@ -1,0 +1,39 @@
+// The one boot of the mod for this test process: the stand-in's start routine, server and client,
+// with a world holding a few grid recipes and the game's own class and trait assets.
+using IxdeTo;
+using Vintagestory.API.Common;
+using Vintagestory.Common;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace IxdeTo.Tests;
+
+public static class Game
+{
+    public static readonly string DataPath = Path.Combine(Path.GetTempPath(), "ixdeto-tests-" + Guid.NewGuid());
+
+    private static readonly Lazy<GameStarter> Boot = new(() =>
+    {
+        var game = new GameStarter(DataPath, typeof(IxdeToModSystem).Assembly);
+        var assets = (AssetManager)game.ServerApi.Assets;
+        assets.Texts["game:config/traits.json"] = """[{ "Code": "bowyer", "Type": "Positive" }]""";
+        assets.Texts["game:config/characterclasses.json"] = """[{ "Code": "commoner", "Traits": [] }, { "Code": "hunter", "Traits": ["bowyer"] }]""";
+        return game.Start(world =>
+        {
+            foreach (string output in new[] { "hunterbackpack", "locusttrap", "bandage-clean", "poultice-linen-honey-sulfur", "bow-long" })
+            {
+                world.GridRecipes.Add(new GridRecipe
+                {
+                    Name = new AssetLocation("game", output),
+                    Output = new CraftingRecipeIngredient { Type = EnumItemClass.Item, Code = new AssetLocation("game", output) },
+                    RequiresTrait = output == "bow-long" ? "bowyer" : null,
+                });
+            }
+        });
+    });
+
+    public static GameStarter Started => Boot.Value;
+
+    public static GridRecipe ServerRecipe(string output) =>
+        Started.ServerApi.World.GridRecipes.Single(recipe => recipe.Output.Code == new AssetLocation("game", output));
+}
