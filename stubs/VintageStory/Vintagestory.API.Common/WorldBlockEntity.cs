@@ -147,4 +147,11 @@ public interface IMultiblockOffset
 public class BlockEntityContainer : BlockEntity
 {
     public virtual InventoryBase Inventory { get; set; }
+
+    public override void Initialize(ICoreAPI api)
+    {
+        Inventory.Api = api;
+        Inventory.Pos = Pos;
+        base.Initialize(api);
+    }
 }

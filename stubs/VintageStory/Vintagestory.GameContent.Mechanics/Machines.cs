@@ -100,13 +100,6 @@ public class BEPulverizer : BlockEntityContainer
         Inventory = new InventoryGeneric(3, "pulverizer", null, null);
     }
 
-    public override void Initialize(ICoreAPI api)
-    {
-        Inventory.Api = api;
-        Inventory.Pos = Pos;
-        base.Initialize(api);
-    }
-
     // A held part is fitted; any other held item goes under a pounder; an empty hand takes the output.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnInteract(IPlayer byPlayer)

@@ -71,13 +71,6 @@ public class BlockEntityBarrel : BlockEntityContainer
         Inventory = new InventoryGeneric(2, "barrel", null, null);
     }
 
-    public override void Initialize(ICoreAPI api)
-    {
-        Inventory.Api = api;
-        Inventory.Pos = Pos;
-        base.Initialize(api);
-    }
-
     public bool Sealed;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -178,13 +171,6 @@ public class BlockEntityFruitPress : BlockEntityContainer
         Inventory = new InventoryGeneric(1, "fruitpress", null, null);
     }
 
-    public override void Initialize(ICoreAPI api)
-    {
-        Inventory.Api = api;
-        Inventory.Pos = Pos;
-        base.Initialize(api);
-    }
-
     public bool CanUnscrew { get; set; }
     public ItemSlot MashSlot => Inventory[0];
     public double juiceableLitresLeft { get; set; }
@@ -222,13 +208,6 @@ public class BlockEntityQuern : BlockEntityContainer
     public BlockEntityQuern()
     {
         Inventory = new InventoryGeneric(2, "quern", null, null);
-    }
-
-    public override void Initialize(ICoreAPI api)
-    {
-        Inventory.Api = api;
-        Inventory.Pos = Pos;
-        base.Initialize(api);
     }
 
     public int quantityPlayersGrinding;
