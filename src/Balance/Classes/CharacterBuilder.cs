@@ -2,7 +2,6 @@
  * Collects a character class's code, gear and trait codes, then registers the game's class with
  * the shared registry. The class is enabled, so the class dialog offers it.
  */
-using IxdeTo.Core;
 using Vintagestory.API.Common;
 using Vintagestory.GameContent;
 

@@ -3,7 +3,6 @@
  * game trait, applies its recipe effects to the world's grid recipes and returns the trait code
  * for the class that lists it.
  */
-using IxdeTo.Core;
 using Vintagestory.API.Common;
 using Vintagestory.GameContent;
 
