@@ -100,7 +100,7 @@ public static class AnvilPatches
 
         if (station == null) return;
 
-        // With no player, the finish counts as overdriven and ownership falls back to OwnerNearby.
+        // With no player, the finish counts as automated and ownership falls back to OwnerNearby.
         bool owner = byPlayer == null
             ? station.OwnerNearby
             : station.IsOwner(byPlayer.PlayerUID);

@@ -87,7 +87,7 @@ public static class QuernPatches
 
         if (station == null) return;
 
-        // With no players grinding, the wear counts as overdriven and ownership depends on
+        // With no players grinding, the wear counts as automated and ownership depends on
         // OwnerNearby; otherwise it is enough that any grinding player's UID belongs to the owner.
         bool manual = ___quantityPlayersGrinding == 0;
 

@@ -97,7 +97,7 @@ public static class WoodworkingPatches
 
 			var station = __instance.GetBehavior<BEBehaviorOwnedStation>();
 
-			// Always counted as overdriven, with ownership decided by OwnerNearby.
+			// Always counted as automated, with ownership decided by OwnerNearby.
 			station?.Wear(automated: true, station.OwnerNearby);
 		}
 
