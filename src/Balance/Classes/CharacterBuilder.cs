@@ -3,7 +3,6 @@
  * the shared registry. The class is enabled, so the class dialog offers it.
  */
 using Vintagestory.API.Common;
-using Vintagestory.GameContent;
 
 namespace IxdeTo.Balance.Classes;
 

@@ -1,8 +1,7 @@
 // Stand-in for the game's client API: ICoreClientAPI, the client world, player, events, network, input and settings.
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
+
 namespace Vintagestory.API.Client;
 
 public interface ICoreClientAPI : ICoreAPI

@@ -1,8 +1,7 @@
 // Stand-in for the game's client GUI: the gui API, dialogs, composers, elements, bounds, fonts and styles.
 using Cairo;
-using Vintagestory.API.Common;
 using Vintagestory.API.Config;
-using Vintagestory.API.MathTools;
+
 namespace Vintagestory.API.Client;
 
 public interface IGuiAPI

@@ -1,6 +1,7 @@
 // Stand-in for the game's client rendering: the render API, mesh data, the terrain mesh pool and the tesselators.
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
+
 namespace Vintagestory.API.Client;
 
 public interface IRenderAPI

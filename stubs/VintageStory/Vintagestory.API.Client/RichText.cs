@@ -1,5 +1,6 @@
 // Stand-in for the game's rich text components (handbook texts): plain text, float clearing and item stack icons.
 using Vintagestory.API.Common;
+
 namespace Vintagestory.API.Client;
 
 public enum EnumFloat { None, Left, Right, Inline }

@@ -1,9 +1,8 @@
 // Stand-in for the game's Vintagestory.API.Common.Entities types: Entity, its behaviours, position, stats and despawn data.
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using System.Runtime.CompilerServices;
+
 namespace Vintagestory.API.Common.Entities;
 
 public class Entity

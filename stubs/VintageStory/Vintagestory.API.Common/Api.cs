@@ -1,13 +1,4 @@
 // Stand-in for the game's core API of Vintagestory.API.Common: ICoreAPI, events, network channels, mod loader, assets, chat commands.
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
 namespace Vintagestory.API.Common;
 
 public interface ICoreAPI

@@ -1,15 +1,7 @@
 // Stand-in for the game's collectible properties of Vintagestory.API.Common: JSON attributes, nutrition, transitions, processing, shapes and colour maps.
-using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.API.Common;
 
 // A read view of a JSON value; a missing key reads as a JsonObject that does not exist.

@@ -1,16 +1,12 @@
 // Stand-in for the game's collectibles of Vintagestory.API.Common: AssetLocation, CollectibleObject, Block, Item and their behaviours.
 using System.Runtime.CompilerServices;
 using System.Text;
-using Newtonsoft.Json.Linq;
-using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Config;
-using Vintagestory.API.Util;
 using Vintagestory.GameContent;
+
 namespace Vintagestory.API.Common;
 
 public class AssetLocation : IEquatable<AssetLocation>

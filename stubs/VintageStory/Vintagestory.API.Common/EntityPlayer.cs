@@ -1,8 +1,6 @@
 // Stand-in for the game's players and living entities of Vintagestory.API.Common: IPlayer, EntityAgent, EntityPlayer, damage.
-using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
+
 namespace Vintagestory.API.Common;
 
 public interface IPlayer

@@ -1,15 +1,10 @@
 // Stand-in for the game's inventories and slots of Vintagestory.API.Common: IInventory, InventoryBase/Generic/BasePlayer, ItemSlot, DummySlot, bag slots.
 using System.Collections;
 using System.Runtime.CompilerServices;
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
 using Vintagestory.API.Server;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.API.Common;
 
 [Flags]

@@ -1,15 +1,6 @@
 // Stand-in for the game's item stacks of Vintagestory.API.Common: ItemStack, JSON item stacks and block drops.
-using System.Runtime.CompilerServices;
-using Newtonsoft.Json.Linq;
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
 using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.API.Common;
 
 public class ItemStack

@@ -1,7 +1,7 @@
 // Stand-in for the game's mod loading of Vintagestory.API.Common: ModSystem, Mod, ModInfo, ILogger, EnumAppSide.
-using Vintagestory.API.Common;
 using Vintagestory.API.Client;
 using Vintagestory.API.Server;
+
 namespace Vintagestory.API.Common;
 
 public enum EnumAppSide

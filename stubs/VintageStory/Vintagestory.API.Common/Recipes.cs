@@ -1,15 +1,7 @@
 // Stand-in for the game's recipes of Vintagestory.API.Common: RecipeBase, GridRecipe and crafting ingredients.
-using System.Collections;
 using System.Runtime.CompilerServices;
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
 using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.API.Common;
 
 public interface IRecipeIngredientBase

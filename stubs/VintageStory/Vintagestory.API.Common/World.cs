@@ -1,14 +1,8 @@
 // Stand-in for the game's world access of Vintagestory.API.Common: world, block accessor, chunks, calendar, selections, raycasting.
-using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
 using System.Runtime.CompilerServices;
+
 namespace Vintagestory.API.Common;
 
 public interface IWorldAccessor

@@ -1,14 +1,9 @@
 // Stand-in for the game's block entities of Vintagestory.API.Common: BlockEntity, BlockEntityBehavior, containers, multiblock offsets.
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Client;
-using Vintagestory.API.Server;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
 using System.Text;
+
 namespace Vintagestory.API.Common;
 
 public class BlockEntity

@@ -1,6 +1,6 @@
 // Stand-in for the game's Vintagestory.API.Config: translations (Lang), global constants and runtime settings.
 using System.Text.RegularExpressions;
-using Vintagestory.API.Common;
+
 namespace Vintagestory.API.Config;
 
 public static class Lang

@@ -1,14 +1,7 @@
 // Stand-in for the game's attribute trees of Vintagestory.API.Datastructures: typed attributes, TreeAttribute and SyncedTreeAttribute with modified listeners.
 using System.Collections;
 using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.API.Datastructures;
 
 public interface IAttribute

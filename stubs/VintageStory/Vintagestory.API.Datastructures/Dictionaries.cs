@@ -1,14 +1,6 @@
 // Stand-in for the game's lenient read-mostly dictionary (a collectible's variant groups): a missing key reads as null.
 using System.Collections;
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.API.Datastructures;
 
 public class LenientDictionary<TKey, TValue> : IReadOnlyDictionary<TKey, TValue>

@@ -1,13 +1,4 @@
 // Stand-in for the game's geometry of Vintagestory.API.MathTools: Cuboidf/Cuboidd boxes, 4x4 matrices (column-major) and GameMath constants.
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
 namespace Vintagestory.API.MathTools;
 
 public static class GameMath

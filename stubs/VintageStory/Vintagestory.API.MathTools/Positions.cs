@@ -1,13 +1,4 @@
 // Stand-in for the game's positions and vectors of Vintagestory.API.MathTools: BlockPos, Vec2d/3d/3f/3i/4f, BlockFacing.
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
 namespace Vintagestory.API.MathTools;
 
 public class BlockPos : IEquatable<BlockPos>

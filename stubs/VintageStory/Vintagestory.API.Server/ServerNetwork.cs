@@ -1,13 +1,6 @@
 // Stand-in for the game's Vintagestory.API.Server types: the server's network channels.
 using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.API.Server;
 
 public delegate void NetworkClientMessageHandler<T>(IServerPlayer fromPlayer, T packet);

@@ -1,6 +1,7 @@
 // Stand-in for the game's Vintagestory.API.Util helpers: wildcard matching of asset codes and the object cache.
 using System.Text.RegularExpressions;
 using Vintagestory.API.Common;
+
 namespace Vintagestory.API.Util;
 
 public static class WildcardUtil

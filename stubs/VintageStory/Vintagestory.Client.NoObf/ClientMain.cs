@@ -2,6 +2,7 @@
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.Common;
+
 namespace Vintagestory.Client.NoObf;
 
 public delegate void ServerPacketHandler<T>(T packet);

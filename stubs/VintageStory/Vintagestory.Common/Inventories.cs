@@ -1,14 +1,8 @@
 // Stand-in for the game's Vintagestory.Common types: the player's backpack inventory (bag slots followed by the bags' contents).
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.Common;
 
 public class InventoryPlayerBackpacks : InventoryBasePlayer

@@ -1,14 +1,9 @@
 // Stand-in for the game's Vintagestory.GameContent.Mechanics types: machines (helve hammer, pulverizer).
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.GameContent.Mechanics;
 
 public class BlockHelveHammer : Block

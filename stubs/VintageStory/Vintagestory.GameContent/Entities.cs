@@ -1,16 +1,12 @@
 // Stand-in for the game's Vintagestory.GameContent types: entity behaviours (health, multiply, gait, seats), boats, AI tasks, points of interest and animal traps.
-using System.Collections;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.GameContent;
 
 public class EntityBehaviorHealth : EntityBehavior

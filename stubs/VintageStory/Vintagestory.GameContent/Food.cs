@@ -3,13 +3,10 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
-using Vintagestory.API.Server;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
 using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.GameContent;
 
 public class EntityBehaviorHunger : EntityBehavior

@@ -1,14 +1,10 @@
 // Stand-in for the game's Vintagestory.GameContent types: crafting stations (anvil, barrel, bellows, fruit press, quern, firepit) and metals.
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Client;
-using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
 using Vintagestory.API.Util;
-using Vintagestory.GameContent;
+
 namespace Vintagestory.GameContent;
 
 public class BlockAnvil : Block

@@ -1,5 +1,4 @@
 // Stand-in for the game's server API implementation: the server's core API, events, network channels and players.
-using System.Collections.Concurrent;
 using ProtoBuf;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

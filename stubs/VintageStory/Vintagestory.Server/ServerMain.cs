@@ -3,14 +3,9 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Client;
 using Vintagestory.API.Server;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Config;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
 using Vintagestory.Common;
+
 namespace Vintagestory.Server;
 
 public class ServerMain(ICoreAPI api) : WorldBase(api), IServerWorldAccessor
