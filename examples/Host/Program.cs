@@ -1,11 +1,13 @@
-// Starts the stand-in game's server and client with the mod and prints what the mod registered.
+// Starts the stand-in game's server and client with the other mods' replacements and the mod, and
+// prints what the mod registered.
+using System.Reflection;
 using HarmonyLib;
 using IxdeTo;
 using Vintagestory.Common;
 using Vintagestory.GameContent;
 
 string dataPath = Path.Combine(Path.GetTempPath(), "ixdeto-host");
-using var game = new GameStarter(dataPath, typeof(IxdeToModSystem).Assembly).Start();
+using var game = new GameStarter(dataPath, Assembly.Load("OtherMods"), typeof(IxdeToModSystem).Assembly).Start();
 var server = game.ServerApi;
 
 Console.WriteLine("Block classes:                " + string.Join(", ", server.BlockClasses.Keys));

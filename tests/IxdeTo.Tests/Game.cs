@@ -1,5 +1,7 @@
 // The one boot of the mod for this test process: the stand-in's start routine, server and client,
-// with a world holding a few grid recipes and the game's own class and trait assets.
+// with the other mods' replacements loaded first, and a world holding a few grid recipes and the
+// game's own class and trait assets.
+using System.Reflection;
 using IxdeTo;
 using Vintagestory.API.Common;
 using Vintagestory.Common;
@@ -14,7 +16,7 @@ public static class Game
 
     private static readonly Lazy<GameStarter> Boot = new(() =>
     {
-        var game = new GameStarter(DataPath, typeof(IxdeToModSystem).Assembly);
+        var game = new GameStarter(DataPath, Assembly.Load("OtherMods"), typeof(IxdeToModSystem).Assembly);
         var assets = (AssetManager)game.ServerApi.Assets;
         assets.Texts["game:config/traits.json"] = """[{ "Code": "bowyer", "Type": "Positive" }]""";
         assets.Texts["game:config/characterclasses.json"] = """[{ "Code": "commoner", "Traits": [] }, { "Code": "hunter", "Traits": ["bowyer"] }]""";

@@ -317,7 +317,8 @@ public abstract class CoreAPIBase(EnumAppSide side, string dataBasePath, AssetMa
 // OnLoaded, AssetsFinalize, StartServerSide and its run phases; then the client runs Start,
 // StartClientSide, AssetsLoaded, OnLoaded, AssetsFinalize and BlockTexturesLoaded; then one player
 // joins. A mod's folder (beside its assembly) holds modinfo.json and assets/; its lang files feed
-// Lang. loadAssets fills each world with blocks, items and recipes, as the game's asset loading does.
+// Lang. An assembly marked ModsByNamespace (the other mods' replacements) holds one mod per top
+// namespace, whose mod id is that namespace in lower case. loadAssets fills each world with blocks, items and recipes, as the game's asset loading does.
 public class GameStarter : IDisposable
 {
     public readonly ServerCoreAPI ServerApi;
@@ -386,12 +387,14 @@ public class GameStarter : IDisposable
     {
         foreach (Assembly assembly in Mods.Prepend(typeof(GameStarter).Assembly).Distinct())
         {
-            var mod = new Mod { Info = ReadInfo(assembly), Logger = api.Logger };
+            ModInfo info = ReadInfo(assembly);
+            var mods = new Dictionary<string, Mod>();
             foreach (Type type in assembly.GetExportedTypes())
             {
                 if (type.IsAbstract || !type.IsSubclassOf(typeof(ModSystem)) || type.GetConstructor(Type.EmptyTypes) == null) continue;
                 var system = (ModSystem)Activator.CreateInstance(type);
-                system.Mod = mod;
+                string modId = info?.ModID ?? type.Namespace.Split('.')[0].ToLowerInvariant();
+                system.Mod = mods.TryGetValue(modId, out Mod mod) ? mod : mods[modId] = new Mod { Info = info ?? new ModInfo { ModID = modId }, Logger = api.Logger };
                 if (system.ShouldLoad(api.Side)) api.ModLoader.Systems.Add(system);
             }
         }
@@ -401,8 +404,9 @@ public class GameStarter : IDisposable
     private static ModInfo ReadInfo(Assembly assembly)
     {
         if (assembly == typeof(GameStarter).Assembly) return new ModInfo { ModID = "game" };
+        if (assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Any(meta => meta.Key == "ModsByNamespace")) return null;
         string file = Path.Combine(Path.GetDirectoryName(assembly.Location), "modinfo.json");
-        return new ModInfo { ModID = File.Exists(file) ? (string)JObject.Parse(File.ReadAllText(file))["modid"] : assembly.GetName().Name.ToLowerInvariant() };
+        return File.Exists(file) ? new ModInfo { ModID = (string)JObject.Parse(File.ReadAllText(file))["modid"] } : null;
     }
 
     // Keys of a domain's lang file are stored as "domain:key"; keys that name a domain keep it.
