@@ -318,6 +318,8 @@ public class Block : CollectibleObject
 {
     public BlockBehavior[] BlockBehaviors = new BlockBehavior[0];
     public BlockDropItemStack[] Drops;
+    public string EntityClass;
+    public BlockEntityBehaviorType[] BlockEntityBehaviors = new BlockEntityBehaviorType[0];
 
     public override EnumItemClass ItemClass => EnumItemClass.Block;
 
@@ -361,6 +363,7 @@ public class Block : CollectibleObject
             if (handling == EnumHandling.PreventSubsequent) break;
         }
         world.BlockAccessor.SetBlock(Id, blockSel.Position);
+        world.BlockAccessor.GetBlockEntity(blockSel.Position)?.OnBlockPlaced(itemstack);
         return true;
     }
 
@@ -438,6 +441,12 @@ public class ItemStackRandomizer : Item
     {
         base.OnLoaded(api);
     }
+}
+
+public class BlockEntityBehaviorType
+{
+    public string Name;
+    public JsonObject properties;
 }
 
 public class CollectibleBehavior

@@ -60,6 +60,21 @@ public class AssetManager : IAssetManager
         }
         return null;
     }
+
+    // Every asset whose path starts with pathPrefix, as ("domain:path", text).
+    public IEnumerable<(string Location, string Text)> All(string pathPrefix)
+    {
+        foreach (var (key, text) in Texts.Where(entry => new AssetLocation(entry.Key).Path.StartsWith(pathPrefix))) yield return (key, text);
+        foreach (string domainFolder in Folders.Where(Directory.Exists).SelectMany(Directory.GetDirectories))
+        {
+            string folder = Path.Combine(domainFolder, pathPrefix);
+            if (!Directory.Exists(folder)) continue;
+            foreach (string file in Directory.GetFiles(folder, "*.json", SearchOption.AllDirectories).Order())
+            {
+                yield return (Path.GetFileName(domainFolder) + ":" + Path.GetRelativePath(domainFolder, file).Replace('\\', '/'), File.ReadAllText(file));
+            }
+        }
+    }
 }
 
 public class Asset(string text) : IAsset
@@ -130,10 +145,24 @@ public class BlockAccessor(WorldBase world) : IBlockAccessor
 
     public BlockEntity GetBlockEntity(BlockPos position) => BlockEntities.GetValueOrDefault(position);
 
+    // A block with an entity class gets its block entity, with the block's entity behaviours.
     public void SetBlock(int blockId, BlockPos pos)
     {
         BlockEntities.Remove(pos);
         ExchangeBlock(blockId, pos);
+        Block block = world.Blocks[blockId];
+        if (block.EntityClass == null) return;
+        var api = (CoreAPIBase)world.Api;
+        var entity = (BlockEntity)Activator.CreateInstance(TypeLoader.ClassType(api.BlockEntityClasses, block.EntityClass));
+        (entity.Pos, entity.Block) = (pos.Copy(), block);
+        foreach (BlockEntityBehaviorType type in block.BlockEntityBehaviors)
+        {
+            var behavior = (BlockEntityBehavior)Activator.CreateInstance(api.BlockEntityBehaviorClasses[type.Name], entity);
+            behavior.properties = type.properties;
+            entity.Behaviors.Add(behavior);
+        }
+        BlockEntities[entity.Pos] = entity;
+        entity.Initialize(world.Api);
     }
 
     public void ExchangeBlock(int blockId, BlockPos pos)
@@ -316,7 +345,7 @@ public abstract class CoreAPIBase(EnumAppSide side, string dataBasePath, AssetMa
 // loaded (ShouldLoad, ordered by ExecuteOrder); the server runs Start, AssetsLoaded, every
 // OnLoaded, AssetsFinalize, StartServerSide and its run phases; then the client runs Start,
 // StartClientSide, AssetsLoaded, OnLoaded, AssetsFinalize and BlockTexturesLoaded; then one player
-// joins. A mod's folder (beside its assembly) holds modinfo.json and assets/; its lang files feed
+// joins. Block and item types come from loadAssets and from the JSON assets (TypeLoader). A mod's folder (beside its assembly) holds modinfo.json and assets/; its lang files feed
 // Lang. An assembly marked ModsByNamespace (the other mods' replacements) holds one mod per top
 // namespace, whose mod id is that namespace in lower case. loadAssets fills each world with blocks, items and recipes, as the game's asset loading does.
 public class GameStarter : IDisposable
@@ -339,6 +368,7 @@ public class GameStarter : IDisposable
         ClientApi.ClientNetwork.Server = ServerApi.ServerNetwork;
         ServerApi.ServerNetwork.Client = ClientApi.ClientNetwork;
         Mods = mods;
+        TypeLoader.Assemblies.AddRange(mods);
     }
 
     public readonly Assembly[] Mods;
@@ -376,6 +406,7 @@ public class GameStarter : IDisposable
     private static void LoadAssets(ICoreAPI api, List<ModSystem> systems, Action<IWorldAccessor> loadAssets)
     {
         loadAssets?.Invoke(api.World);
+        TypeLoader.Load((CoreAPIBase)api, (AssetManager)api.Assets);
         for (int i = 0; i < api.World.Blocks.Count; i++) api.World.Blocks[i].Id = i;
         for (int i = 0; i < api.World.Items.Count; i++) api.World.Items[i].Id = i + 1;
         systems.ForEach(system => system.AssetsLoaded(api));
