@@ -22,6 +22,7 @@ public static class Game
         assets.Texts["game:config/characterclasses.json"] = """[{ "Code": "commoner", "Traits": [] }, { "Code": "hunter", "Traits": ["bowyer"] }]""";
         return game.Start(world =>
         {
+            BalanceTests.AddContent(world);
             foreach (string output in new[] { "hunterbackpack", "locusttrap", "bandage-clean", "poultice-linen-honey-sulfur", "bow-long" })
             {
                 world.GridRecipes.Add(new GridRecipe

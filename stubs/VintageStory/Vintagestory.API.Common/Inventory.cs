@@ -70,6 +70,11 @@ public class InventoryBase : IInventory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DidModifyItemSlot(ItemSlot slot, ItemStack extractedStack = null)
     {
+        OnItemSlotModified(slot);
+    }
+
+    public virtual void OnItemSlotModified(ItemSlot slot)
+    {
     }
 
     public virtual float GetTransitionSpeedMul(EnumTransitionType transType, ItemStack stack)

@@ -29,11 +29,18 @@ public class InventoryPlayerBackpacks : InventoryBasePlayer
         }
     }
 
-    // Drops every stack at pos and empties its slot.
+    // A changed bag slot rebuilds the bags' contents; a changed content slot is saved into its bag.
+    public override void OnItemSlotModified(ItemSlot slot)
+    {
+        if (Array.IndexOf(bagSlots, slot) >= 0) bagInv.ReloadBagInventory(this, bagSlots);
+        else if (slot is ItemSlotBagContent content) bagInv.SaveSlotIntoBag(content);
+    }
+
+    // Drops every worn bag (its contents travel inside it) at pos and empties its slot.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropAll(Vec3d pos, int maxStackSize = 0)
     {
-        foreach (ItemSlot slot in this.ToList())
+        foreach (ItemSlot slot in bagSlots)
         {
             if (slot == null || slot.Empty) continue;
             ItemStack stack = slot.TakeOutWhole();
