@@ -174,7 +174,7 @@ public abstract class WorldBase : IWorldAccessor
     public ICoreAPI Api { get; }
     public ILogger Logger => Api.Logger;
     public IBlockAccessor BlockAccessor { get; }
-    public Random Rand { get; } = new Random();
+    public Random Rand { get; set; } = new Random();
     public long ElapsedMilliseconds { get; set; }
     public IGameCalendar Calendar { get; } = new GameCalendar();
     public IList<Block> Blocks { get; } = new List<Block>();

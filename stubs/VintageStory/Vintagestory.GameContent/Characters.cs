@@ -2,6 +2,7 @@
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Common;
 using Vintagestory.API.Client;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
 
 namespace Vintagestory.GameContent;
@@ -58,9 +59,11 @@ public class CharacterSystem : ModSystem
         characterClassesByCode = characterClasses.ToDictionary(characterClass => characterClass.Code);
     }
 
-    // The player's class (the "characterClass" watched attribute) lists the trait.
+    // The player's class (the "characterClass" watched attribute) or the player's own extra traits
+    // (the "extraTraits" string array watched attribute) list the trait.
     public bool HasTrait(IPlayer player, string trait)
     {
+        if ((player?.Entity?.WatchedAttributes["extraTraits"] as StringArrayAttribute)?.value?.Contains(trait) == true) return true;
         string classCode = ClassCodeOf(player);
         if (classCode == null || !characterClassesByCode.TryGetValue(classCode, out var characterClass)) return false;
         return characterClass.Traits != null && Array.IndexOf(characterClass.Traits, trait) >= 0;
