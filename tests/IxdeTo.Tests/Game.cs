@@ -31,6 +31,7 @@ public static class Game
                     RequiresTrait = output == "bow-long" ? "bowyer" : null,
                 });
             }
+            FoodZonesTests.AddFoods(world);
         });
     });
 

@@ -115,7 +115,9 @@ public class SettingsClass<T> : ISettingsClass<T>
 
 public class RenderAPI : IRenderAPI
 {
-    public void RenderTexture(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null) { }
+    public readonly List<(int Texture, double X, double Y, double Width, double Height, float Z, Vec4f Color)> Rendered = new();
+
+    public void RenderTexture(int textureid, double posX, double posY, double width, double height, float z = 50, Vec4f color = null) => Rendered.Add((textureid, posX, posY, width, height, z, color));
     public void GLDeleteTexture(int textureId) { }
 }
 

@@ -347,10 +347,15 @@ public class BlockLiquidContainerBase : BlockContainer
         return props != null && props.Exists ? props.AsObject<WaterTightContainableProps>() : null;
     }
 
+    // Also names the liquid's food category and the satiety of drinking all of it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
     {
         base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
+        FoodNutritionProperties nutrition = GetContainableProps(GetContent(inSlot?.Itemstack))?.NutritionPropsPerLitre;
+        if (nutrition == null) return;
+        dsc.AppendLine(Vintagestory.API.Config.Lang.Get("Food Category: {0}", Vintagestory.API.Config.Lang.Get("foodcategory-" + nutrition.FoodCategory.ToString().ToLowerInvariant())));
+        dsc.AppendLine(Vintagestory.API.Config.Lang.Get("liquid-when-drunk-saturation", nutrition.Satiety * GetCurrentLitres(inSlot.Itemstack)));
     }
 }
 

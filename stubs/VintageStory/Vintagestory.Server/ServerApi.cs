@@ -52,6 +52,7 @@ public class ServerEventAPI : EventAPI, IServerEventAPI
 
     public void TriggerPlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
     public void TriggerPlayerNowPlaying(IServerPlayer player) => PlayerNowPlaying?.Invoke(player);
+    public void TriggerEntityDeath(Entity entity, DamageSource damageSource) => OnEntityDeath?.Invoke(entity, damageSource);
 }
 
 public class ServerNetworkAPI : IServerNetworkAPI
