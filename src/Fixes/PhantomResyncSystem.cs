@@ -187,7 +187,7 @@ public class PhantomResyncSystem : ModSystem
         if (resend.Length > 0 || remove.Length > 0)
         {
             _sapi.Logger.Audit("[IxdeTo] {0}: {1} — убрано фантомов {2}, дослано {3}",
-                player.PlayerName, msg.Auto ? "сверка" : ".resync", resend.Length, remove.Length);
+                player.PlayerName, msg.Auto ? "сверка" : ".resync", resend.Length, resent);
         }
 
         ch.SendPacket(new ResyncResponse { Remove = resend, Resent = resent, Auto = msg.Auto }, player);

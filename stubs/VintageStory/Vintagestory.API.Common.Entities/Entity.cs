@@ -79,6 +79,7 @@ public enum EnumEntityState
 {
     Active,
     Despawned,
+    Inactive,
 }
 
 public class EntityPos

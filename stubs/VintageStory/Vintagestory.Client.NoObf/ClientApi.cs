@@ -20,6 +20,7 @@ public class ClientCoreAPI : CoreAPIBase, ICoreClientAPI
     public ClientCoreAPI(string dataBasePath, AssetManager assets) : base(EnumAppSide.Client, dataBasePath, assets)
     {
         Client = new ClientMain(this);
+        Client.PacketHandlers[36] = Client.HandleEntityDespawn;
     }
 
     public override IWorldAccessor World => Client;

@@ -2,6 +2,7 @@
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Common;
 using Vintagestory.API.Client;
+using Vintagestory.API.Config;
 
 namespace Vintagestory.GameContent;
 
@@ -66,6 +67,16 @@ public class GuiDialogHandbook
     public double listHeight = 500;
     public bool loadingPagesAsync;
     public string OpenedPageCode;
+    public ICoreClientAPI capi;
+
+    public GuiDialogHandbook() { }
+
+    // One stack page per stack of the handbook's cache ("handbookallstacks").
+    public GuiDialogHandbook(ICoreClientAPI capi)
+    {
+        this.capi = capi;
+        foreach (ItemStack stack in capi.ObjectCache.GetValueOrDefault("handbookallstacks") as ItemStack[] ?? []) allHandbookPages.Add(new GuiHandbookItemStackPage(capi, stack));
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OpenDetailPageFor(string pageCode)
@@ -99,6 +110,12 @@ public class GuiDialogHandbook
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void initOverviewGui()
     {
+        overviewGui = new GuiComposer(capi, ElementBounds.Fixed(0, 0, 400, listHeight), "handbook-overview")
+            .AddInteractiveElement(new GuiElementTextInput(capi, ElementBounds.Fixed(0, 0, 300, 30)), "searchField")
+            .AddInteractiveElement(new GuiElementFlatList(capi, ElementBounds.Fixed(0, 40, 400, listHeight)) { elements = shownHandbookPages }, "stacklist")
+            .AddInteractiveElement(new GuiElementScrollbar(capi, ElementBounds.Fixed(400, 40, 20, listHeight)), "scrollbar")
+            .Compose();
+        overviewGui.GetTextInput("searchField").SetPlaceHolderText(Lang.Get("Search..."));
     }
 }
 

@@ -52,6 +52,7 @@ public class ServerEventAPI : EventAPI, IServerEventAPI
 
     public void TriggerPlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
     public void TriggerPlayerNowPlaying(IServerPlayer player) => PlayerNowPlaying?.Invoke(player);
+    public void TriggerEntitySpawn(Entity entity) => OnEntitySpawn?.Invoke(entity);
 }
 
 public class ServerNetworkAPI : IServerNetworkAPI
