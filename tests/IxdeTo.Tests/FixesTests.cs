@@ -70,13 +70,14 @@ public class FixesTests
     {
         var tracked = FreshTracking();
         Resync();
-        tracked.Add(++_nextId);
+        long missing = ++_nextId;
+        tracked.Add(missing);
         G.ServerApi.Server.ElapsedMilliseconds += 12_300;
 
         Resync();
 
         Assert.Equal("Синхронизацию можно повторить через 18 с.", Chat[^1]);
-        Assert.Contains(_nextId, tracked);
+        Assert.Contains(missing, tracked);
     }
 
     [Fact]
@@ -112,12 +113,13 @@ public class FixesTests
         var server = G.ServerApi.Server;
         Entity near = new() { EntityId = ++_nextId }, other = new() { EntityId = ++_nextId };
         Entity roaming = new() { EntityId = ++_nextId, AllowOutsideLoadedRange = true }, untracked = new() { EntityId = ++_nextId };
-        server.WorldMap.Chunks[_nextId] = new ServerChunk { Entities = [near, roaming, Client.Entityplayer, untracked, other], EntitiesCount = 5 };
+        long chunk = ++_nextId;
+        server.WorldMap.Chunks[chunk] = new ServerChunk { Entities = [near, roaming, Client.Entityplayer, untracked, other], EntitiesCount = 5 };
         Client.TrackedEntities.UnionWith([near.EntityId, other.EntityId, roaming.EntityId, 1]);
         int sent = server.SentPackets.Count;
 
-        Client.RemoveChunkSent(_nextId);
-        Client.RemoveChunkSent(_nextId);
+        Client.RemoveChunkSent(chunk);
+        Client.RemoveChunkSent(chunk);
 
         var (clientId, packet) = Assert.Single(server.SentPackets.Skip(sent));
         Assert.Equal(1, clientId);
@@ -257,7 +259,7 @@ public class FixesTests
         var fed = new Entity();
         fed.WatchedAttributes.GetOrAddTreeAttribute("multiply").SetFloat("portionsEaten", 2);
         new EntityBehaviorMultiply(fed).GetInfoText(text);
-        Assert.Contains("2", text.ToString());
+        Assert.Equal("Portions eaten: 2" + Environment.NewLine, text.ToString());
     }
 
     [Fact]
