@@ -53,6 +53,7 @@ public class ServerEventAPI : EventAPI, IServerEventAPI
     public void TriggerPlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
     public void TriggerPlayerNowPlaying(IServerPlayer player) => PlayerNowPlaying?.Invoke(player);
     public void TriggerEntityDeath(Entity entity, DamageSource damageSource) => OnEntityDeath?.Invoke(entity, damageSource);
+    public void TriggerEntitySpawn(Entity entity) => OnEntitySpawn?.Invoke(entity);
 }
 
 public class ServerNetworkAPI : IServerNetworkAPI
