@@ -20,6 +20,7 @@ public static class Game
         var assets = (AssetManager)game.ServerApi.Assets;
         assets.Texts["game:config/traits.json"] = """[{ "Code": "bowyer", "Type": "Positive" }]""";
         assets.Texts["game:config/characterclasses.json"] = """[{ "Code": "commoner", "Traits": [] }, { "Code": "hunter", "Traits": ["bowyer"] }]""";
+        SchematicsTests.AddAssets(assets);
         return game.Start(world =>
         {
             foreach (string output in new[] { "hunterbackpack", "locusttrap", "bandage-clean", "poultice-linen-honey-sulfur", "bow-long" })
@@ -31,6 +32,7 @@ public static class Game
                     RequiresTrait = output == "bow-long" ? "bowyer" : null,
                 });
             }
+            SchematicsTests.AddRecipes(world);
         });
     });
 

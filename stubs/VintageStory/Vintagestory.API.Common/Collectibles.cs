@@ -320,6 +320,7 @@ public class Block : CollectibleObject
     public BlockDropItemStack[] Drops;
     public string EntityClass;
     public BlockEntityBehaviorType[] BlockEntityBehaviors = new BlockEntityBehaviorType[0];
+    public Cuboidf[] SelectionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
 
     public override EnumItemClass ItemClass => EnumItemClass.Block;
 
@@ -339,7 +340,7 @@ public class Block : CollectibleObject
 
     public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos)
     {
-        return new[] { new Cuboidf(0, 0, 0, 1, 1, 1) };
+        return SelectionBoxes;
     }
 
     public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
@@ -409,6 +410,7 @@ public class Block : CollectibleObject
 
     public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f)
     {
+        world.BlockAccessor.GetBlockEntity(pos)?.OnBlockBroken(byPlayer);
         bool preventDefault = false;
         foreach (BlockBehavior behavior in BlockBehaviors)
         {

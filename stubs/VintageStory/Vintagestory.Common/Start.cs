@@ -165,9 +165,11 @@ public class BlockAccessor(WorldBase world) : IBlockAccessor
         entity.Initialize(world.Api);
     }
 
+    // The block entity stays and gets the new block.
     public void ExchangeBlock(int blockId, BlockPos pos)
     {
         BlockIds[pos.Copy()] = blockId;
+        if (BlockEntities.TryGetValue(pos, out BlockEntity entity)) entity.Block = world.Blocks[blockId];
         var key = (pos.X / 32, pos.Y / 32, pos.Z / 32);
         if (!LoadedChunks.ContainsKey(key)) LoadedChunks[key] = new WorldChunk();
     }
@@ -196,7 +198,7 @@ public abstract class WorldBase : IWorldAccessor
     {
         Api = api;
         BlockAccessor = new BlockAccessor(this);
-        Blocks.Add(new Block { Id = 0, Code = new AssetLocation("game", "air") });
+        Blocks.Add(new Block { Id = 0, Code = new AssetLocation("game", "air"), SelectionBoxes = null });
     }
 
     public abstract EnumAppSide Side { get; }
@@ -345,7 +347,7 @@ public abstract class CoreAPIBase(EnumAppSide side, string dataBasePath, AssetMa
 // loaded (ShouldLoad, ordered by ExecuteOrder); the server runs Start, AssetsLoaded, every
 // OnLoaded, AssetsFinalize, StartServerSide and its run phases; then the client runs Start,
 // StartClientSide, AssetsLoaded, OnLoaded, AssetsFinalize and BlockTexturesLoaded; then one player
-// joins. Block and item types come from loadAssets and from the JSON assets (TypeLoader). A mod's folder (beside its assembly) holds modinfo.json and assets/; its lang files feed
+// joins. Block and item types come from loadAssets and from the JSON assets (TypeLoader); grid recipes not yet resolved are resolved then. A mod's folder (beside its assembly) holds modinfo.json and assets/; its lang files feed
 // Lang. An assembly marked ModsByNamespace (the other mods' replacements) holds one mod per top
 // namespace, whose mod id is that namespace in lower case. loadAssets fills each world with blocks, items and recipes, as the game's asset loading does.
 public class GameStarter : IDisposable
@@ -409,6 +411,7 @@ public class GameStarter : IDisposable
         TypeLoader.Load((CoreAPIBase)api, (AssetManager)api.Assets);
         for (int i = 0; i < api.World.Blocks.Count; i++) api.World.Blocks[i].Id = i;
         for (int i = 0; i < api.World.Items.Count; i++) api.World.Items[i].Id = i + 1;
+        foreach (GridRecipe recipe in api.World.GridRecipes.Where(recipe => recipe.ResolvedIngredients == null)) recipe.ResolveIngredients(api.World);
         systems.ForEach(system => system.AssetsLoaded(api));
         foreach (CollectibleObject collectible in api.World.Collectibles) collectible.OnLoaded(api);
         systems.ForEach(system => system.AssetsFinalize(api));
