@@ -91,6 +91,11 @@ public class SchematicsTests
         }
         Hold(Player, Stack(Server, "game:paper-parchment"));
         Click(pos);
+        return Targets(pos);
+    }
+
+    private static List<int> Targets(BlockPos pos)
+    {
         byte[] pattern = Tree(pos).GetBytes("pattern");
         return Enumerable.Range(0, pattern.Length).Where(cell => pattern[cell] == 1).ToList();
     }
@@ -122,12 +127,10 @@ public class SchematicsTests
     }
 
     // The server sends the table's tree to the client, as it does after MarkDirty.
-    private static BlockEntityDraftingTable SyncToClient(BlockPos pos)
+    private static void SyncToClient(BlockPos pos)
     {
         Client.BlockAccessor.SetBlock(Client.GetBlock(Server.BlockAccessor.GetBlock(pos).Code).Id, pos);
-        var table = (BlockEntityDraftingTable)Client.BlockAccessor.GetBlockEntity(pos);
-        table.FromTreeAttributes(Tree(pos), Client);
-        return table;
+        Client.BlockAccessor.GetBlockEntity(pos).FromTreeAttributes(Tree(pos), Client);
     }
 
     [Fact]
@@ -143,8 +146,7 @@ public class SchematicsTests
         ItemSlot parchment = Hold(Player, Stack(Server, "game:paper-parchment", 2));
         Assert.True(Click(pos));
         Assert.Equal(1, parchment.StackSize);
-        byte[] pattern = Tree(pos).GetBytes("pattern");
-        List<int> targets = Enumerable.Range(0, pattern.Length).Where(cell => pattern[cell] == 1).ToList();
+        List<int> targets = Targets(pos);
         Assert.Equal(39, targets.Count);
         Assert.Contains("Copying the schematic", Info(pos));
         Assert.Contains("Cells to ink: 39, blots: 0 of 2", Info(pos));
@@ -181,7 +183,7 @@ public class SchematicsTests
     }
 
     [Fact]
-    public void TableRefusesCopiesSecretCopiesAndOtherItems()
+    public void TableRefusesCopiesOtherItemsAndCopiesOfSecretSchematics()
     {
         BlockPos pos = PlaceTable(20);
         ItemStack copy = Stack(Server, Flintlock);
@@ -337,9 +339,11 @@ public class SchematicsTests
         Assert.Equal(2, Server.GetItem(new AssetLocation(Flintlock)).Durability);
         Assert.Equal(5, Server.GetItem(new AssetLocation(Estate)).Durability);
         Assert.Equal(96, Server.GetItem(new AssetLocation("game:inkandquill")).Durability);
-        CraftingRecipeIngredient[] Cells(string recipe) => Server.GridRecipes.Single(r => r.Name.ToString() == recipe).ResolvedIngredients;
-        Assert.Equal((false, -1, true), (Cells("game:parchment-from-schematic")[0].Consume, Cells("game:parchment-from-schematic")[0].DurabilityChange, Cells("game:parchment-from-schematic")[1].Consume));
-        Assert.Equal((false, -3), (Cells("lhbalancesync:parchment-from-schematic")[0].Consume, Cells("lhbalancesync:parchment-from-schematic")[0].DurabilityChange));
+        CraftingRecipeIngredient[] game = Server.GridRecipes.Single(r => r.Name.ToString() == "game:parchment-from-schematic").ResolvedIngredients;
+        CraftingRecipeIngredient own = Server.GridRecipes.Single(r => r.Name.ToString() == "lhbalancesync:parchment-from-schematic").ResolvedIngredients[0];
+        Assert.Equal((false, -1), (game[0].Consume, game[0].DurabilityChange));
+        Assert.True(game[1].Consume);
+        Assert.Equal((false, -3), (own.Consume, own.DurabilityChange));
 
         var original = new DummySlot(Worn(Estate, 1));
         original.Itemstack.Collectible.DamageItem(Server, null, original, 1);
