@@ -19,6 +19,7 @@ public static class Game
         var game = new GameStarter(DataPath, Assembly.Load("OtherMods"), typeof(IxdeToModSystem).Assembly);
         var assets = (AssetManager)game.ServerApi.Assets;
         assets.Texts["game:config/traits.json"] = """[{ "Code": "bowyer", "Type": "Positive" }]""";
+        StationsTests.AddGameTypes(assets);
         assets.Texts["game:config/characterclasses.json"] = """[{ "Code": "commoner", "Traits": [] }, { "Code": "hunter", "Traits": ["bowyer"] }]""";
         return game.Start(world =>
         {

@@ -111,7 +111,7 @@ public class FloatArgParser : ICommandArgumentParser
 
     public object GetValue() => Value;
 
-    public void SetValue(object data) => Value = Convert.ToSingle(data);
+    public void SetValue(object data) => Value = data == null ? DefaultValue : Convert.ToSingle(data, System.Globalization.CultureInfo.InvariantCulture);
 }
 
 public class CommandArgumentParsers

@@ -1,7 +1,8 @@
 // Stand-in for the game's asset loading of block and item types: every mod's JSON patches are applied
 // to the type files (add, addmerge, addeach, replace, remove; dependsOn and side honoured), then each
 // blocktypes/ and itemtypes/ file becomes one block or item per variant, with its class, entity class,
-// behaviours, attributes and durability (a "...ByType" property picks its first key matching the code).
+// behaviours, attributes and durability (a "...ByType" property picks its first key matching the code);
+// a block drops itself.
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
@@ -79,6 +80,8 @@ public static class TypeLoader
         collectible.Attributes = json["attributes"] is JToken attributes ? new JsonObject(attributes) : null;
         collectible.Durability = json["durability"]?.Value<int>() ?? 0;
         if (json["tool"] is JValue tool) collectible.Tool = Enum.Parse<EnumTool>((string)tool, true);
+        collectible.CrushingProps = json["crushingProps"]?.ToObject<CrushingProperties>();
+        if (collectible is Block block) block.Drops = [new BlockDropItemStack { Type = EnumItemClass.Block, Code = block.Code, ResolvedItemstack = new ItemStack(block) }];
         var behaviors = (collectible as Block)?.BlockBehaviors.Cast<CollectibleBehavior>().ToList() ?? [];
         foreach (JToken behavior in json["behaviors"] as JArray ?? [])
         {

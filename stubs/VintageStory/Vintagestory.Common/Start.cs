@@ -108,6 +108,22 @@ public class ChatCommand(string name, ChatCommand parent) : IChatCommand
     public IChatCommand HandleWith(OnCommandDelegate handler) { Handler = handler; return this; }
     public IChatCommand BeginSubCommand(string name) => SubCommands[name] = new ChatCommand(name, this);
     public IChatCommand EndSubCommand() => parent;
+
+    // Runs the command for a caller as the game does: privilege and player checked, the first word picks
+    // a subcommand, the other words fill the arguments (a missing one takes its default).
+    public TextCommandResult Execute(Caller caller, params string[] words)
+    {
+        if (Privilege != null && (caller.Player as ServerPlayer)?.Privileges.Contains(Privilege) != true) return TextCommandResult.Error("No privilege");
+        if (PlayerRequired && caller.Player == null) return TextCommandResult.Error("Requires a player");
+        if (words.Length > 0 && SubCommands.TryGetValue(words[0], out ChatCommand sub)) return sub.Execute(caller, words[1..]);
+        var args = new TextCommandCallingArgs { Caller = caller };
+        for (int i = 0; i < Args.Length; i++)
+        {
+            Args[i].SetValue(i < words.Length ? words[i] : null);
+            args.Parsers.Add(Args[i]);
+        }
+        return Handler(args);
+    }
 }
 
 public class EventAPI : IEventAPI
@@ -157,7 +173,7 @@ public class BlockAccessor(WorldBase world) : IBlockAccessor
         (entity.Pos, entity.Block) = (pos.Copy(), block);
         foreach (BlockEntityBehaviorType type in block.BlockEntityBehaviors)
         {
-            var behavior = (BlockEntityBehavior)Activator.CreateInstance(api.BlockEntityBehaviorClasses[type.Name], entity);
+            var behavior = (BlockEntityBehavior)Activator.CreateInstance(TypeLoader.ClassType(api.BlockEntityBehaviorClasses, type.Name), entity);
             behavior.properties = type.properties;
             entity.Behaviors.Add(behavior);
         }
@@ -190,6 +206,7 @@ public class GameCalendar : IGameCalendar
 public abstract class WorldBase : IWorldAccessor
 {
     public readonly List<IPlayer> Players = new();
+    public readonly List<AssetLocation> PlayedSounds = new();
     private long nextEntityId = 1000;
 
     protected WorldBase(ICoreAPI api)
@@ -237,8 +254,8 @@ public abstract class WorldBase : IWorldAccessor
         entity.State = EnumEntityState.Despawned;
     }
 
-    public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
-    public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
+    public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) => PlayedSounds.Add(location);
+    public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) => PlayedSounds.Add(location);
     public void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null) { }
 }
 

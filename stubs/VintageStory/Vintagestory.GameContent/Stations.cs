@@ -50,7 +50,7 @@ public class BlockEntityAnvil : BlockEntity
     }
 }
 
-public class BlockBarrel : Block
+public class BlockBarrel : BlockLiquidContainerBase
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)

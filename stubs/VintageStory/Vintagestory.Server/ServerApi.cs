@@ -92,6 +92,7 @@ public class ServerPlayer : PlayerBase, IServerPlayer
 {
     public readonly List<(int GroupId, string Message, EnumChatType ChatType)> Messages = new();
     public readonly List<(string Code, string Message)> IngameErrors = new();
+    public readonly HashSet<string> Privileges = new();
 
     public ServerPlayer(ServerMain server, string uid, string name, int clientId) : base(server, uid, name, clientId)
     {

@@ -1,0 +1,480 @@
+using System.Text;
+using IxdeTo.Balance.Stations;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.Client.NoObf;
+using Vintagestory.Common;
+using Vintagestory.GameContent;
+using Vintagestory.GameContent.Mechanics;
+using Vintagestory.Server;
+
+namespace IxdeTo.Tests;
+
+public class StationsTests
+{
+    // The game's own station blocks and the items they work with, as their type files (the mod's patches add the behaviours).
+    public static void AddGameTypes(AssetManager assets)
+    {
+        foreach (var (file, json) in new[]
+        {
+            ("blocktypes/metal/anvil", """{ "code": "anvil", "class": "BlockAnvil", "entityClass": "BlockEntityAnvil", "variantgroups": [{ "code": "metal", "states": ["copper"] }] }"""),
+            ("blocktypes/wood/barrel", """{ "code": "barrel", "class": "BlockBarrel", "entityClass": "BlockEntityBarrel" }"""),
+            ("blocktypes/wood/bellows", """{ "code": "bellows", "entityClass": "BlockEntityBellows" }"""),
+            ("blocktypes/wood/fruitpress", """{ "code": "fruitpress", "entityClass": "BlockEntityFruitPress" }"""),
+            ("blocktypes/wood/mechanics/helvehammerbase", """{ "code": "helvehammerbase", "class": "BlockHelveHammer", "entityClass": "BEHelveHammer" }"""),
+            ("blocktypes/stone/quern", """{ "code": "quern", "class": "BlockQuern", "entityClass": "BlockEntityQuern", "variantgroups": [{ "code": "rock", "states": ["granite"] }] }"""),
+            ("blocktypes/wood/mechanics/pulverizerframe", """{ "code": "pulverizerframe", "class": "BlockPulverizer", "entityClass": "BEPulverizer", "entityBehaviors": [{ "name": "BEBehaviorMPPulverizer" }] }"""),
+            ("blocktypes/test/stationpart", """{ "code": "stationpart", "entityClass": "BlockEntity", "behaviors": [{ "name": "IxdeToOwnedStation", "properties": { "station": "helvehammer", "part": true } }], "entityBehaviors": [{ "name": "IxdeToOwnedStation" }] }"""),
+            ("itemtypes/tool/hammer", """{ "code": "hammer", "tool": "hammer", "durability": 400, "variantgroups": [{ "code": "metal", "states": ["copper"] }] }"""),
+            ("itemtypes/tool/helvehammer", """{ "code": "helvehammer", "variantgroups": [{ "code": "metal", "states": ["copper", "iron"] }] }"""),
+            ("itemtypes/resource/ingot", """{ "code": "ingot", "variantgroups": [{ "code": "metal", "states": ["copper", "iron"] }] }"""),
+            ("itemtypes/resource/stone", """{ "code": "stone", "crushingProps": { "hardnessTier": 1 }, "variantgroups": [{ "code": "rock", "states": ["granite"] }] }"""),
+            ("itemtypes/resource/firewood", """{ "code": "firewood" }"""),
+        })
+        {
+            assets.Texts["game:" + file + ".json"] = json;
+        }
+    }
+
+    private static ServerCoreAPI Server => Game.Started.ServerApi;
+    private static ClientCoreAPI Client => Game.Started.ClientApi;
+    private static int nextX = 3000;
+    private static int nextId = 700;
+
+    private static BlockPos NewPos() => new(nextX += 8, 1, 0);
+
+    private static BlockSelection Sel(BlockPos pos, int box = 0) => new() { Position = pos, HitPosition = new Vec3d(0.5, 1, 0.5), SelectionBoxIndex = box };
+
+    // A fresh player that the other tests don't see among the online players.
+    private static ServerPlayer NewPlayer(string name, EnumGameMode mode = EnumGameMode.Survival)
+    {
+        var player = new ServerPlayer(Server.Server, name + ++nextId, name, nextId);
+        player.WorldData.CurrentGameMode = mode;
+        Server.Server.Players.Remove(player);
+        Server.Server.LoadedEntities.Remove(nextId);
+        Server.Server.Clients.TryRemove(nextId, out _);
+        return player;
+    }
+
+    private static ClientPlayer NewClientPlayer()
+    {
+        var player = new ClientPlayer(Client.Client, "visitor" + ++nextId, "Visitor", nextId);
+        Client.Client.Players.Remove(player);
+        Client.Client.LoadedEntities.Remove(nextId);
+        return player;
+    }
+
+    private static ItemStack Stack(IWorldAccessor world, string code, int size = 1) =>
+        new((CollectibleObject?)world.GetItem(new AssetLocation(code)) ?? world.GetBlock(new AssetLocation(code)), size);
+
+    private static ItemStack Stack(string code, int size = 1) => Stack(Server.World, code, size);
+
+    private static BlockEntity Place(string code, BlockPos pos, IPlayer? byPlayer = null)
+    {
+        Block block = Server.World.GetBlock(new AssetLocation(code));
+        string? failure = null;
+        if (byPlayer == null) Server.World.BlockAccessor.SetBlock(block.Id, pos);
+        else block.TryPlaceBlock(Server.World, byPlayer, new ItemStack(block), Sel(pos), ref failure);
+        return Server.World.BlockAccessor.GetBlockEntity(pos);
+    }
+
+    private static BEBehaviorOwnedStation Station(BlockEntity be) => be.GetBehavior<BEBehaviorOwnedStation>();
+
+    private static BEBehaviorOwnedStation Broken(BlockEntity be)
+    {
+        Station(be).WearBy(Station(be).MaxDurability);
+        return Station(be);
+    }
+
+    private static float Worn(BlockEntity be) => MathF.Round(Station(be).MaxDurability - Station(be).Durability, 3);
+
+    // The server sends the block and its block entity's state to the client.
+    private static BlockEntity OnClient(BlockPos pos)
+    {
+        BlockEntity server = Server.World.BlockAccessor.GetBlockEntity(pos);
+        Client.World.BlockAccessor.SetBlock(Client.World.GetBlock(server.Block.Code).Id, pos);
+        var tree = new TreeAttribute();
+        server.ToTreeAttributes(tree);
+        BlockEntity client = Client.World.BlockAccessor.GetBlockEntity(pos);
+        client.FromTreeAttributes(tree, Client.World);
+        return client;
+    }
+
+    private static bool Interact(IWorldAccessor world, IPlayer player, BlockSelection sel) =>
+        world.BlockAccessor.GetBlock(sel.Position).OnBlockInteractStart(world, player, sel);
+
+    private static string[] Info(BlockEntity be, IPlayer forPlayer)
+    {
+        var text = new StringBuilder();
+        be.GetBlockInfo(forPlayer, text);
+        text.Append(be.Block.GetPlacedBlockInfo(be.Api.World, be.Pos, forPlayer));
+        return text.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+    }
+
+    private static void Tick(BEBehaviorOwnedStation station)
+    {
+        foreach (var (handler, _) in Server.ServerEvent.TickListeners.Values.Where(listener => listener.Handler.Target == station).ToList()) handler(1f);
+    }
+
+    private static ItemStack[] Drops(BlockPos pos) => Server.Server.LoadedEntities.Values.OfType<EntityItem>()
+        .Where(item => item.Pos.AsBlockPos.Equals(pos)).Select(item => item.Itemstack).ToArray();
+
+    [Fact]
+    public void PlacingAStationMakesThePlacerItsOwnerShownWithTheDurability()
+    {
+        var owner = NewPlayer("Owner");
+        BlockEntity quern = Place("game:quern-granite", NewPos(), owner);
+
+        Assert.Equal([Lang.Get("lhbalancesync:station-owner", "Owner"), Lang.Get("lhbalancesync:station-durability", 1024, 1024),
+            Lang.Get("lhbalancesync:station-nonowner-wear")], Info(quern, NewPlayer("Visitor")));
+        Assert.Equal(2, Info(quern, owner).Length);
+    }
+
+    [Fact]
+    public void TheFirstNonCreativeUserClaimsAnUnownedStation()
+    {
+        var bellows = (BlockEntityBellows)Place("game:bellows", NewPos());
+        var creative = NewPlayer("Creative", EnumGameMode.Creative);
+        var user = NewPlayer("User");
+
+        Assert.True(bellows.Interact(creative));
+        Assert.Equal(Lang.Get("lhbalancesync:station-noowner"), Info(bellows, user)[0]);
+        Assert.True(bellows.Interact(user));
+
+        Assert.Equal(Lang.Get("lhbalancesync:station-owner", "User"), Info(bellows, user)[0]);
+        Assert.Equal(Lang.Get("lhbalancesync:station-claimed", bellows.Block.GetPlacedBlockName(Server.World, bellows.Pos)), Assert.Single(user.Messages).Message);
+    }
+
+    [Fact]
+    public void WithLockUseANonOwnerIsRefusedAndToldWhoOwnsIt()
+    {
+        var pos = NewPos();
+        Place("game:quern-granite", pos, NewPlayer("Owner"));
+        StationRules.Config.LockUse = true;
+        try
+        {
+            Assert.False(Interact(Server.World, NewPlayer("Visitor"), Sel(pos)));
+            OnClient(pos);
+            Assert.False(Interact(Client.World, NewClientPlayer(), Sel(pos)));
+            Assert.Equal(("lhbalancesync-station-notowner", Lang.Get("lhbalancesync:station-notowner", "Owner")), Client.IngameErrors[^1]);
+        }
+        finally
+        {
+            StationRules.Config.LockUse = false;
+        }
+        Assert.True(Interact(Server.World, NewPlayer("Visitor"), Sel(pos)));
+    }
+
+    [Fact]
+    public void EachStationWearsOnceOnUse()
+    {
+        var owner = NewPlayer("Owner");
+        var anvil = (BlockEntityAnvil)Place("game:anvil-copper", NewPos(), owner);
+        anvil.WorkItemStack = Stack("game:ingot-copper");
+        anvil.CheckIfFinished(owner);
+
+        var barrel = (BlockEntityBarrel)Place("game:barrel", NewPos(), owner);
+        Interact(Server.World, owner, Sel(barrel.Pos));
+        barrel.Inventory[0].Itemstack = Stack("game:firewood", 2);
+        var recipe = new BarrelRecipe { Ingredients = [new() { Code = new AssetLocation("game:firewood"), StackSize = 2 }], Output = new() { ResolvedItemStack = Stack("game:stone-granite") } };
+        Assert.True(recipe.TryCraftNow(Server, 0, [barrel.Inventory[0], barrel.Inventory[1]]));
+
+        var bellows = (BlockEntityBellows)Place("game:bellows", NewPos(), owner);
+        bellows.Interact(owner);
+
+        var press = (BlockEntityFruitPress)Place("game:fruitpress", NewPos(), owner);
+        press.MashSlot.Itemstack = Stack("game:firewood");
+        press.juiceableLitresLeft = 2;
+        press.OnReceivedClientPacket(owner, 1002, null);
+
+        var helve = Helve(owner, "copper", "copper");
+
+        var quern = (BlockEntityQuern)Place("game:quern-granite", NewPos(), owner);
+        quern.InputSlot.Itemstack = Stack("game:stone-granite", 2);
+        quern.quantityPlayersGrinding = 1;
+        quern.playersGrinding[owner.PlayerUID] = 0;
+        quern.grindInput();
+
+        var pulverizer = (BEPulverizer)Place("game:pulverizerframe", NewPos(), owner);
+        pulverizer.hasLPounder = true;
+        pulverizer.Inventory[0].Itemstack = Stack("game:stone-granite");
+        pulverizer.GetBehavior<BEBehaviorMPPulverizer>().Network = new MechanicalNetwork { Speed = 1 };
+        pulverizer.OnServerTick(1f);
+
+        // Owner by hand: WearPerUse; machine-driven with the owner away: × (1 + NonOwnerWear + AutomationWear).
+        Assert.Equal([1f, 1f, 0.25f, 16f, 0.135f, 0.25f, 1.2f], [Worn(anvil), Worn(barrel), Worn(bellows), Worn(press), Worn(helve), Worn(quern), Worn(pulverizer)]);
+    }
+
+    // A helve hammer with a head of one metal beside an anvil holding a work item of the other; it strikes once.
+    private static BEHelveHammer Helve(IPlayer owner, string head, string work)
+    {
+        var pos = NewPos();
+        var helve = (BEHelveHammer)Place("game:helvehammerbase", pos, owner);
+        var anvil = (BlockEntityAnvil)Place("game:anvil-copper", new BlockPos(pos.X + 1, pos.Y, pos.Z), owner);
+        helve.HammerStack = Stack("game:helvehammer-" + head);
+        anvil.WorkItemStack = Stack("game:ingot-" + work);
+        helve.onEvery25ms(0.025f);
+        return helve;
+    }
+
+    [Fact]
+    public void NonOwnerAndMachineUseWearMoreUnlessTheOwnerIsNear()
+    {
+        var owner = NewPlayer("Owner");
+        var quern = (BlockEntityQuern)Place("game:quern-granite", NewPos(), owner);
+        quern.InputSlot.Itemstack = Stack("game:stone-granite", 5);
+        quern.quantityPlayersGrinding = 1;
+        quern.playersGrinding["someone-else"] = 0;
+        quern.grindInput();
+        Assert.Equal(0.5f, Worn(quern));
+
+        quern.quantityPlayersGrinding = 0;
+        quern.playersGrinding.Clear();
+        quern.grindInput();
+        Assert.Equal(1.25f, Worn(quern));
+
+        Server.Server.Players.Add(owner);
+        try
+        {
+            (owner.Entity.Pos.X, owner.Entity.Pos.Y, owner.Entity.Pos.Z) = (quern.Pos.X + 10, 1, 0);
+            Tick(Station(quern));
+            quern.grindInput();
+            Assert.Equal(1.75f, Worn(quern));
+        }
+        finally
+        {
+            Server.Server.Players.Remove(owner);
+        }
+        Tick(Station(quern));
+        quern.grindInput();
+        Assert.Equal(2.5f, Worn(quern));
+    }
+
+    [Fact]
+    public void HelveHammerWearGrowsWithTheTierGapToItsWork()
+    {
+        var metals = Server.ModLoader.GetModSystem<SurvivalCoreSystem>().metalsByCode;
+        metals["copper"] = new MetalPropertyVariant { Code = "copper", Tier = 2 };
+        metals["iron"] = new MetalPropertyVariant { Code = "iron", Tier = 4 };
+        var owner = NewPlayer("Owner");
+
+        Assert.Equal(0.135f, Worn(Helve(owner, "iron", "copper")));
+        Assert.Equal(0.405f, Worn(Helve(owner, "copper", "iron")));
+    }
+
+    [Fact]
+    public void AtZeroDurabilityTheStationBreaksWithASoundAndLocksItsInventory()
+    {
+        var owner = NewPlayer("Owner");
+        var quern = (BlockEntityQuern)Place("game:quern-granite", NewPos(), owner);
+        Station(quern).WearBy(1023.9f);
+        quern.InputSlot.Itemstack = Stack("game:stone-granite", 2);
+        int sounds = Server.Server.PlayedSounds.Count;
+
+        quern.quantityPlayersGrinding = 1;
+        quern.playersGrinding[owner.PlayerUID] = 0;
+        quern.grindInput();
+
+        Assert.True(Station(quern).Broken);
+        Assert.True(quern.Inventory.PutLocked);
+        Assert.Equal(new AssetLocation("sounds/effect/toolbreak"), Assert.Single(Server.Server.PlayedSounds.Skip(sounds)));
+        Assert.Equal([Lang.Get("lhbalancesync:station-broken", Lang.Get("lhbalancesync:item-repairkit-mason")), Lang.Get("lhbalancesync:station-owner", "Owner")], Info(quern, owner));
+    }
+
+    [Fact]
+    public void BrokenWorkshopStationsRefuseTheirWork()
+    {
+        var user = NewPlayer("User");
+        var anvil = Place("game:anvil-copper", NewPos(), user);
+        Broken(anvil);
+        Assert.True(Interact(Server.World, user, Sel(anvil.Pos)));
+        user.InventoryManager.ActiveHotbarSlot.Itemstack = Stack("game:hammer-copper");
+        Assert.False(Interact(Server.World, user, Sel(anvil.Pos)));
+
+        var barrel = (BlockEntityBarrel)Place("game:barrel", NewPos(), user);
+        Broken(barrel);
+        barrel.Inventory[0].Itemstack = Stack("game:firewood", 2);
+        var recipe = new BarrelRecipe { Ingredients = [new() { Code = new AssetLocation("game:firewood"), StackSize = 2 }], Output = new() { ResolvedItemStack = Stack("game:stone-granite") } };
+        Assert.False(recipe.TryCraftNow(Server, 0, [barrel.Inventory[0], barrel.Inventory[1]]));
+        Assert.False(barrel.GetCanSeal());
+        barrel.SealBarrel();
+        Assert.False(barrel.Sealed);
+        Assert.Equal(0, ((BlockBarrel)barrel.Block).TryPutLiquid(barrel.Pos, Stack("game:firewood"), 1f));
+        StationRules.Config.BrokenPerishRate = 3f;
+        try
+        {
+            Assert.Equal(3f, ((InventoryGeneric)barrel.Inventory).GetTransitionSpeedMul(EnumTransitionType.Perish, barrel.Inventory[0].Itemstack));
+        }
+        finally
+        {
+            StationRules.Config.BrokenPerishRate = 1f;
+        }
+
+        var bellows = (BlockEntityBellows)Place("game:bellows", NewPos(), user);
+        Broken(bellows);
+        Assert.False(bellows.Interact(user));
+
+        var press = (BlockEntityFruitPress)Place("game:fruitpress", NewPos(), user);
+        Broken(press);
+        press.CanUnscrew = true;
+        Assert.True(press.OnBlockInteractStart(user, Sel(press.Pos), EnumFruitPressSection.Screw, true));
+        press.CanUnscrew = false;
+        Assert.False(press.OnBlockInteractStart(user, Sel(press.Pos), EnumFruitPressSection.Screw, true));
+    }
+
+    [Fact]
+    public void BrokenMachinesStopAndRest()
+    {
+        var user = NewPlayer("User");
+        var helve = (BEHelveHammer)Place("game:helvehammerbase", NewPos(), user);
+        helve.mptoggle = new BEBehaviorMPToggle(helve) { Network = new MechanicalNetwork { AngleRad = 1f } };
+        Assert.Equal(1f, helve.Angle);
+        Broken(helve);
+        Assert.Equal(0.046875f, helve.Angle);
+        Assert.False(Interact(Server.World, user, Sel(helve.Pos)));
+
+        var quern = (BlockEntityQuern)Place("game:quern-granite", NewPos(), user);
+        quern.quantityPlayersGrinding = 1;
+        Broken(quern);
+        Assert.Equal(0f, quern.GrindSpeed);
+        Assert.False(Interact(Server.World, user, Sel(quern.Pos, 1)));
+        Assert.True(Interact(Server.World, user, Sel(quern.Pos, 0)));
+
+        var pulverizer = (BEPulverizer)Place("game:pulverizerframe", NewPos(), user);
+        var power = pulverizer.GetBehavior<BEBehaviorMPPulverizer>();
+        power.Network = new MechanicalNetwork { Speed = 1, AngleRad = 1f };
+        pulverizer.hasLPounder = true;
+        pulverizer.Inventory[0].Itemstack = Stack("game:stone-granite");
+        Broken(pulverizer);
+        pulverizer.OnServerTick(1f);
+        Assert.Equal(1, pulverizer.Inventory[0].StackSize);
+        Assert.Equal(0f, power.AngleRad);
+    }
+
+    [Fact]
+    public void HoldingHammerAndKitOnABrokenStationRepairsIt()
+    {
+        var owner = NewPlayer("Owner");
+        var barrel = Place("game:barrel", NewPos(), owner);
+        Broken(barrel);
+        var hammer = owner.Entity.RightHandItemSlot = new DummySlot(Stack("game:hammer-copper"));
+        var kits = owner.Entity.LeftHandItemSlot = new DummySlot(Stack("lhbalancesync:repairkit-carpenter", 2));
+        CollectibleObject tool = hammer.Itemstack.Collectible;
+        var handling = EnumHandHandling.NotHandled;
+
+        tool.OnHeldInteractStart(hammer, owner.Entity, Sel(barrel.Pos), null, true, ref handling);
+        Assert.True(tool.OnHeldInteractStep(1f, hammer, owner.Entity, Sel(barrel.Pos), null));
+        Server.Server.ElapsedMilliseconds += 3000;
+        Assert.False(tool.OnHeldInteractStep(3f, hammer, owner.Entity, Sel(barrel.Pos), null));
+        tool.OnHeldInteractStop(3f, hammer, owner.Entity, Sel(barrel.Pos), null);
+
+        Assert.False(Station(barrel).Broken);
+        Assert.Equal(64f, Station(barrel).Durability);
+        Assert.Equal(1, kits.StackSize);
+        Assert.Equal(350, tool.GetRemainingDurability(hammer.Itemstack));
+        Assert.Equal(Lang.Get("lhbalancesync:repair-done"), owner.Messages[^1].Message);
+    }
+
+    [Fact]
+    public void AWrongKitAPartOrAnUndamagedStationIsNotRepaired()
+    {
+        var barrel = NewPos();
+        var quern = NewPos();
+        var part = NewPos();
+        Broken(Place("game:barrel", barrel, NewPlayer("Owner")));
+        Place("game:quern-granite", quern);
+        Place("game:stationpart", part);
+        var player = NewClientPlayer();
+        var hammer = player.Entity.RightHandItemSlot = new DummySlot(Stack(Client.World, "game:hammer-copper"));
+        var kit = player.Entity.LeftHandItemSlot = new DummySlot(Stack(Client.World, "lhbalancesync:repairkit-mason"));
+
+        string Try(BlockPos pos, ItemSlot held)
+        {
+            OnClient(pos);
+            var handling = EnumHandHandling.NotHandled;
+            held.Itemstack.Collectible.OnHeldInteractStart(held, player.Entity, Sel(pos), null, true, ref handling);
+            Assert.Equal(EnumHandHandling.PreventDefault, handling);
+            return Client.IngameErrors[^1].Text;
+        }
+
+        Assert.Equal(Lang.Get("lhbalancesync:repair-wrongkit", Lang.Get("lhbalancesync:item-repairkit-carpenter")), Try(barrel, hammer));
+        Assert.Equal(Lang.Get("lhbalancesync:repair-part"), Try(part, hammer));
+        Assert.Equal(Lang.Get("lhbalancesync:repair-notneeded"), Try(quern, hammer));
+        Assert.Equal(Lang.Get("lhbalancesync:repair-howto"), Try(quern, kit));
+    }
+
+    [Fact]
+    public void BreakingAWornStationDropsItKeepingItsDurability()
+    {
+        var owner = NewPlayer("Owner");
+        var barrel = Place("game:barrel", NewPos(), owner);
+        Station(barrel).WearBy(10);
+
+        Server.World.BlockAccessor.BreakBlock(barrel.Pos, owner);
+
+        var drop = Assert.Single(Drops(barrel.Pos));
+        Assert.Equal(new AssetLocation("game:barrel"), drop.Collectible.Code);
+        Assert.Equal(54, drop.Collectible.GetRemainingDurability(drop));
+        Assert.Null(Server.World.BlockAccessor.GetBlockEntity(barrel.Pos));
+    }
+
+    [Fact]
+    public void ANonOwnerBreakingCostsCaptureDamageAndABrokenStationDropsItsRemains()
+    {
+        var worn = Place("game:barrel", NewPos(), NewPlayer("Owner"));
+        Station(worn).WearBy(10);
+        Server.World.BlockAccessor.BreakBlock(worn.Pos, NewPlayer("Thief"));
+        var drop = Assert.Single(Drops(worn.Pos));
+        Assert.Equal(51, drop.Collectible.GetRemainingDurability(drop));
+
+        var broken = Place("game:barrel", NewPos(), NewPlayer("Owner"));
+        Broken(broken);
+        Server.World.BlockAccessor.BreakBlock(broken.Pos, NewPlayer("Owner"));
+        drop = Assert.Single(Drops(broken.Pos));
+        Assert.Equal("2x game:firewood", drop.ToString());
+    }
+
+    [Fact]
+    public void AdminCommandsWearAndRepairTheStationInView()
+    {
+        var admin = NewPlayer("Admin");
+        admin.Privileges.Add(Privilege.controlserver);
+        var quern = Place("game:quern-granite", NewPos(), admin);
+        admin.CurrentBlockSelection = Sel(quern.Pos);
+        var command = Server.ChatCommands.Commands["station"];
+        var caller = new Caller { Player = admin };
+
+        Assert.EndsWith("615 / 1024", command.Execute(caller, "damage", "40").StatusMessage);
+        Assert.Equal(614.4f, Station(quern).Durability, 0.01f);
+        Assert.Equal(EnumCommandStatus.Success, command.Execute(caller, "repair").Status);
+        Assert.Equal(1024f, Station(quern).Durability);
+        command.Execute(caller, "damage");
+        Assert.Equal(10.24f, Station(quern).Durability, 0.01f);
+    }
+
+    [Fact]
+    public void StationCommandsRefuseWithoutAStationInViewOrThePrivilege()
+    {
+        var quern = Place("game:quern-granite", NewPos());
+        var command = Server.ChatCommands.Commands["station"];
+        var admin = NewPlayer("Admin");
+        admin.Privileges.Add(Privilege.controlserver);
+        var player = NewPlayer("Player");
+        player.CurrentBlockSelection = Sel(quern.Pos);
+
+        Assert.Equal(EnumCommandStatus.Error, command.Execute(new Caller { Player = admin }, "damage", "40").Status);
+        Assert.Equal(EnumCommandStatus.Error, command.Execute(new Caller { Player = player }, "damage", "40").Status);
+        Assert.Equal(1024f, Station(quern).Durability);
+    }
+
+    [Fact]
+    public void ConfiguredStationBlocksGetTheirMaxDurability()
+    {
+        Assert.Equal([512, 64, 1024, 1024, 1024, 1024, 2048],
+            new[] { "anvil-copper", "barrel", "bellows", "fruitpress", "helvehammerbase", "quern-granite", "pulverizerframe" }
+                .Select(code => Server.World.GetBlock(new AssetLocation("game", code)).Durability));
+    }
+}
