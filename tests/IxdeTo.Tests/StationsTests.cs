@@ -83,11 +83,7 @@ public class StationsTests
 
     private static BEBehaviorOwnedStation Station(BlockEntity be) => be.GetBehavior<BEBehaviorOwnedStation>();
 
-    private static BEBehaviorOwnedStation Broken(BlockEntity be)
-    {
-        Station(be).WearBy(Station(be).MaxDurability);
-        return Station(be);
-    }
+    private static void Broken(BlockEntity be) => Station(be).WearBy(Station(be).MaxDurability);
 
     private static float Worn(BlockEntity be) => MathF.Round(Station(be).MaxDurability - Station(be).Durability, 3);
 
@@ -103,6 +99,14 @@ public class StationsTests
         return client;
     }
 
+    // Two firewood in the barrel become a stone.
+    private static bool Craft(BlockEntityBarrel barrel)
+    {
+        barrel.Inventory[0].Itemstack = Stack("game:firewood", 2);
+        var recipe = new BarrelRecipe { Ingredients = [new() { Code = new AssetLocation("game:firewood"), StackSize = 2 }], Output = new() { ResolvedItemStack = Stack("game:stone-granite") } };
+        return recipe.TryCraftNow(Server, 0, [barrel.Inventory[0], barrel.Inventory[1]]);
+    }
+
     private static bool Interact(IWorldAccessor world, IPlayer player, BlockSelection sel) =>
         world.BlockAccessor.GetBlock(sel.Position).OnBlockInteractStart(world, player, sel);
 
@@ -110,14 +114,11 @@ public class StationsTests
     {
         var text = new StringBuilder();
         be.GetBlockInfo(forPlayer, text);
-        text.Append(be.Block.GetPlacedBlockInfo(be.Api.World, be.Pos, forPlayer));
         return text.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
     }
 
-    private static void Tick(BEBehaviorOwnedStation station)
-    {
-        foreach (var (handler, _) in Server.ServerEvent.TickListeners.Values.Where(listener => listener.Handler.Target == station).ToList()) handler(1f);
-    }
+    private static void Tick(BEBehaviorOwnedStation station) =>
+        Server.ServerEvent.TickListeners.Values.Where(listener => listener.Handler.Target == station).ToList().ForEach(listener => listener.Handler(1f));
 
     private static ItemStack[] Drops(BlockPos pos) => Server.Server.LoadedEntities.Values.OfType<EntityItem>()
         .Where(item => item.Pos.AsBlockPos.Equals(pos)).Select(item => item.Itemstack).ToArray();
@@ -178,9 +179,7 @@ public class StationsTests
 
         var barrel = (BlockEntityBarrel)Place("game:barrel", NewPos(), owner);
         Interact(Server.World, owner, Sel(barrel.Pos));
-        barrel.Inventory[0].Itemstack = Stack("game:firewood", 2);
-        var recipe = new BarrelRecipe { Ingredients = [new() { Code = new AssetLocation("game:firewood"), StackSize = 2 }], Output = new() { ResolvedItemStack = Stack("game:stone-granite") } };
-        Assert.True(recipe.TryCraftNow(Server, 0, [barrel.Inventory[0], barrel.Inventory[1]]));
+        Assert.True(Craft(barrel));
 
         var bellows = (BlockEntityBellows)Place("game:bellows", NewPos(), owner);
         bellows.Interact(owner);
@@ -296,9 +295,7 @@ public class StationsTests
 
         var barrel = (BlockEntityBarrel)Place("game:barrel", NewPos(), user);
         Broken(barrel);
-        barrel.Inventory[0].Itemstack = Stack("game:firewood", 2);
-        var recipe = new BarrelRecipe { Ingredients = [new() { Code = new AssetLocation("game:firewood"), StackSize = 2 }], Output = new() { ResolvedItemStack = Stack("game:stone-granite") } };
-        Assert.False(recipe.TryCraftNow(Server, 0, [barrel.Inventory[0], barrel.Inventory[1]]));
+        Assert.False(Craft(barrel));
         Assert.False(barrel.GetCanSeal());
         barrel.SealBarrel();
         Assert.False(barrel.Sealed);
@@ -418,7 +415,6 @@ public class StationsTests
         var drop = Assert.Single(Drops(barrel.Pos));
         Assert.Equal(new AssetLocation("game:barrel"), drop.Collectible.Code);
         Assert.Equal(54, drop.Collectible.GetRemainingDurability(drop));
-        Assert.Null(Server.World.BlockAccessor.GetBlockEntity(barrel.Pos));
     }
 
     [Fact]

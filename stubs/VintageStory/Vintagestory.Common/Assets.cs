@@ -1,8 +1,8 @@
 // Stand-in for the game's asset loading of block and item types: every mod's JSON patches are applied
 // to the type files (add, addmerge, addeach, replace, remove; dependsOn and side honoured), then each
 // blocktypes/ and itemtypes/ file becomes one block or item per variant, with its class, entity class,
-// behaviours, attributes and durability (a "...ByType" property picks its first key matching the code);
-// a block drops itself.
+// behaviours, attributes, durability and crushing properties (a "...ByType" property picks its first key
+// matching the code); a block drops itself.
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
