@@ -15,7 +15,7 @@ public class SchematicsTests
     private const string Flintlock = "maltiezfirearms:schematic-flintlock";
     private const string Estate = "lhbalancesync:settlementschematic-estate";
 
-    // The game's own items, the table's shape and a loot randomizer, as the game's asset files.
+    // The game's own items and a loot randomizer, as the game's asset files.
     public static void AddAssets(AssetManager assets)
     {
         assets.Texts["game:itemtypes/paper.json"] = """{ "code": "paper", "variantgroups": [{ "code": "type", "states": ["parchment"] }] }""";
@@ -25,11 +25,6 @@ public class SchematicsTests
         assets.Texts["game:itemtypes/lootrandomizer.json"] = """
             { "code": "lootrandomizer", "class": "ItemStackRandomizer", "attributes": { "stacks": [
                 { "code": "maltiezfirearms:schematic-flintlock", "chance": 0.1 }, { "code": "game:gear-rusty", "chance": 0.4 }] } }
-            """;
-        // The sheet lies face up on the top of the block: the table element turns its z axis upwards.
-        assets.Texts["game:shapes/block/clutter/drafting-table-stuff.json"] = """
-            { "elements": [{ "name": "origin", "from": [0, 0, 0], "to": [16, 16, 16], "children": [
-                { "name": "table", "from": [0, 15, 14], "to": [16, 16, 22], "rotationOrigin": [0, 15, 14], "rotationX": -90 }] }] }
             """;
     }
 

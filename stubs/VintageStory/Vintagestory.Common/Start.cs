@@ -364,9 +364,11 @@ public abstract class CoreAPIBase(EnumAppSide side, string dataBasePath, AssetMa
 // loaded (ShouldLoad, ordered by ExecuteOrder); the server runs Start, AssetsLoaded, every
 // OnLoaded, AssetsFinalize, StartServerSide and its run phases; then the client runs Start,
 // StartClientSide, AssetsLoaded, OnLoaded, AssetsFinalize and BlockTexturesLoaded; then one player
-// joins. Block and item types come from loadAssets and from the JSON assets (TypeLoader); grid recipes not yet resolved are resolved then. A mod's folder (beside its assembly) holds modinfo.json and assets/; its lang files feed
-// Lang. An assembly marked ModsByNamespace (the other mods' replacements) holds one mod per top
-// namespace, whose mod id is that namespace in lower case. loadAssets fills each world with blocks, items and recipes, as the game's asset loading does.
+// joins. loadAssets fills each world with blocks, items and recipes, as the game's asset loading
+// does; block and item types also come from the JSON assets (TypeLoader), and grid recipes not yet
+// resolved are resolved then. A mod's folder (beside its assembly) holds modinfo.json and assets/;
+// its lang files feed Lang. An assembly marked ModsByNamespace (the other mods' replacements) holds
+// one mod per top namespace, whose mod id is that namespace in lower case.
 public class GameStarter : IDisposable
 {
     public readonly ServerCoreAPI ServerApi;
