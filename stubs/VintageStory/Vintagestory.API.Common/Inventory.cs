@@ -295,7 +295,7 @@ public class BagInventory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveSlotIntoBag(ItemSlotBagContent slot)
     {
-        ItemStack bag = bagSlots != null && slot.BagIndex >= 0 && slot.BagIndex < bagSlots.Length ? bagSlots[slot.BagIndex]?.Itemstack : null;
+        ItemStack bag = bagSlots[slot.BagIndex]?.Itemstack;
         if (bag == null) return;
         ITreeAttribute stored = bag.Attributes.GetOrAddTreeAttribute("backpack").GetOrAddTreeAttribute("slots");
         if (slot.Itemstack == null) stored.RemoveAttribute("slot-" + slot.SlotIndex);
