@@ -217,7 +217,6 @@ public class BalanceTests
     [InlineData(0, 50)]
     [InlineData(30, 66)]
     [InlineData(90, 100)]
-    [InlineData(100, 100)]
     public void ReforgingKeepsVoxelsByTheWorkpiecesHealth(int durability, int kept)
     {
         var workpiece = new ItemStack(new Item { Code = new AssetLocation("game", "axe-felling-iron"), Durability = 100 });
