@@ -40,11 +40,12 @@ public class FixesTests
     private static string Resync() =>
         G.ClientApi.ChatCommands.Commands["resync"].Handler(new TextCommandCallingArgs { Caller = new Caller { Player = G.ClientPlayer } }).StatusMessage;
 
-    private static void Tick(EventAPI events, Type owner)
+    // Runs the owner's tick listeners registered at that interval.
+    private static void Tick(EventAPI events, Type owner, int intervalMs)
     {
-        foreach (var (handler, _) in events.TickListeners.Values.ToList())
+        foreach (var (handler, interval) in events.TickListeners.Values.ToList())
         {
-            if (handler.Method.DeclaringType == owner) handler(0.5f);
+            if (handler.Method.DeclaringType == owner && interval == intervalMs) handler(intervalMs / 1000f);
         }
     }
 
@@ -91,18 +92,18 @@ public class FixesTests
         int chat = Chat.Count;
         var clientEvents = G.ClientApi.ClientEvent;
 
-        Tick(clientEvents, typeof(PhantomResyncSystem));
+        Tick(clientEvents, typeof(PhantomResyncSystem), 60_000);
         Assert.Equal(EnumEntityState.Despawned, phantom.State);
         Assert.Equal(kept, tracked.Count);
         Assert.DoesNotContain(missing, tracked);
 
         tracked.Add(missing);
         G.ServerApi.Server.ElapsedMilliseconds += 19_000;
-        Tick(clientEvents, typeof(PhantomResyncSystem));
+        Tick(clientEvents, typeof(PhantomResyncSystem), 60_000);
         Assert.Contains(missing, tracked);
 
         G.ServerApi.Server.ElapsedMilliseconds += 2_000;
-        Tick(clientEvents, typeof(PhantomResyncSystem));
+        Tick(clientEvents, typeof(PhantomResyncSystem), 60_000);
         Assert.DoesNotContain(missing, tracked);
         Assert.Equal(chat, Chat.Count);
     }
@@ -130,13 +131,13 @@ public class FixesTests
         Assert.Contains(1L, Client.TrackedEntities);
     }
 
-    private static ProjectileEntity Bullet(int x, EnumEntityState state = EnumEntityState.Active, bool stuck = false)
+    private static ProjectileEntity Bullet(int x, EnumEntityState state = EnumEntityState.Active, bool stuck = false, string domain = "maltiezfirearms")
     {
         var sapi = G.ServerApi;
         var bullet = new ProjectileEntity
         {
             EntityId = ++_nextId, World = sapi.World, Api = sapi, State = state, ShooterId = 1, Stuck = stuck,
-            Code = new AssetLocation("maltiezfirearms", "bullet-lead"),
+            Code = new AssetLocation(domain, "bullet-lead"),
             Properties = new EntityProperties { Class = "CombatOverhaul:Projectile" },
         };
         bullet.ServerPos.X = x;
@@ -153,20 +154,21 @@ public class FixesTests
         sapi.Server.ElapsedMilliseconds += 100_000;
         sapi.World.BlockAccessor.ExchangeBlock(0, new BlockPos(64_000, 100, 0));
         ProjectileEntity inactive = Bullet(64_001, EnumEntityState.Inactive), away = Bullet(96_000);
-        ProjectileEntity stuck = Bullet(96_001, stuck: true), flying = Bullet(64_002);
+        ProjectileEntity stuck = Bullet(96_001, stuck: true), flying = Bullet(64_002), arrow = Bullet(64_003, EnumEntityState.Inactive, domain: "game");
         int messages = G.ServerPlayer.Messages.Count;
 
-        Tick(sapi.ServerEvent, typeof(StrayBullets));
+        Tick(sapi.ServerEvent, typeof(StrayBullets), 500);
 
         Assert.Equal(EnumEntityState.Despawned, inactive.State);
         Assert.Equal(EnumEntityState.Despawned, away.State);
         Assert.Equal(EnumEntityState.Active, stuck.State);
         Assert.Equal(EnumEntityState.Active, flying.State);
+        Assert.Equal(EnumEntityState.Inactive, arrow.State);
         Assert.Equal("Ты промахнулся.", Assert.Single(G.ServerPlayer.Messages.Skip(messages)).Message);
 
         sapi.Server.ElapsedMilliseconds += 1_000;
         Bullet(96_002);
-        Tick(sapi.ServerEvent, typeof(StrayBullets));
+        Tick(sapi.ServerEvent, typeof(StrayBullets), 500);
         Assert.Equal(messages + 2, G.ServerPlayer.Messages.Count);
     }
 
@@ -193,7 +195,9 @@ public class FixesTests
     {
         BlockEntityAnimalTrap failing = Trap(10), usable = Trap(20), further = Trap(30);
         var (task, multiply) = Hen(3, new Trough(new Vec3d(2, 0, 0)), further, failing, usable);
-        task.failedSeekTargets[failing] = new FailedAttempt { Count = 4, LastTryMs = G.ServerApi.World.ElapsedMilliseconds - 1000 };
+        long now = G.ServerApi.World.ElapsedMilliseconds;
+        task.failedSeekTargets[failing] = new FailedAttempt { Count = 4, LastTryMs = now - 1000 };
+        task.failedSeekTargets[usable] = new FailedAttempt { Count = 4, LastTryMs = now - 61_000 };
 
         Assert.True(task.ShouldExecute());
         Assert.Same(usable, task.targetPoi);

@@ -7,7 +7,7 @@ using Vintagestory.GameContent;
 namespace IxdeTo.Tests;
 
 // Wool colours fold by the config rule (Game.cs), nine flags by the stack count; one thin wool,
-// one rope and a mod item stay alone.
+// eight ropes (not more than 8) and a mod item stay apart.
 public class HandbookTests
 {
     private static readonly Lazy<(GuiDialogHandbook Dialog, ItemStack[] All)> Opened = new(() =>
@@ -17,10 +17,13 @@ public class HandbookTests
             Code = new AssetLocation("game", $"wool-{color}-{thickness}"),
             Variant = new LenientDictionary<string, string> { ["color"] = color, ["thickness"] = thickness },
         });
-        var flag = new Item { Code = new AssetLocation("game", "flag") };
-        ItemStack[] flags = Enumerable.Range(0, 9).Select(i => { var stack = new ItemStack(flag); stack.Attributes.SetInt("pattern", i); return stack; }).ToArray();
-        ItemStack[] all = [Wool("red", "thick"), Wool("blue", "thick"), Wool("green", "thick"), Wool("red", "thin"), .. flags,
-            new(new Item { Code = new AssetLocation("game", "rope") }), new(new Item { Code = new AssetLocation("lhbalancesync", "repairkit-mason") })];
+        ItemStack[] Patterned(string code, int count)
+        {
+            var item = new Item { Code = new AssetLocation("game", code) };
+            return Enumerable.Range(0, count).Select(i => { var stack = new ItemStack(item); stack.Attributes.SetInt("pattern", i); return stack; }).ToArray();
+        }
+        ItemStack[] all = [Wool("red", "thick"), Wool("blue", "thick"), Wool("green", "thick"), Wool("red", "thin"), .. Patterned("flag", 9),
+            .. Patterned("rope", 8), new(new Item { Code = new AssetLocation("lhbalancesync", "repairkit-mason") })];
 
         Capi.ObjectCache["handbookallstacks"] = all;
         var dialog = new GuiDialogHandbook(Capi);
@@ -39,8 +42,8 @@ public class HandbookTests
     {
         var (dialog, all) = Opened.Value;
 
-        Assert.Equal([all[0], all[3], all[4], all[13], all[14]], Cached);
-        Assert.Equal([all[0], all[3], all[4], all[13]], Shown(dialog));
+        Assert.Equal([all[0], all[3], all[4], .. all[13..]], Cached);
+        Assert.Equal([all[0], all[3], all[4], .. all[13..^1]], Shown(dialog));
 
         dialog.OpenDetailPageFor(GuiHandbookItemStackPage.PageCodeForStack(all[2]));
         Assert.Equal(GuiHandbookItemStackPage.PageCodeForStack(all[0]), dialog.OpenedPageCode);
@@ -100,6 +103,6 @@ public class HandbookTests
         }
 
         Assert.True(settings.Values["lhbalancesync-compacthandbook"]);
-        Assert.Equal(5, Cached.Length);
+        Assert.Equal(12, Cached.Length);
     }
 }

@@ -137,13 +137,14 @@ public class IntegrationsTests
         var ore = new Item { Code = new AssetLocation("industrialstory", "crushtest-ore") };
         var hammer = new Item { Code = new AssetLocation("game", "hammer-iron"), Tool = EnumTool.Hammer };
         var crushing = new BehaviorAdvancedGroundProcessable(ore) { processTime = 2f, output = new JsonItemStack { ResolvedItemstack = new ItemStack(Registered("crushed"), 2) } };
+        var cutting = new BehaviorAdvancedGroundProcessable(ore) { processTime = 2f, ProcessingTool = EnumTool.Knife, output = crushing.output };
         var smith = Holding(Player("craftsman", "smith"), hammer);
         var other = Holding(Player("craftsman"), hammer);
 
-        bool Crushed(IPlayer player, float seconds)
+        bool Crushed(IPlayer player, float seconds, BehaviorAdvancedGroundProcessable? processing = null)
         {
             var slot = new DummySlot(new ItemStack(ore));
-            crushing.OnContainedInteractStep(slot, player, seconds);
+            (processing ?? crushing).OnContainedInteractStep(slot, player, seconds);
             return slot.Itemstack?.Collectible == Registered("crushed");
         }
 
@@ -151,6 +152,7 @@ public class IntegrationsTests
         Assert.False(Crushed(smith, 1f));
         Assert.False(Crushed(other, 1.9f));
         Assert.True(Crushed(other, 2f));
+        Assert.False(Crushed(Holding(Player("craftsman", "smith"), new Item { Code = new AssetLocation("game", "knife-iron"), Tool = EnumTool.Knife }), 1.03f, cutting));
     }
 
     private static void FlaskRecipe() => ApparatusRecipeSystem.recipesByDevice["receivingflask"] =

@@ -14,11 +14,6 @@ public class BehaviorAdvancedGroundProcessable : CollectibleBehavior
 
     public EnumTool ProcessingTool { get; set; } = EnumTool.Hammer;
 
-    public override void OnLoaded(ICoreAPI api)
-    {
-        output?.Resolve(api.World);
-    }
-
     // True while the player works the item with the processing tool; once secondsUsed reaches
     // processTime the slot holds the output instead.
     [MethodImpl(MethodImplOptions.NoInlining)]
