@@ -178,14 +178,16 @@ public class FixesTests
         public string Type => "food";
     }
 
-    private static BlockEntityAnimalTrap Trap(int x) => new() { Pos = new BlockPos(x, 0, 0) };
+    private static readonly Item Grain = new() { Code = new AssetLocation("game", "grain-spelt"), NutritionProps = new FoodNutritionProperties { FoodCategory = EnumFoodCategory.Grain } };
+
+    private static BlockEntityAnimalTrap Trap(int x, bool baited = true) => new() { Pos = new BlockPos(x, 0, 0), Bait = baited ? new ItemStack(Grain) : null };
 
     private static (AiTaskSeekFoodAndEat Task, EntityBehaviorMultiply Multiply) Hen(float portionsEaten, params IPointOfInterest[] pois)
     {
         var hen = new EntityAgent { EntityId = ++_nextId, World = G.ServerApi.World, Api = G.ServerApi };
         var multiply = new EntityBehaviorMultiply(hen) { PortionsEaten = portionsEaten };
         hen.Behaviors.Add(multiply);
-        var task = new AiTaskSeekFoodAndEat(hen) { porregistry = new POIRegistry(), Diet = new CreatureDiet() };
+        var task = new AiTaskSeekFoodAndEat(hen) { porregistry = new POIRegistry(), Diet = new CreatureDiet { FoodCategories = [EnumFoodCategory.Grain] } };
         foreach (var poi in pois) task.porregistry.AddPOI(poi);
         return (task, multiply);
     }
@@ -193,8 +195,8 @@ public class FixesTests
     [Fact]
     public void FullHenSeeksOnlyTheNearestUsableTrap()
     {
-        BlockEntityAnimalTrap failing = Trap(10), usable = Trap(20), further = Trap(30);
-        var (task, multiply) = Hen(3, new Trough(new Vec3d(2, 0, 0)), further, failing, usable);
+        BlockEntityAnimalTrap failing = Trap(10), unbaited = Trap(15, baited: false), usable = Trap(20), further = Trap(30);
+        var (task, multiply) = Hen(3, new Trough(new Vec3d(2, 0, 0)), further, failing, unbaited, usable);
         long now = G.ServerApi.World.ElapsedMilliseconds;
         task.failedSeekTargets[failing] = new FailedAttempt { Count = 4, LastTryMs = now - 1000 };
         task.failedSeekTargets[usable] = new FailedAttempt { Count = 4, LastTryMs = now - 61_000 };

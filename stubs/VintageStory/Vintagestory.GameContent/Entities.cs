@@ -177,10 +177,13 @@ public class BlockEntityAnimalTrap : BlockEntity, IAnimalFoodSource, IPointOfInt
 {
     public Vec3d Position => Pos == null ? null : new Vec3d(Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5);
     public string Type { get; set; } = "food";
+    public ItemStack Bait;
 
+    // Suitable while its bait is a food of one of the diet's categories.
     public bool IsSuitableFor(Entity entity, CreatureDiet diet)
     {
-        return diet != null;
+        FoodNutritionProperties food = Bait?.Collectible?.NutritionProps;
+        return food != null && diet?.FoodCategories != null && Array.IndexOf(diet.FoodCategories, food.FoodCategory) >= 0;
     }
 }
 
