@@ -45,6 +45,10 @@ public class HandbookTests
         Assert.Equal([all[0], all[3], all[4], .. all[13..]], Cached);
         Assert.Equal([all[0], all[3], all[4], .. all[13..^1]], Shown(dialog));
 
+        var listed = new List<ItemStack>();
+        foreach (var stack in all[1..4]) new CollectibleBehaviorHandbookTextAndExtraInfo(stack.Collectible).addToListUniquely(listed, stack);
+        Assert.Equal([all[0], all[3]], listed);
+
         dialog.OpenDetailPageFor(GuiHandbookItemStackPage.PageCodeForStack(all[2]));
         Assert.Equal(GuiHandbookItemStackPage.PageCodeForStack(all[0]), dialog.OpenedPageCode);
 
