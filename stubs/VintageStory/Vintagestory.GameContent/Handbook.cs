@@ -69,8 +69,6 @@ public class GuiDialogHandbook
     public string OpenedPageCode;
     public ICoreClientAPI capi;
 
-    public GuiDialogHandbook() { }
-
     // One stack page per stack of the handbook's cache ("handbookallstacks").
     public GuiDialogHandbook(ICoreClientAPI capi)
     {
