@@ -253,7 +253,8 @@ public class FoodZonesTests
 
         Player(1000);
         Eat(Stack("feast"), player);
-        Assert.Equal(1125 + 237.5f * 0.5f, Hunger(player).Saturation);
+        // 62.5 raw fill up to the border; the other 237.5 go on at 0.5, and only they count for diet.
+        Assert.Equal((1125 + 237.5f * 0.5f, 237.5f * 0.5f), (Hunger(player).Saturation, Hunger(player).GrainLevel));
     }
 
     [Fact]

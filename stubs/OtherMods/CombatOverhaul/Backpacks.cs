@@ -16,7 +16,7 @@ namespace CombatOverhaul.Integration
 {
     public static class HarmonyPatches
     {
-        // Runs before BagInventory.SaveSlotIntoBag; true lets the game save, which only a worn bag's slot needs.
-        public static bool BagInventory_SaveSlotIntoBag(ItemSlotBagContent slot) => slot.BagIndex >= 0;
+        // Runs before BagInventory.SaveSlotIntoBag; true lets the game save the slot into its bag.
+        public static bool BagInventory_SaveSlotIntoBag(ItemSlotBagContent slot) => true;
     }
 }

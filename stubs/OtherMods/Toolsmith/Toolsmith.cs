@@ -24,21 +24,12 @@ namespace Toolsmith.ToolTinkering.Drawbacks
 {
     public static class ReforgingUtility
     {
-        // A copy of the workpiece with random voxels knocked out until targetVoxels are left.
+        // A copy of the workpiece knocked at one random voxel position for every voxel to lose; a knock on an empty spot is spent.
         public static bool[,,] DamageWorkpieceForReforge(bool[,,] voxels, int totalVoxels, int targetVoxels, ICoreAPI api)
         {
             var result = (bool[,,])voxels.Clone();
-            var filled = new List<(int X, int Y, int Z)>();
-            for (int x = 0; x < voxels.GetLength(0); x++)
-                for (int y = 0; y < voxels.GetLength(1); y++)
-                    for (int z = 0; z < voxels.GetLength(2); z++)
-                        if (voxels[x, y, z]) filled.Add((x, y, z));
-            for (int left = totalVoxels; left > targetVoxels && filled.Count > 0; left--)
-            {
-                int i = api.World.Rand.Next(filled.Count);
-                result[filled[i].X, filled[i].Y, filled[i].Z] = false;
-                filled.RemoveAt(i);
-            }
+            for (int knocks = totalVoxels - targetVoxels; knocks > 0; knocks--)
+                result[api.World.Rand.Next(voxels.GetLength(0)), api.World.Rand.Next(voxels.GetLength(1)), api.World.Rand.Next(voxels.GetLength(2))] = false;
             return result;
         }
     }
