@@ -190,21 +190,21 @@ public class BalanceTests
         ItemSlot hand = player.InventoryManager.ActiveHotbarSlot;
         try
         {
+            hand.Itemstack = new ItemStack(new Item { Code = new AssetLocation("game", "firewood"), CombustibleProps = new CombustibleProperties() });
+            Assert.True(block.OnBlockInteractStart(api.World, player, use));
             hand.Itemstack = new ItemStack(new Item { Code = new AssetLocation("game", "daub-raw") }, 30);
             Assert.True(block.OnBlockInteractStart(api.World, player, use));
             var info = new StringBuilder();
             kiln.GetBlockInfo(player, info);
             Assert.Equal($"Daub: 1/24{Environment.NewLine}Needs 24 daub to fire{Environment.NewLine}", info.ToString());
 
+            // Fuel is in, so the kiln can be lit exactly when the 24th daub goes in, and takes no more.
             int more = 0;
-            while (block.OnBlockInteractStart(api.World, player, use)) more++;
+            while (!kiln.CanIgnite() && block.OnBlockInteractStart(api.World, player, use)) more++;
             Assert.Equal(23, more);
-            Assert.Equal(6, hand.StackSize);
-            Assert.False(kiln.CanIgnite());
-
-            hand.Itemstack = new ItemStack(new Item { Code = new AssetLocation("game", "firewood"), CombustibleProps = new CombustibleProperties() });
-            Assert.True(block.OnBlockInteractStart(api.World, player, use));
             Assert.True(kiln.CanIgnite());
+            Assert.False(block.OnBlockInteractStart(api.World, player, use));
+            Assert.Equal(6, hand.StackSize);
         }
         finally
         {
