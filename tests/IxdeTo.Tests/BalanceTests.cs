@@ -11,6 +11,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 using Vintagestory.Common;
+using Vintagestory.GameContent;
 using Vintagestory.GameContent.Mechanics;
 using Vintagestory.Server;
 
@@ -46,6 +47,8 @@ public class BalanceTests
         try
         {
             var attributes = player.Entity.WatchedAttributes;
+            var health = new EntityBehaviorHealth(player.Entity);
+            player.Entity.Behaviors.Add(health);
             attributes.SetFloat("entitySize", 1.5f);
             Game.Started.ServerApi.ServerEvent.TriggerPlayerNowPlaying(player);
 
@@ -53,9 +56,11 @@ public class BalanceTests
             Assert.Equal(0.06, BodyStat(player.Entity, "walkspeed"), 4);
             Assert.Equal(2, BodyStat(player.Entity, "maxhealthExtraPoints"), 4);
 
+            health.Health = health.MaxHealth;
             attributes.SetFloat("entitySize", 0.95f);
             Assert.Equal(-0.03, BodyStat(player.Entity, "walkspeed"), 4);
             Assert.Equal(-1, BodyStat(player.Entity, "maxhealthExtraPoints"), 4);
+            Assert.Equal(14, health.Health, 4);
         }
         finally
         {

@@ -16,7 +16,10 @@ public class EntityBehaviorHealth : EntityBehavior
     }
 
     public float Health { get; set; } = 15f;
-    public float MaxHealth { get; set; } = 15f;
+    public float BaseMaxHealth { get; set; } = 15f;
+
+    // The base maximum plus the entity's "maxhealthExtraPoints" stats.
+    public float MaxHealth => BaseMaxHealth + (entity.Stats.Values.GetValueOrDefault("maxhealthExtraPoints")?.Values.Sum() ?? 0f);
 
     public bool Dirty;
 
