@@ -315,11 +315,13 @@ public class SchematicsTests
 
             player.Entity.WatchedAttributes.SetString("characterClass", "tailor");
             Assert.Equal(0.66 * yaw, Frame(1000, Stack(Client, "game:inkandquill")).Item1, 5);
-            Frame(1000, null);
 
+            // Looking away keeps the sway; more than 4 blocks away it settles and stops.
             player.CurrentBlockSelection = null;
+            Assert.NotEqual((0f, 0f), Frame(1500, Stack(Client, "game:inkandquill")));
             player.Entity.Pos.Z = pos.Z + 6;
-            Assert.Equal((0f, 0f), Frame(2000, Stack(Client, "game:inkandquill")));
+            Frame(2000, Stack(Client, "game:inkandquill"));
+            Assert.Equal((0f, 0f), Frame(2500, Stack(Client, "game:inkandquill")));
         }
         finally
         {

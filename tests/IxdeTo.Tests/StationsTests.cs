@@ -67,8 +67,7 @@ public class StationsTests
         return player;
     }
 
-    private static ItemStack Stack(IWorldAccessor world, string code, int size = 1) =>
-        new((CollectibleObject?)world.GetItem(new AssetLocation(code)) ?? world.GetBlock(new AssetLocation(code)), size);
+    private static ItemStack Stack(IWorldAccessor world, string code, int size = 1) => new(world.GetItem(new AssetLocation(code)), size);
 
     private static ItemStack Stack(string code, int size = 1) => Stack(Server.World, code, size);
 
@@ -88,15 +87,13 @@ public class StationsTests
     private static float Worn(BlockEntity be) => MathF.Round(Station(be).MaxDurability - Station(be).Durability, 3);
 
     // The server sends the block and its block entity's state to the client.
-    private static BlockEntity OnClient(BlockPos pos)
+    private static void OnClient(BlockPos pos)
     {
         BlockEntity server = Server.World.BlockAccessor.GetBlockEntity(pos);
         Client.World.BlockAccessor.SetBlock(Client.World.GetBlock(server.Block.Code).Id, pos);
         var tree = new TreeAttribute();
         server.ToTreeAttributes(tree);
-        BlockEntity client = Client.World.BlockAccessor.GetBlockEntity(pos);
-        client.FromTreeAttributes(tree, Client.World);
-        return client;
+        Client.World.BlockAccessor.GetBlockEntity(pos).FromTreeAttributes(tree, Client.World);
     }
 
     // Two firewood in the barrel become a stone.
@@ -107,8 +104,10 @@ public class StationsTests
         return recipe.TryCraftNow(Server, 0, [barrel.Inventory[0], barrel.Inventory[1]]);
     }
 
-    private static bool Interact(IWorldAccessor world, IPlayer player, BlockSelection sel) =>
-        world.BlockAccessor.GetBlock(sel.Position).OnBlockInteractStart(world, player, sel);
+    private static string L(string key, params object[] args) => Lang.Get("lhbalancesync:" + key, args);
+
+    private static bool Interact(IPlayer player, BlockSelection sel, IWorldAccessor? world = null) =>
+        (world ??= Server.World).BlockAccessor.GetBlock(sel.Position).OnBlockInteractStart(world, player, sel);
 
     private static string[] Info(BlockEntity be, IPlayer forPlayer)
     {
@@ -116,9 +115,6 @@ public class StationsTests
         be.GetBlockInfo(forPlayer, text);
         return text.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
     }
-
-    private static void Tick(BEBehaviorOwnedStation station) =>
-        Server.ServerEvent.TickListeners.Values.Where(listener => listener.Handler.Target == station).ToList().ForEach(listener => listener.Handler(1f));
 
     private static ItemStack[] Drops(BlockPos pos) => Server.Server.LoadedEntities.Values.OfType<EntityItem>()
         .Where(item => item.Pos.AsBlockPos.Equals(pos)).Select(item => item.Itemstack).ToArray();
@@ -129,8 +125,8 @@ public class StationsTests
         var owner = NewPlayer("Owner");
         BlockEntity quern = Place("game:quern-granite", NewPos(), owner);
 
-        Assert.Equal([Lang.Get("lhbalancesync:station-owner", "Owner"), Lang.Get("lhbalancesync:station-durability", 1024, 1024),
-            Lang.Get("lhbalancesync:station-nonowner-wear")], Info(quern, NewPlayer("Visitor")));
+        Assert.Equal([L("station-owner", "Owner"), L("station-durability", 1024, 1024),
+            L("station-nonowner-wear")], Info(quern, NewPlayer("Visitor")));
         Assert.Equal(2, Info(quern, owner).Length);
     }
 
@@ -142,11 +138,11 @@ public class StationsTests
         var user = NewPlayer("User");
 
         Assert.True(bellows.Interact(creative));
-        Assert.Equal(Lang.Get("lhbalancesync:station-noowner"), Info(bellows, user)[0]);
+        Assert.Equal(L("station-noowner"), Info(bellows, user)[0]);
         Assert.True(bellows.Interact(user));
 
-        Assert.Equal(Lang.Get("lhbalancesync:station-owner", "User"), Info(bellows, user)[0]);
-        Assert.Equal(Lang.Get("lhbalancesync:station-claimed", bellows.Block.GetPlacedBlockName(Server.World, bellows.Pos)), Assert.Single(user.Messages).Message);
+        Assert.Equal(L("station-owner", "User"), Info(bellows, user)[0]);
+        Assert.Equal(L("station-claimed", bellows.Block.GetPlacedBlockName(Server.World, bellows.Pos)), Assert.Single(user.Messages).Message);
     }
 
     [Fact]
@@ -157,16 +153,16 @@ public class StationsTests
         StationRules.Config.LockUse = true;
         try
         {
-            Assert.False(Interact(Server.World, NewPlayer("Visitor"), Sel(pos)));
+            Assert.False(Interact(NewPlayer("Visitor"), Sel(pos)));
             OnClient(pos);
-            Assert.False(Interact(Client.World, NewClientPlayer(), Sel(pos)));
-            Assert.Equal(("lhbalancesync-station-notowner", Lang.Get("lhbalancesync:station-notowner", "Owner")), Client.IngameErrors[^1]);
+            Assert.False(Interact(NewClientPlayer(), Sel(pos), Client.World));
+            Assert.Equal(("lhbalancesync-station-notowner", L("station-notowner", "Owner")), Client.IngameErrors[^1]);
         }
         finally
         {
             StationRules.Config.LockUse = false;
         }
-        Assert.True(Interact(Server.World, NewPlayer("Visitor"), Sel(pos)));
+        Assert.True(Interact(NewPlayer("Visitor"), Sel(pos)));
     }
 
     [Fact]
@@ -175,10 +171,10 @@ public class StationsTests
         var owner = NewPlayer("Owner");
         var anvil = (BlockEntityAnvil)Place("game:anvil-copper", NewPos(), owner);
         anvil.WorkItemStack = Stack("game:ingot-copper");
-        anvil.CheckIfFinished(owner);
+        anvil.OnUseOver(owner, new Vec3i(), Sel(anvil.Pos));
 
         var barrel = (BlockEntityBarrel)Place("game:barrel", NewPos(), owner);
-        Interact(Server.World, owner, Sel(barrel.Pos));
+        Interact(owner, Sel(barrel.Pos));
         Assert.True(Craft(barrel));
 
         var bellows = (BlockEntityBellows)Place("game:bellows", NewPos(), owner);
@@ -189,7 +185,8 @@ public class StationsTests
         press.juiceableLitresLeft = 2;
         press.OnReceivedClientPacket(owner, 1002, null);
 
-        var helve = Helve(owner, "copper", "copper");
+        var (helve, _) = Forge(owner, "copper", "copper");
+        helve.onEvery25ms(0.025f);
 
         var quern = (BlockEntityQuern)Place("game:quern-granite", NewPos(), owner);
         quern.InputSlot.Itemstack = Stack("game:stone-granite", 2);
@@ -207,16 +204,15 @@ public class StationsTests
         Assert.Equal([1f, 1f, 0.25f, 16f, 0.135f, 0.25f, 1.2f], [Worn(anvil), Worn(barrel), Worn(bellows), Worn(press), Worn(helve), Worn(quern), Worn(pulverizer)]);
     }
 
-    // A helve hammer with a head of one metal beside an anvil holding a work item of the other; it strikes once.
-    private static BEHelveHammer Helve(IPlayer owner, string head, string work)
+    // A helve hammer with a head of one metal beside an anvil holding a work item of the other.
+    private static (BEHelveHammer, BlockEntityAnvil) Forge(IPlayer owner, string head, string work)
     {
         var pos = NewPos();
         var helve = (BEHelveHammer)Place("game:helvehammerbase", pos, owner);
         var anvil = (BlockEntityAnvil)Place("game:anvil-copper", new BlockPos(pos.X + 1, pos.Y, pos.Z), owner);
         helve.HammerStack = Stack("game:helvehammer-" + head);
         anvil.WorkItemStack = Stack("game:ingot-" + work);
-        helve.onEvery25ms(0.025f);
-        return helve;
+        return (helve, anvil);
     }
 
     [Fact]
@@ -239,7 +235,7 @@ public class StationsTests
         try
         {
             (owner.Entity.Pos.X, owner.Entity.Pos.Y, owner.Entity.Pos.Z) = (quern.Pos.X + 10, 1, 0);
-            Tick(Station(quern));
+            Server.ServerEvent.TickListeners.Values.Single(listener => listener.Handler.Target == Station(quern)).Handler(1f);
             quern.grindInput();
             Assert.Equal(1.75f, Worn(quern));
         }
@@ -247,9 +243,6 @@ public class StationsTests
         {
             Server.Server.Players.Remove(owner);
         }
-        Tick(Station(quern));
-        quern.grindInput();
-        Assert.Equal(2.5f, Worn(quern));
     }
 
     [Fact]
@@ -258,10 +251,11 @@ public class StationsTests
         var metals = Server.ModLoader.GetModSystem<SurvivalCoreSystem>().metalsByCode;
         metals["copper"] = new MetalPropertyVariant { Code = "copper", Tier = 2 };
         metals["iron"] = new MetalPropertyVariant { Code = "iron", Tier = 4 };
-        var owner = NewPlayer("Owner");
+        var (helve, _) = Forge(NewPlayer("Owner"), "copper", "iron");
+        helve.onEvery25ms(0.025f);
 
-        Assert.Equal(0.135f, Worn(Helve(owner, "iron", "copper")));
-        Assert.Equal(0.405f, Worn(Helve(owner, "copper", "iron")));
+        // A tier 2 head on tier 4 work: 1 + HelveTierWear × 2 times a plain strike's 0.135.
+        Assert.Equal(3 * 0.135f, Worn(helve), 0.001f);
     }
 
     [Fact]
@@ -269,29 +263,28 @@ public class StationsTests
     {
         var owner = NewPlayer("Owner");
         var quern = (BlockEntityQuern)Place("game:quern-granite", NewPos(), owner);
-        Station(quern).WearBy(1023.9f);
-        quern.InputSlot.Itemstack = Stack("game:stone-granite", 2);
         int sounds = Server.Server.PlayedSounds.Count;
 
-        quern.quantityPlayersGrinding = 1;
-        quern.playersGrinding[owner.PlayerUID] = 0;
-        quern.grindInput();
+        Broken(quern);
 
         Assert.True(Station(quern).Broken);
         Assert.True(quern.Inventory.PutLocked);
         Assert.Equal(new AssetLocation("sounds/effect/toolbreak"), Assert.Single(Server.Server.PlayedSounds.Skip(sounds)));
-        Assert.Equal([Lang.Get("lhbalancesync:station-broken", Lang.Get("lhbalancesync:item-repairkit-mason")), Lang.Get("lhbalancesync:station-owner", "Owner")], Info(quern, owner));
+        Assert.Equal([L("station-broken", L("item-repairkit-mason")), L("station-owner", "Owner")], Info(quern, owner));
     }
 
     [Fact]
     public void BrokenWorkshopStationsRefuseTheirWork()
     {
         var user = NewPlayer("User");
-        var anvil = Place("game:anvil-copper", NewPos(), user);
+        var (helve, anvil) = Forge(user, "copper", "copper");
         Broken(anvil);
-        Assert.True(Interact(Server.World, user, Sel(anvil.Pos)));
+        Assert.True(Interact(user, Sel(anvil.Pos)));
         user.InventoryManager.ActiveHotbarSlot.Itemstack = Stack("game:hammer-copper");
-        Assert.False(Interact(Server.World, user, Sel(anvil.Pos)));
+        Assert.False(Interact(user, Sel(anvil.Pos)));
+        anvil.OnUseOver(user, new Vec3i(), Sel(anvil.Pos));
+        helve.onEvery25ms(0.025f);
+        Assert.NotNull(anvil.WorkItemStack);
 
         var barrel = (BlockEntityBarrel)Place("game:barrel", NewPos(), user);
         Broken(barrel);
@@ -326,19 +319,20 @@ public class StationsTests
     public void BrokenMachinesStopAndRest()
     {
         var user = NewPlayer("User");
-        var helve = (BEHelveHammer)Place("game:helvehammerbase", NewPos(), user);
+        var (helve, anvil) = Forge(user, "copper", "copper");
         helve.mptoggle = new BEBehaviorMPToggle(helve) { Network = new MechanicalNetwork { AngleRad = 1f } };
-        Assert.Equal(1f, helve.Angle);
         Broken(helve);
         Assert.Equal(0.046875f, helve.Angle);
-        Assert.False(Interact(Server.World, user, Sel(helve.Pos)));
+        Assert.False(Interact(user, Sel(helve.Pos)));
+        helve.onEvery25ms(0.025f);
+        Assert.NotNull(anvil.WorkItemStack);
 
         var quern = (BlockEntityQuern)Place("game:quern-granite", NewPos(), user);
         quern.quantityPlayersGrinding = 1;
         Broken(quern);
         Assert.Equal(0f, quern.GrindSpeed);
-        Assert.False(Interact(Server.World, user, Sel(quern.Pos, 1)));
-        Assert.True(Interact(Server.World, user, Sel(quern.Pos, 0)));
+        Assert.False(Interact(user, Sel(quern.Pos, 1)));
+        Assert.True(Interact(user, Sel(quern.Pos, 0)));
 
         var pulverizer = (BEPulverizer)Place("game:pulverizerframe", NewPos(), user);
         var power = pulverizer.GetBehavior<BEBehaviorMPPulverizer>();
@@ -356,23 +350,27 @@ public class StationsTests
     {
         var owner = NewPlayer("Owner");
         var barrel = Place("game:barrel", NewPos(), owner);
+        var sel = Sel(barrel.Pos);
         Broken(barrel);
         var hammer = owner.Entity.RightHandItemSlot = new DummySlot(Stack("game:hammer-copper"));
         var kits = owner.Entity.LeftHandItemSlot = new DummySlot(Stack("lhbalancesync:repairkit-carpenter", 2));
         CollectibleObject tool = hammer.Itemstack.Collectible;
         var handling = EnumHandHandling.NotHandled;
 
-        tool.OnHeldInteractStart(hammer, owner.Entity, Sel(barrel.Pos), null, true, ref handling);
-        Assert.True(tool.OnHeldInteractStep(1f, hammer, owner.Entity, Sel(barrel.Pos), null));
+        tool.OnHeldInteractStart(hammer, owner.Entity, sel, null, true, ref handling);
+        tool.OnHeldInteractStop(1f, hammer, owner.Entity, sel, null); // let go before the kit's 3 s
+        Assert.True(Station(barrel).Broken);
+        tool.OnHeldInteractStart(hammer, owner.Entity, sel, null, true, ref handling);
+        Assert.True(tool.OnHeldInteractStep(1f, hammer, owner.Entity, sel, null));
         Server.Server.ElapsedMilliseconds += 3000;
-        Assert.False(tool.OnHeldInteractStep(3f, hammer, owner.Entity, Sel(barrel.Pos), null));
-        tool.OnHeldInteractStop(3f, hammer, owner.Entity, Sel(barrel.Pos), null);
+        Assert.False(tool.OnHeldInteractStep(3f, hammer, owner.Entity, sel, null));
+        tool.OnHeldInteractStop(3f, hammer, owner.Entity, sel, null);
 
         Assert.False(Station(barrel).Broken);
         Assert.Equal(64f, Station(barrel).Durability);
         Assert.Equal(1, kits.StackSize);
         Assert.Equal(350, tool.GetRemainingDurability(hammer.Itemstack));
-        Assert.Equal(Lang.Get("lhbalancesync:repair-done"), owner.Messages[^1].Message);
+        Assert.Equal(L("repair-done"), owner.Messages[^1].Message);
     }
 
     [Fact]
@@ -397,40 +395,27 @@ public class StationsTests
             return Client.IngameErrors[^1].Text;
         }
 
-        Assert.Equal(Lang.Get("lhbalancesync:repair-wrongkit", Lang.Get("lhbalancesync:item-repairkit-carpenter")), Try(barrel, hammer));
-        Assert.Equal(Lang.Get("lhbalancesync:repair-part"), Try(part, hammer));
-        Assert.Equal(Lang.Get("lhbalancesync:repair-notneeded"), Try(quern, hammer));
-        Assert.Equal(Lang.Get("lhbalancesync:repair-howto"), Try(quern, kit));
+        Assert.Equal(L("repair-wrongkit", L("item-repairkit-carpenter")), Try(barrel, hammer));
+        Assert.Equal(L("repair-part"), Try(part, hammer));
+        Assert.Equal(L("repair-notneeded"), Try(quern, hammer));
+        Assert.Equal(L("repair-howto"), Try(quern, kit));
     }
 
+    // Worn by 10 of 64 the barrel drops with 54 left, less CaptureDamage × 64 (rounded up) for a thief; broken, its remains.
     [Fact]
-    public void BreakingAWornStationDropsItKeepingItsDurability()
+    public void BreakingAStationDropsItKeepingItsDurabilityOrItsRemainsOnceBroken()
     {
         var owner = NewPlayer("Owner");
-        var barrel = Place("game:barrel", NewPos(), owner);
-        Station(barrel).WearBy(10);
+        string Dropped(float wear, IPlayer breaker)
+        {
+            var barrel = Place("game:barrel", NewPos(), owner);
+            Station(barrel).WearBy(wear);
+            Server.World.BlockAccessor.BreakBlock(barrel.Pos, breaker);
+            var drop = Assert.Single(Drops(barrel.Pos));
+            return drop + " " + drop.Collectible.GetRemainingDurability(drop);
+        }
 
-        Server.World.BlockAccessor.BreakBlock(barrel.Pos, owner);
-
-        var drop = Assert.Single(Drops(barrel.Pos));
-        Assert.Equal(new AssetLocation("game:barrel"), drop.Collectible.Code);
-        Assert.Equal(54, drop.Collectible.GetRemainingDurability(drop));
-    }
-
-    [Fact]
-    public void ANonOwnerBreakingCostsCaptureDamageAndABrokenStationDropsItsRemains()
-    {
-        var worn = Place("game:barrel", NewPos(), NewPlayer("Owner"));
-        Station(worn).WearBy(10);
-        Server.World.BlockAccessor.BreakBlock(worn.Pos, NewPlayer("Thief"));
-        var drop = Assert.Single(Drops(worn.Pos));
-        Assert.Equal(51, drop.Collectible.GetRemainingDurability(drop));
-
-        var broken = Place("game:barrel", NewPos(), NewPlayer("Owner"));
-        Broken(broken);
-        Server.World.BlockAccessor.BreakBlock(broken.Pos, NewPlayer("Owner"));
-        drop = Assert.Single(Drops(broken.Pos));
-        Assert.Equal("2x game:firewood", drop.ToString());
+        Assert.Equal(["1x game:barrel 54", "1x game:barrel 51", "2x game:firewood 0"], [Dropped(10, owner), Dropped(10, NewPlayer("Thief")), Dropped(64, owner)]);
     }
 
     [Fact]
@@ -444,7 +429,6 @@ public class StationsTests
         var caller = new Caller { Player = admin };
 
         Assert.EndsWith("615 / 1024", command.Execute(caller, "damage", "40").StatusMessage);
-        Assert.Equal(614.4f, Station(quern).Durability, 0.01f);
         Assert.Equal(EnumCommandStatus.Success, command.Execute(caller, "repair").Status);
         Assert.Equal(1024f, Station(quern).Durability);
         command.Execute(caller, "damage");

@@ -20,9 +20,11 @@ public class BlockEntityAnvil : BlockEntity
 {
     public ItemStack WorkItemStack { get; set; }
 
+    // A hit lands on the work item, and the anvil checks whether the work is done.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnUseOver(IPlayer byPlayer, Vec3i voxelPos, BlockSelection blockSel)
     {
+        CheckIfFinished(byPlayer);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -33,6 +35,7 @@ public class BlockEntityAnvil : BlockEntity
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHelveHammerHit()
     {
+        CheckIfFinished(null);
     }
 
     // The stand-in's work item is done once it is checked: it leaves the anvil.
