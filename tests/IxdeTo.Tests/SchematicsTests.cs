@@ -245,7 +245,7 @@ public class SchematicsTests
     }
 
     [Fact]
-    public void BreakingTheTableDropsTheSchematic()
+    public void BreakingTheTableDropsTheSchematicAndAnEmptyTable()
     {
         BlockPos pos = PlaceTable(50);
         ItemStack schematic = Stack(Server, Flintlock);
@@ -254,8 +254,10 @@ public class SchematicsTests
         Server.BlockAccessor.BreakBlock(pos, Player);
 
         Assert.Equal("game:air", Server.BlockAccessor.GetBlock(pos).Code.ToString());
-        Assert.Contains(((WorldBase)Server).LoadedEntities.Values.OfType<EntityItem>(),
-            item => item.Itemstack == schematic && item.Pos.AsBlockPos.Equals(pos));
+        var drops = ((WorldBase)Server).LoadedEntities.Values.OfType<EntityItem>().Where(item => item.Pos.AsBlockPos.Equals(pos)).Select(item => item.Itemstack).ToList();
+        Assert.Equal(2, drops.Count);
+        Assert.Contains(schematic, drops);
+        Assert.Contains(drops, stack => stack.Collectible.Code.ToString() == "lhbalancesync:draftingtable-north-empty");
     }
 
     private record RayTester(IBlockAccessor blockAccessor) : IWorldIntersectionSupplier;

@@ -2,7 +2,7 @@
 // to the type files (add, addmerge, addeach, replace, remove; dependsOn and side honoured), then each
 // blocktypes/ and itemtypes/ file becomes one block or item per variant, with its class, entity class,
 // behaviours, attributes, durability and crushing properties (a "...ByType" property picks its first key
-// matching the code); a block drops itself.
+// matching the code); a block drops its "drops" list (a code without domain is in the file's domain), or else itself.
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
@@ -46,6 +46,11 @@ public static class TypeLoader
                 }
             }
         }
+        foreach (BlockDropItemStack drop in api.World.Blocks.SelectMany(block => block.Drops ?? []).Where(drop => drop.ResolvedItemstack == null))
+        {
+            CollectibleObject dropped = drop.Type == EnumItemClass.Block ? api.World.GetBlock(drop.Code) : api.World.GetItem(drop.Code);
+            if (dropped != null) drop.ResolvedItemstack = new ItemStack(dropped);
+        }
     }
 
     public static Type ClassType(Dictionary<string, Type> registry, string name, Type fallback = null)
@@ -81,7 +86,12 @@ public static class TypeLoader
         collectible.Durability = json["durability"]?.Value<int>() ?? 0;
         if (json["tool"] is JValue tool) collectible.Tool = Enum.Parse<EnumTool>((string)tool, true);
         collectible.CrushingProps = json["crushingProps"]?.ToObject<CrushingProperties>();
-        if (collectible is Block block) block.Drops = [new BlockDropItemStack { Type = EnumItemClass.Block, Code = block.Code, ResolvedItemstack = new ItemStack(block) }];
+        if (collectible is Block block)
+        {
+            block.Drops = json["drops"] is JArray drops
+                ? drops.Select(drop => new BlockDropItemStack { Type = Enum.Parse<EnumItemClass>((string)drop["type"] ?? "block", true), Code = new AssetLocation(((string)drop["code"]).Contains(':') ? (string)drop["code"] : domain + ":" + drop["code"]) }).ToArray()
+                : [new BlockDropItemStack { Type = EnumItemClass.Block, Code = block.Code, ResolvedItemstack = new ItemStack(block) }];
+        }
         var behaviors = (collectible as Block)?.BlockBehaviors.Cast<CollectibleBehavior>().ToList() ?? [];
         foreach (JToken behavior in json["behaviors"] as JArray ?? [])
         {
