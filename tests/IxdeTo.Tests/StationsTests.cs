@@ -194,14 +194,21 @@ public class StationsTests
         quern.playersGrinding[owner.PlayerUID] = 0;
         quern.grindInput();
 
-        var pulverizer = (BEPulverizer)Place("game:pulverizerframe", NewPos(), owner);
-        pulverizer.hasLPounder = true;
-        pulverizer.Inventory[0].Itemstack = Stack("game:stone-granite");
-        pulverizer.GetBehavior<BEBehaviorMPPulverizer>().Network = new MechanicalNetwork { Speed = 1 };
+        var pulverizer = Pulverizer(owner);
         pulverizer.OnServerTick(1f);
 
         // Owner by hand: WearPerUse; machine-driven with the owner away: × (1 + NonOwnerWear + AutomationWear).
         Assert.Equal([1f, 1f, 0.25f, 16f, 0.135f, 0.25f, 1.2f], [Worn(anvil), Worn(barrel), Worn(bellows), Worn(press), Worn(helve), Worn(quern), Worn(pulverizer)]);
+    }
+
+    // A turning pulverizer with a stone under its left pounder.
+    private static BEPulverizer Pulverizer(IPlayer owner)
+    {
+        var pulverizer = (BEPulverizer)Place("game:pulverizerframe", NewPos(), owner);
+        pulverizer.hasLPounder = true;
+        pulverizer.Inventory[0].Itemstack = Stack("game:stone-granite");
+        pulverizer.GetBehavior<BEBehaviorMPPulverizer>().Network = new MechanicalNetwork { Speed = 1, AngleRad = 1f };
+        return pulverizer;
     }
 
     // A helve hammer with a head of one metal beside an anvil holding a work item of the other.
@@ -334,15 +341,11 @@ public class StationsTests
         Assert.False(Interact(user, Sel(quern.Pos, 1)));
         Assert.True(Interact(user, Sel(quern.Pos, 0)));
 
-        var pulverizer = (BEPulverizer)Place("game:pulverizerframe", NewPos(), user);
-        var power = pulverizer.GetBehavior<BEBehaviorMPPulverizer>();
-        power.Network = new MechanicalNetwork { Speed = 1, AngleRad = 1f };
-        pulverizer.hasLPounder = true;
-        pulverizer.Inventory[0].Itemstack = Stack("game:stone-granite");
+        var pulverizer = Pulverizer(user);
         Broken(pulverizer);
         pulverizer.OnServerTick(1f);
         Assert.Equal(1, pulverizer.Inventory[0].StackSize);
-        Assert.Equal(0f, power.AngleRad);
+        Assert.Equal(0f, pulverizer.GetBehavior<BEBehaviorMPPulverizer>().AngleRad);
     }
 
     [Fact]
@@ -419,35 +422,26 @@ public class StationsTests
     }
 
     [Fact]
-    public void AdminCommandsWearAndRepairTheStationInView()
+    public void AdminCommandsWearAndRepairTheStationInViewAndRefuseOtherwise()
     {
         var admin = NewPlayer("Admin");
         admin.Privileges.Add(Privilege.controlserver);
         var quern = Place("game:quern-granite", NewPos(), admin);
-        admin.CurrentBlockSelection = Sel(quern.Pos);
+        var player = NewPlayer("Player");
+        player.CurrentBlockSelection = Sel(quern.Pos);
         var command = Server.ChatCommands.Commands["station"];
         var caller = new Caller { Player = admin };
 
+        Assert.Equal(EnumCommandStatus.Error, command.Execute(caller, "damage", "40").Status);
+        Assert.Equal(EnumCommandStatus.Error, command.Execute(new Caller { Player = player }, "damage", "40").Status);
+        Assert.Equal(1024f, Station(quern).Durability);
+
+        admin.CurrentBlockSelection = Sel(quern.Pos);
         Assert.EndsWith("615 / 1024", command.Execute(caller, "damage", "40").StatusMessage);
         Assert.Equal(EnumCommandStatus.Success, command.Execute(caller, "repair").Status);
         Assert.Equal(1024f, Station(quern).Durability);
         command.Execute(caller, "damage");
         Assert.Equal(10.24f, Station(quern).Durability, 0.01f);
-    }
-
-    [Fact]
-    public void StationCommandsRefuseWithoutAStationInViewOrThePrivilege()
-    {
-        var quern = Place("game:quern-granite", NewPos());
-        var command = Server.ChatCommands.Commands["station"];
-        var admin = NewPlayer("Admin");
-        admin.Privileges.Add(Privilege.controlserver);
-        var player = NewPlayer("Player");
-        player.CurrentBlockSelection = Sel(quern.Pos);
-
-        Assert.Equal(EnumCommandStatus.Error, command.Execute(new Caller { Player = admin }, "damage", "40").Status);
-        Assert.Equal(EnumCommandStatus.Error, command.Execute(new Caller { Player = player }, "damage", "40").Status);
-        Assert.Equal(1024f, Station(quern).Durability);
     }
 
     [Fact]
