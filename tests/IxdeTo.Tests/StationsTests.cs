@@ -184,6 +184,8 @@ public class StationsTests
         press.MashSlot.Itemstack = Stack("game:firewood");
         press.juiceableLitresLeft = 2;
         press.OnReceivedClientPacket(owner, 1002, null);
+        press.juiceableLitresLeft = 0; // pressed dry: no more wear
+        press.OnReceivedClientPacket(owner, 1002, null);
 
         var (helve, _) = Forge(owner, "copper", "copper");
         helve.onEvery25ms(0.025f);
@@ -365,6 +367,7 @@ public class StationsTests
         Assert.True(Station(barrel).Broken);
         tool.OnHeldInteractStart(hammer, owner.Entity, sel, null, true, ref handling);
         Assert.True(tool.OnHeldInteractStep(1f, hammer, owner.Entity, sel, null));
+        Assert.Equal(new AssetLocation("game:sounds/block/planks"), Server.Server.PlayedSounds[^1]);
         Server.Server.ElapsedMilliseconds += 3000;
         Assert.False(tool.OnHeldInteractStep(3f, hammer, owner.Entity, sel, null));
         tool.OnHeldInteractStop(3f, hammer, owner.Entity, sel, null);
