@@ -1,4 +1,3 @@
-using System.Text;
 using IxdeTo.Balance.Stations;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
@@ -109,12 +108,9 @@ public class StationsTests
     private static bool Interact(IPlayer player, BlockSelection sel, IWorldAccessor? world = null) =>
         (world ??= Server.World).BlockAccessor.GetBlock(sel.Position).OnBlockInteractStart(world, player, sel);
 
-    private static string[] Info(BlockEntity be, IPlayer forPlayer)
-    {
-        var text = new StringBuilder();
-        be.GetBlockInfo(forPlayer, text);
-        return text.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
-    }
+    // The hover text the game shows under the block's name.
+    private static string[] Info(BlockEntity be, IPlayer forPlayer) =>
+        be.Block.GetPlacedBlockInfo(Server.World, be.Pos, forPlayer).Split('\n', StringSplitOptions.RemoveEmptyEntries);
 
     private static ItemStack[] Drops(BlockPos pos) => Server.Server.LoadedEntities.Values.OfType<EntityItem>()
         .Where(item => item.Pos.AsBlockPos.Equals(pos)).Select(item => item.Itemstack).ToArray();
@@ -128,6 +124,9 @@ public class StationsTests
         Assert.Equal([L("station-owner", "Owner"), L("station-durability", 1024, 1024),
             L("station-nonowner-wear")], Info(quern, NewPlayer("Visitor")));
         Assert.Equal(2, Info(quern, owner).Length);
+
+        // A barrel, a liquid container, shows it through the block rather than its block entity.
+        Assert.Equal([L("station-owner", "Owner"), L("station-durability", 64, 64)], Info(Place("game:barrel", NewPos(), owner), owner));
     }
 
     [Fact]

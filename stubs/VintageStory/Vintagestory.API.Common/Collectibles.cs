@@ -373,9 +373,11 @@ public class Block : CollectibleObject
         return GetHeldItemName(new ItemStack(this));
     }
 
+    // The hover text under the block's name: its block entity's info, then the behaviours'.
     public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
     {
         StringBuilder text = new StringBuilder();
+        world.BlockAccessor.GetBlockEntity(pos)?.GetBlockInfo(forPlayer, text);
         foreach (BlockBehavior behavior in BlockBehaviors)
         {
             text.Append(behavior.GetPlacedBlockInfo(world, pos, forPlayer));
