@@ -361,6 +361,7 @@ public class StationsTests
         CollectibleObject tool = hammer.Itemstack.Collectible;
         var handling = EnumHandHandling.NotHandled;
 
+        Assert.False(Interact(owner, sel)); // the barrel leaves the click to the hammer
         tool.OnHeldInteractStart(hammer, owner.Entity, sel, null, true, ref handling);
         tool.OnHeldInteractStop(1f, hammer, owner.Entity, sel, null); // let go before the kit's 3 s
         Assert.True(Station(barrel).Broken);
@@ -403,6 +404,9 @@ public class StationsTests
         Assert.Equal(L("repair-wrongkit", L("item-repairkit-carpenter")), Try(barrel, hammer));
         Assert.Equal(L("repair-part"), Try(part, hammer));
         Assert.Equal(L("repair-notneeded"), Try(quern, hammer));
+        // With the kit in hand the station leaves the click to the kit, which tells how to repair.
+        player.InventoryManager.ActiveHotbarSlot.Itemstack = kit.Itemstack;
+        Assert.False(Interact(player, Sel(quern), Client.World));
         Assert.Equal(L("repair-howto"), Try(quern, kit));
     }
 
