@@ -302,14 +302,9 @@ public class StationsTests
         Assert.False(barrel.Sealed);
         Assert.Equal(0, ((BlockBarrel)barrel.Block).TryPutLiquid(barrel.Pos, Stack("game:firewood"), 1f));
         StationRules.Config.BrokenPerishRate = 3f;
-        try
-        {
-            Assert.Equal(3f, ((InventoryGeneric)barrel.Inventory).GetTransitionSpeedMul(EnumTransitionType.Perish, barrel.Inventory[0].Itemstack));
-        }
-        finally
-        {
-            StationRules.Config.BrokenPerishRate = 1f;
-        }
+        float perishRate = ((InventoryGeneric)barrel.Inventory).GetTransitionSpeedMul(EnumTransitionType.Perish, barrel.Inventory[0].Itemstack);
+        StationRules.Config.BrokenPerishRate = 1f;
+        Assert.Equal(3f, perishRate);
 
         var bellows = (BlockEntityBellows)Place("game:bellows", NewPos(), user);
         Broken(bellows);
