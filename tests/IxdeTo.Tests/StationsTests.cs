@@ -402,7 +402,7 @@ public class StationsTests
         // With the kit in hand the station leaves the click to the kit, which tells how to repair.
         player.InventoryManager.ActiveHotbarSlot.Itemstack = kit.Itemstack;
         Assert.False(Interact(player, Sel(quern), Client.World));
-        Assert.Equal(L("repair-howto"), Try(quern, kit));
+        Assert.Equal(L("repair-howto"), Try(quern, player.InventoryManager.ActiveHotbarSlot));
     }
 
     // Worn by 10 of 64 the barrel drops with 54 left, less CaptureDamage × 64 (rounded up) for a thief; broken, its remains.
