@@ -20,7 +20,7 @@ namespace IxdeTo.Tests;
 public class BalanceTests
 {
     // Items of both worlds, loaded with the game's assets (Game.cs).
-    public static void AddContent(IWorldAccessor world)
+    internal static void AddContent(IWorldAccessor world)
     {
         world.Items.Add(new Item { Code = new AssetLocation("game", "shears-tinbronze"), Durability = 500 });
         world.Items.Add(new Item { Code = new AssetLocation("game", "chisel-finishing-tinbronze"), Durability = 500 });
@@ -30,7 +30,7 @@ public class BalanceTests
 
     public static ServerPlayer Join(string uid, int clientId) => new(Game.Started.ServerApi.Server, uid, uid, clientId);
 
-    public static void Leave(ServerPlayer player)
+    internal static void Leave(ServerPlayer player)
     {
         var server = Game.Started.ServerApi.Server;
         server.Players.Remove(player);

@@ -31,7 +31,7 @@ public class FoodZonesTests
 
     // World content for both worlds: a food graph in the "zones" domain with a recipe of every kind,
     // liquids, a jug, meal vessels, and bandages that load with 3 health.
-    public static void AddFoods(IWorldAccessor world)
+    internal static void AddFoods(IWorldAccessor world)
     {
         Item I(string path, float sat = 0, EnumFoodCategory cat = EnumFoodCategory.Grain, string? attrs = null, float health = 0, Item? item = null)
         {

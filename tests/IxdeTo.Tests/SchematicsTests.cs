@@ -16,7 +16,7 @@ public class SchematicsTests
     private const string Estate = "lhbalancesync:settlementschematic-estate";
 
     // The game's own items and a loot randomizer, as the game's asset files.
-    public static void AddAssets(AssetManager assets)
+    internal static void AddAssets(AssetManager assets)
     {
         assets.Texts["game:itemtypes/paper.json"] = """{ "code": "paper", "variantgroups": [{ "code": "type", "states": ["parchment"] }] }""";
         assets.Texts["game:itemtypes/inkandquill.json"] = """{ "code": "inkandquill" }""";
@@ -28,7 +28,7 @@ public class SchematicsTests
             """;
     }
 
-    public static void AddRecipes(IWorldAccessor world)
+    internal static void AddRecipes(IWorldAccessor world)
     {
         world.GridRecipes.Add(Recipe("game:parchment-from-schematic", EnumItemClass.Item, "game:paper-parchment", 0, Flintlock, "game:paper-parchment"));
         world.GridRecipes.Add(Recipe("lhbalancesync:parchment-from-schematic", EnumItemClass.Item, "game:paper-parchment", 3, Flintlock));

@@ -15,7 +15,7 @@ namespace IxdeTo.Tests;
 public class StationsTests
 {
     // The game's own station blocks and the items they work with, as their type files (the mod's patches add the behaviours).
-    public static void AddGameTypes(AssetManager assets)
+    internal static void AddGameTypes(AssetManager assets)
     {
         foreach (var (file, json) in new[]
         {
