@@ -66,16 +66,17 @@ public static class TypeLoader
         block.EntityClass = (string)json["entityClass"];
         block.BlockEntityBehaviors = (json["entityBehaviors"] as JArray ?? [])
             .Select(behavior => new BlockEntityBehaviorType { Name = (string)behavior["name"], properties = new JsonObject(behavior["properties"]) }).ToArray();
-        var behaviors = new List<BlockBehavior>();
-        foreach (JToken behavior in json["behaviors"] as JArray ?? [])
-        {
-            if (!api.BlockBehaviorClasses.TryGetValue((string)behavior["name"], out Type type)) continue;
-            var instance = (BlockBehavior)Activator.CreateInstance(type, block);
-            instance.Initialize(new JsonObject(behavior["properties"]));
-            behaviors.Add(instance);
-        }
-        block.BlockBehaviors = behaviors.ToArray();
+        block.BlockBehaviors = (json["behaviors"] as JArray ?? []).Select(behavior => NewBehavior(api.BlockBehaviorClasses, behavior, block)).OfType<BlockBehavior>().ToArray();
         return block;
+    }
+
+    // A behaviour of the class registered under its name, initialized with its properties; null when none is.
+    private static CollectibleBehavior NewBehavior(Dictionary<string, Type> registry, JToken behavior, CollectibleObject owner)
+    {
+        if (!registry.TryGetValue((string)behavior["name"], out Type type)) return null;
+        var instance = (CollectibleBehavior)Activator.CreateInstance(type, owner);
+        instance.Initialize(new JsonObject(behavior["properties"]));
+        return instance;
     }
 
     private static T Build<T>(CoreAPIBase api, JObject json, T collectible, string domain, string code, Dictionary<string, string> variant) where T : CollectibleObject
@@ -89,17 +90,18 @@ public static class TypeLoader
         if (collectible is Block block)
         {
             block.Drops = json["drops"] is JArray drops
-                ? drops.Select(drop => new BlockDropItemStack { Type = Enum.Parse<EnumItemClass>((string)drop["type"] ?? "block", true), Code = new AssetLocation(((string)drop["code"]).Contains(':') ? (string)drop["code"] : domain + ":" + drop["code"]) }).ToArray()
+                ? drops.Select(drop => new BlockDropItemStack
+                {
+                    Type = Enum.Parse<EnumItemClass>((string)drop["type"] ?? "block", true),
+                    Code = ((string)drop["code"]).Contains(':') ? new AssetLocation((string)drop["code"]) : new AssetLocation(domain, (string)drop["code"]),
+                }).ToArray()
                 : [new BlockDropItemStack { Type = EnumItemClass.Block, Code = block.Code, ResolvedItemstack = new ItemStack(block) }];
         }
         var behaviors = (collectible as Block)?.BlockBehaviors.Cast<CollectibleBehavior>().ToList() ?? [];
         foreach (JToken behavior in json["behaviors"] as JArray ?? [])
         {
             if (collectible is Block && api.BlockBehaviorClasses.ContainsKey((string)behavior["name"])) continue;
-            if (!api.CollectibleBehaviorClasses.TryGetValue((string)behavior["name"], out Type type)) continue;
-            var instance = (CollectibleBehavior)Activator.CreateInstance(type, collectible);
-            instance.Initialize(new JsonObject(behavior["properties"]));
-            behaviors.Add(instance);
+            if (NewBehavior(api.CollectibleBehaviorClasses, behavior, collectible) is { } instance) behaviors.Add(instance);
         }
         collectible.CollectibleBehaviors = behaviors.ToArray();
         return collectible;
