@@ -42,6 +42,8 @@ public static class Game
 
     public static GameStarter Started => Boot.Value;
 
+    public static ItemStack Stack(IWorldAccessor world, string code, int size = 1) => new(world.GetItem(new AssetLocation(code)), size);
+
     public static GridRecipe ServerRecipe(string output) =>
         Started.ServerApi.World.GridRecipes.Single(recipe => recipe.Output.Code == new AssetLocation("game", output));
 }

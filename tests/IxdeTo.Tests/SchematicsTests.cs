@@ -55,8 +55,6 @@ public class SchematicsTests
     private static IWorldAccessor Client => Game.Started.ClientApi.World;
     private static IPlayer Player => Game.Started.ServerPlayer;
 
-    private static ItemStack Stack(IWorldAccessor world, string code, int size = 1) => new(world.GetItem(new AssetLocation(code)), size);
-
     private static ItemSlot Hold(IPlayer player, ItemStack stack)
     {
         foreach (ItemSlot slot in player.InventoryManager.GetOwnInventory("hotbar")) slot.Itemstack = null;
@@ -84,7 +82,7 @@ public class SchematicsTests
             Hold(Player, schematic);
             Click(pos);
         }
-        Hold(Player, Stack(Server, "game:paper-parchment"));
+        Hold(Player, Game.Stack(Server, "game:paper-parchment"));
         Click(pos);
         return Targets(pos);
     }
@@ -116,7 +114,7 @@ public class SchematicsTests
 
     private static ItemStack Worn(string code, int durability)
     {
-        ItemStack stack = Stack(Server, code);
+        ItemStack stack = Game.Stack(Server, code);
         stack.Collectible.SetDurability(stack, durability);
         return stack;
     }
@@ -132,13 +130,13 @@ public class SchematicsTests
     public void DraftingTableCopiesAWholeSchematicCellByCell()
     {
         BlockPos pos = PlaceTable(0);
-        Hold(Player, Stack(Server, Flintlock));
+        Hold(Player, Game.Stack(Server, Flintlock));
         Assert.True(Click(pos));
         Assert.Null(Player.InventoryManager.ActiveHotbarSlot.Itemstack);
         Assert.Equal("stuff", State(pos));
         Assert.Contains("Use parchment to start a sheet.", Info(pos));
 
-        ItemSlot parchment = Hold(Player, Stack(Server, "game:paper-parchment", 2));
+        ItemSlot parchment = Hold(Player, Game.Stack(Server, "game:paper-parchment", 2));
         Assert.True(Click(pos));
         Assert.Equal(1, parchment.StackSize);
         List<int> targets = Targets(pos);
@@ -146,7 +144,7 @@ public class SchematicsTests
         Assert.Contains("Copying the schematic", Info(pos));
         Assert.Contains("Cells to ink: 39, blots: 0 of 2", Info(pos));
 
-        ItemSlot quill = Hold(Player, Stack(Server, "game:inkandquill"));
+        ItemSlot quill = Hold(Player, Game.Stack(Server, "game:inkandquill"));
         foreach (int cell in targets) Assert.True(Click(pos, cell));
 
         Assert.Equal(96 - 39, quill.Itemstack.Collectible.GetRemainingDurability(quill.Itemstack));
@@ -167,7 +165,7 @@ public class SchematicsTests
         Assert.Contains("Repairing the schematic", Info(pos));
         Assert.Equal(38, targets.Count);
 
-        Hold(Player, Stack(Server, "game:inkandquill"));
+        Hold(Player, Game.Stack(Server, "game:inkandquill"));
         targets.ForEach(cell => Click(pos, cell));
 
         ItemSlot hand = Hold(Player, null);
@@ -181,7 +179,7 @@ public class SchematicsTests
     public void TableRefusesCopiesOtherItemsAndCopiesOfSecretSchematics()
     {
         BlockPos pos = PlaceTable(20);
-        ItemStack copy = Stack(Server, Flintlock);
+        ItemStack copy = Game.Stack(Server, Flintlock);
         copy.Attributes.SetBool("lhSchematicCopy", true);
         ItemSlot hand = Hold(Player, copy);
         Assert.True(Click(pos));
@@ -189,12 +187,12 @@ public class SchematicsTests
         Assert.Same(copy, hand.Itemstack);
         Assert.Equal("empty", State(pos));
 
-        Hold(Player, Stack(Server, "game:inkandquill"));
+        Hold(Player, Game.Stack(Server, "game:inkandquill"));
         Assert.False(Click(pos));
 
-        Hold(Player, Stack(Server, Estate));
+        Hold(Player, Game.Stack(Server, Estate));
         Click(pos);
-        ItemSlot parchment = Hold(Player, Stack(Server, "game:paper-parchment"));
+        ItemSlot parchment = Hold(Player, Game.Stack(Server, "game:paper-parchment"));
         Assert.True(Click(pos));
         Assert.Equal("lhbalancesync-schematic-nocopy-secret", LastError.Code);
         Assert.Equal(1, parchment.StackSize);
@@ -205,9 +203,9 @@ public class SchematicsTests
     public void BlotsWearTheSchematicUntilItIsDestroyed()
     {
         BlockPos pos = PlaceTable(30);
-        List<int> targets = OpenSheet(pos, Stack(Server, Flintlock));
+        List<int> targets = OpenSheet(pos, Game.Stack(Server, Flintlock));
         int[] blots = Enumerable.Range(0, 112).Except(targets).Take(3).ToArray();
-        ItemSlot quill = Hold(Player, Stack(Server, "game:inkandquill"));
+        ItemSlot quill = Hold(Player, Game.Stack(Server, "game:inkandquill"));
         foreach (int cell in blots) Click(pos, cell);
 
         Assert.Equal("lhbalancesync-schematic-sheet-ruined", LastError.Code);
@@ -217,7 +215,7 @@ public class SchematicsTests
 
         targets = OpenSheet(pos, null);
         Assert.Contains("Repairing the schematic", Info(pos));
-        Hold(Player, Stack(Server, "game:inkandquill"));
+        Hold(Player, Game.Stack(Server, "game:inkandquill"));
         foreach (int cell in Enumerable.Range(0, 112).Except(targets).Take(3)) Click(pos, cell);
 
         Assert.Equal("lhbalancesync-schematic-destroyed", LastError.Code);
@@ -229,14 +227,14 @@ public class SchematicsTests
     public void TakingTheSchematicMidSheetWearsItOnlyWhenInked()
     {
         BlockPos pos = PlaceTable(40);
-        OpenSheet(pos, Stack(Server, Flintlock));
+        OpenSheet(pos, Game.Stack(Server, Flintlock));
         ItemSlot hand = Hold(Player, null);
         Click(pos);
         Assert.Equal("The blank sheet is discarded.", LastMessage);
         Assert.Equal(2, hand.Itemstack.Collectible.GetRemainingDurability(hand.Itemstack));
 
         List<int> targets = OpenSheet(pos, hand.Itemstack);
-        Hold(Player, Stack(Server, "game:inkandquill"));
+        Hold(Player, Game.Stack(Server, "game:inkandquill"));
         Click(pos, targets[0]);
         hand = Hold(Player, null);
         Click(pos);
@@ -248,7 +246,7 @@ public class SchematicsTests
     public void BreakingTheTableDropsTheSchematicAndAnEmptyTable()
     {
         BlockPos pos = PlaceTable(50);
-        ItemStack schematic = Stack(Server, Flintlock);
+        ItemStack schematic = Game.Stack(Server, Flintlock);
         OpenSheet(pos, schematic);
 
         Server.BlockAccessor.BreakBlock(pos, Player);
@@ -266,9 +264,9 @@ public class SchematicsTests
     public void RayFromTheBlockAbovePicksTheSheetCellTheQuillInks()
     {
         BlockPos pos = PlaceTable(60);
-        int cell = OpenSheet(pos, Stack(Server, Flintlock))[5];
+        int cell = OpenSheet(pos, Game.Stack(Server, Flintlock))[5];
         SyncToClient(pos);
-        Hold(Game.Started.ClientPlayer, Stack(Client, "game:inkandquill"));
+        Hold(Game.Started.ClientPlayer, Game.Stack(Client, "game:inkandquill"));
         var test = new AABBIntersectionTest(new RayTester(Client.BlockAccessor));
         // Straight down onto the cell's centre, which the shape puts 1/16 above the table's top.
         test.ray.origin.Set(pos.X + (1.5 + cell % 14) / 16, pos.Y + 1.9, pos.Z + (10.5 - cell / 14) / 16);
@@ -282,7 +280,7 @@ public class SchematicsTests
         Assert.Equal(cell, test.hitOnSelectionBox);
         Assert.Equal(pos, above);
         Assert.IsType<BlockDraftingTable>(test.blockIntersected);
-        Hold(Player, Stack(Server, "game:inkandquill"));
+        Hold(Player, Game.Stack(Server, "game:inkandquill"));
         Click(above, test.hitOnSelectionBox);
         Assert.Equal(1, Tree(pos).GetBytes("cells")[cell]);
     }
@@ -291,7 +289,7 @@ public class SchematicsTests
     public void QuillNearAnOpenSheetSwaysTheViewLessForATailor()
     {
         BlockPos pos = PlaceTable(70);
-        OpenSheet(pos, Stack(Server, Flintlock));
+        OpenSheet(pos, Game.Stack(Server, Flintlock));
         SyncToClient(pos);
         ClientPlayer player = Game.Started.ClientPlayer;
         IInputAPI input = Game.Started.ClientApi.Input;
@@ -310,20 +308,20 @@ public class SchematicsTests
         try
         {
             Frame(1000, null);
-            (float yaw, float pitch) = Frame(1000, Stack(Client, "game:inkandquill"));
+            (float yaw, float pitch) = Frame(1000, Game.Stack(Client, "game:inkandquill"));
             Assert.NotEqual(0, yaw);
             Assert.NotEqual(0, pitch);
             Assert.Equal(-yaw, Frame(1000, null).Item1, 5);
 
             player.Entity.WatchedAttributes.SetString("characterClass", "tailor");
-            Assert.Equal(0.66 * yaw, Frame(1000, Stack(Client, "game:inkandquill")).Item1, 5);
+            Assert.Equal(0.66 * yaw, Frame(1000, Game.Stack(Client, "game:inkandquill")).Item1, 5);
 
             // Looking away keeps the sway; more than 4 blocks away it settles and stops.
             player.CurrentBlockSelection = null;
-            Assert.NotEqual((0f, 0f), Frame(1500, Stack(Client, "game:inkandquill")));
+            Assert.NotEqual((0f, 0f), Frame(1500, Game.Stack(Client, "game:inkandquill")));
             player.Entity.Pos.Z = pos.Z + 6;
-            Frame(2000, Stack(Client, "game:inkandquill"));
-            Assert.Equal((0f, 0f), Frame(2500, Stack(Client, "game:inkandquill")));
+            Frame(2000, Game.Stack(Client, "game:inkandquill"));
+            Assert.Equal((0f, 0f), Frame(2500, Game.Stack(Client, "game:inkandquill")));
         }
         finally
         {
@@ -348,7 +346,7 @@ public class SchematicsTests
         original.Itemstack.Collectible.DamageItem(Server, null, original, 1);
         Assert.Equal(0, original.Itemstack.Collectible.GetRemainingDurability(original.Itemstack));
 
-        ItemStack copy = Stack(Server, Estate);
+        ItemStack copy = Game.Stack(Server, Estate);
         copy.Attributes.SetBool("lhSchematicCopy", true);
         Assert.Equal(2, copy.Collectible.GetMaxDurability(copy));
         Assert.EndsWith(" (copy)", copy.GetName());

@@ -66,9 +66,7 @@ public class StationsTests
         return player;
     }
 
-    private static ItemStack Stack(IWorldAccessor world, string code, int size = 1) => new(world.GetItem(new AssetLocation(code)), size);
-
-    private static ItemStack Stack(string code, int size = 1) => Stack(Server.World, code, size);
+    private static ItemStack Stack(string code, int size = 1) => Game.Stack(Server.World, code, size);
 
     private static BlockEntity Place(string code, BlockPos pos, IPlayer? byPlayer = null)
     {
@@ -384,8 +382,8 @@ public class StationsTests
         Place("game:quern-granite", quern);
         Place("game:stationpart", part);
         var player = NewClientPlayer();
-        var hammer = player.Entity.RightHandItemSlot = new DummySlot(Stack(Client.World, "game:hammer-copper"));
-        var kit = player.Entity.LeftHandItemSlot = new DummySlot(Stack(Client.World, "lhbalancesync:repairkit-mason"));
+        var hammer = player.Entity.RightHandItemSlot = new DummySlot(Game.Stack(Client.World, "game:hammer-copper"));
+        var kit = player.Entity.LeftHandItemSlot = new DummySlot(Game.Stack(Client.World, "lhbalancesync:repairkit-mason"));
 
         string Try(BlockPos pos, ItemSlot held)
         {
