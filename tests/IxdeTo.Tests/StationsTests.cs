@@ -38,17 +38,17 @@ public class StationsTests
         }
     }
 
-    private static ServerCoreAPI Server => Game.Started.ServerApi;
-    private static ClientCoreAPI Client => Game.Started.ClientApi;
-    private static int nextX = 3000;
-    private static int nextId = 700;
+    internal static ServerCoreAPI Server => Game.Started.ServerApi;
+    internal static ClientCoreAPI Client => Game.Started.ClientApi;
+    internal static int nextX = 3000;
+    internal static int nextId = 700;
 
-    private static BlockPos NewPos() => new(nextX += 8, 1, 0);
+    internal static BlockPos NewPos() => new(nextX += 8, 1, 0);
 
-    private static BlockSelection Sel(BlockPos pos, int box = 0) => new() { Position = pos, HitPosition = new Vec3d(0.5, 1, 0.5), SelectionBoxIndex = box };
+    internal static BlockSelection Sel(BlockPos pos, int box = 0) => new() { Position = pos, HitPosition = new Vec3d(0.5, 1, 0.5), SelectionBoxIndex = box };
 
     // A fresh player that the other tests don't see among the online players.
-    private static ServerPlayer NewPlayer(string name, EnumGameMode mode = EnumGameMode.Survival)
+    internal static ServerPlayer NewPlayer(string name, EnumGameMode mode = EnumGameMode.Survival)
     {
         var player = new ServerPlayer(Server.Server, name + ++nextId, name, nextId);
         player.WorldData.CurrentGameMode = mode;
@@ -58,7 +58,7 @@ public class StationsTests
         return player;
     }
 
-    private static ClientPlayer NewClientPlayer()
+    internal static ClientPlayer NewClientPlayer()
     {
         var player = new ClientPlayer(Client.Client, "visitor" + ++nextId, "Visitor", nextId);
         Client.Client.Players.Remove(player);
@@ -66,9 +66,9 @@ public class StationsTests
         return player;
     }
 
-    private static ItemStack Stack(string code, int size = 1) => Game.Stack(Server.World, code, size);
+    internal static ItemStack Stack(string code, int size = 1) => Game.Stack(Server.World, code, size);
 
-    private static BlockEntity Place(string code, BlockPos pos, IPlayer? byPlayer = null)
+    internal static BlockEntity Place(string code, BlockPos pos, IPlayer? byPlayer = null)
     {
         Block block = Server.World.GetBlock(new AssetLocation(code));
         string? failure = null;
@@ -77,14 +77,14 @@ public class StationsTests
         return Server.World.BlockAccessor.GetBlockEntity(pos);
     }
 
-    private static BEBehaviorOwnedStation Station(BlockEntity be) => be.GetBehavior<BEBehaviorOwnedStation>();
+    internal static BEBehaviorOwnedStation Station(BlockEntity be) => be.GetBehavior<BEBehaviorOwnedStation>();
 
-    private static void Broken(BlockEntity be) => Station(be).WearBy(Station(be).MaxDurability);
+    internal static void Broken(BlockEntity be) => Station(be).WearBy(Station(be).MaxDurability);
 
-    private static float Worn(BlockEntity be) => MathF.Round(Station(be).MaxDurability - Station(be).Durability, 3);
+    internal static float Worn(BlockEntity be) => MathF.Round(Station(be).MaxDurability - Station(be).Durability, 3);
 
     // The server sends the block and its block entity's state to the client.
-    private static void OnClient(BlockPos pos)
+    internal static void OnClient(BlockPos pos)
     {
         BlockEntity server = Server.World.BlockAccessor.GetBlockEntity(pos);
         Client.World.BlockAccessor.SetBlock(Client.World.GetBlock(server.Block.Code).Id, pos);
@@ -94,23 +94,23 @@ public class StationsTests
     }
 
     // Two firewood in the barrel become a stone.
-    private static bool Craft(BlockEntityBarrel barrel)
+    internal static bool Craft(BlockEntityBarrel barrel)
     {
         barrel.Inventory[0].Itemstack = Stack("game:firewood", 2);
         var recipe = new BarrelRecipe { Ingredients = [new() { Code = new AssetLocation("game:firewood"), StackSize = 2 }], Output = new() { ResolvedItemStack = Stack("game:stone-granite") } };
         return recipe.TryCraftNow(Server, 0, [barrel.Inventory[0], barrel.Inventory[1]]);
     }
 
-    private static string L(string key, params object[] args) => Lang.Get("lhbalancesync:" + key, args);
+    internal static string L(string key, params object[] args) => Lang.Get("lhbalancesync:" + key, args);
 
-    private static bool Interact(IPlayer player, BlockSelection sel, IWorldAccessor? world = null) =>
+    internal static bool Interact(IPlayer player, BlockSelection sel, IWorldAccessor? world = null) =>
         (world ??= Server.World).BlockAccessor.GetBlock(sel.Position).OnBlockInteractStart(world, player, sel);
 
     // The hover text the game shows under the block's name.
-    private static string[] Info(BlockEntity be, IPlayer forPlayer) =>
+    internal static string[] Info(BlockEntity be, IPlayer forPlayer) =>
         be.Block.GetPlacedBlockInfo(Server.World, be.Pos, forPlayer).Split('\n', StringSplitOptions.RemoveEmptyEntries);
 
-    private static ItemStack[] Drops(BlockPos pos) => Server.Server.LoadedEntities.Values.OfType<EntityItem>()
+    internal static ItemStack[] Drops(BlockPos pos) => Server.Server.LoadedEntities.Values.OfType<EntityItem>()
         .Where(item => item.Pos.AsBlockPos.Equals(pos)).Select(item => item.Itemstack).ToArray();
 
     [Fact]
@@ -201,7 +201,7 @@ public class StationsTests
     }
 
     // A turning pulverizer with a stone under its left pounder.
-    private static BEPulverizer Pulverizer(IPlayer owner)
+    internal static BEPulverizer Pulverizer(IPlayer owner)
     {
         var pulverizer = (BEPulverizer)Place("game:pulverizerframe", NewPos(), owner);
         pulverizer.hasLPounder = true;
@@ -211,7 +211,7 @@ public class StationsTests
     }
 
     // A helve hammer with a head of one metal beside an anvil holding a work item of the other.
-    private static (BEHelveHammer, BlockEntityAnvil) Forge(IPlayer owner, string head, string work)
+    internal static (BEHelveHammer, BlockEntityAnvil) Forge(IPlayer owner, string head, string work)
     {
         var pos = NewPos();
         var helve = (BEHelveHammer)Place("game:helvehammerbase", pos, owner);
