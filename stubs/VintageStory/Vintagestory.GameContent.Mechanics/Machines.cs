@@ -74,10 +74,16 @@ public class BEHelveHammer : BlockEntity
 
 public class BlockPulverizer : Block
 {
+    public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) =>
+        world.BlockAccessor.GetBlockEntity(blockSel.Position) is BEPulverizer pulverizer && pulverizer.OnInteract(byPlayer);
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f)
     {
-        return base.GetDrops(world, pos, byPlayer, dropQuantityMultiplier);
+        ItemStack[] drops = base.GetDrops(world, pos, byPlayer, dropQuantityMultiplier);
+        // The fitted parts drop with the frame.
+        List<AssetLocation> parts = (world.BlockAccessor.GetBlockEntity(pos) as BEPulverizer)?.PartCodes ?? [];
+        return [.. drops ?? [], .. parts.Select(code => world.GetItem(code)).Where(item => item != null).Select(item => new ItemStack(item))];
     }
 }
 
@@ -89,6 +95,7 @@ public class BEPulverizer : BlockEntityContainer
     public bool hasAxle;
     public bool hasLPounder;
     public bool hasRPounder;
+    public List<AssetLocation> PartCodes = new List<AssetLocation>();
 
     public BEPulverizer()
     {
@@ -183,6 +190,7 @@ public class BEPulverizer : BlockEntityContainer
         {
             return false;
         }
+        PartCodes.Add(slot.Itemstack.Collectible.Code);
         slot.TakeOut(1);
         slot.MarkDirty();
         MarkDirty(true);
