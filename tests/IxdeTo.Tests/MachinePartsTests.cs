@@ -93,7 +93,7 @@ public class MachinePartsTests
             Assert.Equal(1, machine.Inventory[0].StackSize);
             Assert.True(Interact(owner, Sel(machine.Pos)));
             Assert.True(machine.Inventory[1].Empty);
-            Assert.False(Interact(owner, Sel(machine.Pos)));
+            Assert.False(Interact(owner, Sel(machine.Pos))); // the output now in hand can't go in
         }
     }
 
@@ -151,6 +151,20 @@ public class MachinePartsTests
         Assert.True(Station(helve).Broken && Station(pulverizer).Broken);
         Assert.Equal(["1x game:helvehammerbase 974", "20x game:metalbit-copper 0"], Break(helve, owner));
         Assert.Equal(["1x game:firewood 0", "1x game:pulverizerframe 1998"], Break(pulverizer, owner));
+    }
+
+    [Fact]
+    public void AHelveHammerWearsItsLinkedToggleAndBreaksWhenTheToggleIsSpent()
+    {
+        var owner = NewPlayer("Owner");
+        var helve = (BEHelveHammer)Place("game:helvehammerbase", NewPos(), owner);
+        var toggle = Place("game:stationpart", NewPos(), owner);
+        helve.mptoggle = new BEBehaviorMPToggle(toggle);
+        Station(toggle).WearBy(1020);
+        Station(helve).WearBy(4);
+
+        Assert.Equal((0f, true), (Station(toggle).Durability, Station(toggle).Broken));
+        Assert.Equal((1020f, true), (Station(helve).Durability, Station(helve).Broken));
     }
 
     // Broken by someone else, each piece loses CaptureDamage × the station's max durability (0.05 × 1536, rounded up).
