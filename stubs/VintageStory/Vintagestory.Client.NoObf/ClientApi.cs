@@ -132,5 +132,9 @@ public class GuiAPI : IGuiAPI
 
 public class TesselatorManager : ITesselatorManager
 {
-    public MeshData GetDefaultBlockMesh(Block block) => new MeshData();
+    private readonly Dictionary<Block, MeshData> defaultMeshes = new();
+
+    // A block's default mesh, one cube (6 faces of 4 vertices) shared by every placed block of the type.
+    public MeshData GetDefaultBlockMesh(Block block) =>
+        defaultMeshes.TryGetValue(block, out MeshData mesh) ? mesh : defaultMeshes[block] = new MeshData(24, 36) { VerticesCount = 24, IndicesCount = 36 };
 }

@@ -13,6 +13,9 @@ public class ClientMain(ICoreAPI api) : WorldBase(api), IClientWorldAccessor
     public override EnumAppSide Side => EnumAppSide.Client;
     public IClientPlayer Player => (IClientPlayer)Players.FirstOrDefault();
 
+    // The climate and season colour maps by code, loaded with the block textures.
+    public Dictionary<string, ColorMap> ColorMaps = new();
+
     // Handlers of server packets, indexed by packet id.
     public ServerPacketHandler<Packet_Server>[] PacketHandlers = new ServerPacketHandler<Packet_Server>[256];
 

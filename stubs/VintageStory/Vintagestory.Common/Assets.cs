@@ -20,6 +20,7 @@ public static class TypeLoader
         {
             foreach (var (location, text) in assets.All(kind)) files[location] = JToken.Parse(text);
         }
+        foreach (var (location, text) in assets.All(ColorMapLoader.File)) files[location] = JToken.Parse(text);
         foreach (var (_, text) in assets.All("patches/"))
         {
             foreach (JObject patch in JArray.Parse(text).Cast<JObject>())
@@ -32,6 +33,8 @@ public static class TypeLoader
                 files[file] = Apply(target, (string)patch["op"], (string)patch["path"], patch["value"]);
             }
         }
+        // The patched colour maps are the client's, not types.
+        if (files.Remove("game:" + ColorMapLoader.File, out JToken colorMaps) && api.World is Vintagestory.Client.NoObf.ClientMain client) ColorMapLoader.Load(client, colorMaps, assets);
         foreach (var (file, json) in files)
         {
             var domain = new AssetLocation(file).Domain;
