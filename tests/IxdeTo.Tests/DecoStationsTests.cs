@@ -95,7 +95,7 @@ public class DecoStationsTests
         foreach (string code in new[] { "chiseltools:chiseledanvil-iron", "game:quern-granite", "game:helvehammerbase" })
         {
             var pos = NewPos();
-            Broken(Place(code, pos, NewPlayer("Owner")));
+            Broken(Place(code, pos));
             var (drawn, faces) = Draw(pos);
             Assert.True(drawn);
             Assert.Equal(Enumerable.Repeat(tint, 6), Assert.Single(faces));
