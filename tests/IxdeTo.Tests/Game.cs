@@ -21,6 +21,7 @@ public static class Game
         assets.Texts["game:config/traits.json"] = """[{ "Code": "bowyer", "Type": "Positive" }]""";
         assets.Texts["lhbalancesync:config/compactbook.json"] = """{ "VariantRules": [{ "Groups": ["color"], "Codes": ["wool-*"] }] }""";
         StationsTests.AddGameTypes(assets);
+        OtherStationsTests.AddTypes(assets);
         assets.Texts["game:config/characterclasses.json"] = """[{ "Code": "commoner", "Traits": [] }, { "Code": "hunter", "Traits": ["bowyer"] }]""";
         SchematicsTests.AddAssets(assets);
         return game.Start(world =>
