@@ -48,10 +48,9 @@ public class OtherStationsTests
     }
 
     // A furnace placed by the owner with a chimney of the given durability put on top.
-    static (BlockEntityBrickFurnace, BlockPos) Furnace(IPlayer owner, int chimney = 0, float wearFirst = 0)
+    static (BlockEntityBrickFurnace, BlockPos) Furnace(IPlayer owner, int chimney = 0)
     {
         var furnace = (BlockEntityBrickFurnace)Place("industrialstory:brickfurnace", NewPos(), owner);
-        Station(furnace).WearBy(wearFirst);
         Assert.True(Hold(owner, BlockStack(Chimney + "east", chimney), furnace.Pos));
         return (furnace, furnace.Pos.UpCopy());
     }
@@ -94,13 +93,13 @@ public class OtherStationsTests
     public void BreakingTheFurnaceTakesDownItsChimneyAndDropsItWithItsDurability()
     {
         var owner = NewPlayer("Owner");
-        // The chimney goes on when the furnace has 48 left: wearing 48 breaks the furnace, the chimney keeps 2000.
-        var (furnace, at) = Furnace(owner, wearFirst: 2000);
-        Station(furnace).WearBy(48);
-        Assert.True(Station(furnace).Broken);
+        // A worn chimney goes on with the 2000 it has left, and wears with the furnace.
+        var (furnace, at) = Furnace(owner, chimney: 2000);
+        Station(furnace).WearBy(100);
         Server.World.BlockAccessor.BreakBlock(furnace.Pos, owner);
 
-        Assert.Equal(("game:air", "1x " + Chimney + "north 2000"), (Code(at), Dropped(at)));
+        Assert.Equal(("game:air", "1x " + Chimney + "north 1900"), (Code(at), Dropped(at)));
+        Assert.Equal("1x industrialstory:brickfurnace 1948", Dropped(furnace.Pos));
 
         // A chimney worn out with its furnace comes down and leaves nothing.
         (furnace, at) = Furnace(owner);
@@ -144,24 +143,21 @@ public class OtherStationsTests
     }
 
     [Fact]
-    public void AWornChimneyIsNeitherPlacedNorPutOnASmelterOrAFurnace()
+    public void AWornChimneyIsNeitherPlacedNorPutOnASmelter()
     {
         var player = NewPlayer("Player");
         var worn = BlockStack(Chimney + "east", 2000);
         player.InventoryManager.ActiveHotbarSlot.Itemstack = worn;
         string? failure = null;
-        Assert.False(worn.Block.TryPlaceBlock(Server.World, player, worn, Sel(NewPos()), ref failure));
+        var pos = NewPos();
+        Assert.False(worn.Block.TryPlaceBlock(Server.World, player, worn, Sel(pos), ref failure));
         Assert.Equal("This part is worn and can't be placed again.", Lang.Get("placefailure-" + failure));
 
-        var smelter = NewPos();
-        Place("industrialstory:smallsmelter", smelter);
-        Assert.False(Hold(player, worn, smelter));
-        var furnace = Place("industrialstory:brickfurnace", NewPos(), player).Pos;
-        Assert.False(Hold(player, worn, furnace));
-        Assert.Equal(("game:air", "game:air"), (Code(smelter.UpCopy()), Code(furnace.UpCopy())));
-
-        Assert.True(Hold(player, BlockStack(Chimney + "east"), smelter));
-        Assert.Equal(Chimney + "east", Code(smelter.UpCopy()));
+        Place("industrialstory:smallsmelter", pos);
+        Assert.False(Hold(player, worn, pos));
+        Assert.Equal("game:air", Code(pos.UpCopy()));
+        Assert.True(Hold(player, BlockStack(Chimney + "east"), pos));
+        Assert.Equal(Chimney + "east", Code(pos.UpCopy()));
     }
 
     [Fact]

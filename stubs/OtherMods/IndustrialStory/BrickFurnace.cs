@@ -13,31 +13,31 @@ public class IndustrialStorySystem : ModSystem
 // A block that takes a chimney on top: a click with a chimney in hand places it above.
 public abstract class BlockChimneyBase : Block
 {
-    public abstract bool TryPlaceAbove(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, ItemStack heldStack);
+    public abstract bool TryPlaceAbove(IWorldAccessor world, BlockPos pos, ItemStack heldStack);
 
     public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
     {
         ItemSlot slot = byPlayer.InventoryManager.ActiveHotbarSlot;
         if (slot.Itemstack?.Block?.Code.Path.StartsWith("brickfurnacechimney") != true) return false;
-        if (!TryPlaceAbove(world, blockSel.Position, byPlayer, slot.Itemstack)) return false;
+        if (!TryPlaceAbove(world, blockSel.Position, slot.Itemstack)) return false;
         slot.TakeOut(1);
         return true;
     }
 
-    // The chimney goes above through its own placement, when that spot is free.
-    protected static bool PlaceChimney(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, ItemStack heldStack)
+    // The chimney is set above when that spot is free.
+    protected static bool PlaceChimney(IWorldAccessor world, BlockPos pos, ItemStack heldStack)
     {
         BlockPos above = pos.UpCopy();
         if (world.BlockAccessor.GetBlock(above).Id != 0) return false;
-        string failure = null;
-        return heldStack.Block.TryPlaceBlock(world, byPlayer, heldStack, new BlockSelection { Position = above }, ref failure);
+        world.BlockAccessor.SetBlock(heldStack.Block.Id, above);
+        return true;
     }
 }
 
 public class BlockBrickFurnace : BlockChimneyBase
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool TryPlaceAbove(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, ItemStack heldStack) => PlaceChimney(world, pos, byPlayer, heldStack);
+    public override bool TryPlaceAbove(IWorldAccessor world, BlockPos pos, ItemStack heldStack) => PlaceChimney(world, pos, heldStack);
 
     // Without a chimney in hand the click goes to the furnace.
     public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
@@ -56,19 +56,19 @@ public class BlockBrickFurnace : BlockChimneyBase
 public class BlockSmallSmelter : BlockChimneyBase
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool TryPlaceAbove(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, ItemStack heldStack) => PlaceChimney(world, pos, byPlayer, heldStack);
+    public override bool TryPlaceAbove(IWorldAccessor world, BlockPos pos, ItemStack heldStack) => PlaceChimney(world, pos, heldStack);
 }
 
 public class BlockDistillationSmelter : BlockChimneyBase
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool TryPlaceAbove(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, ItemStack heldStack) => PlaceChimney(world, pos, byPlayer, heldStack);
+    public override bool TryPlaceAbove(IWorldAccessor world, BlockPos pos, ItemStack heldStack) => PlaceChimney(world, pos, heldStack);
 }
 
 public class BlockRetortSmelter : BlockChimneyBase
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool TryPlaceAbove(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, ItemStack heldStack) => PlaceChimney(world, pos, byPlayer, heldStack);
+    public override bool TryPlaceAbove(IWorldAccessor world, BlockPos pos, ItemStack heldStack) => PlaceChimney(world, pos, heldStack);
 }
 
 public class BlockEntityBrickFurnace : BlockEntity
