@@ -23,6 +23,7 @@ public static class Game
         StationsTests.AddGameTypes(assets);
         MachinePartsTests.AddTypes(assets);
         DecoStationsTests.AddTypes(assets);
+        OtherStationsTests.AddTypes(assets);
         assets.Texts["game:config/characterclasses.json"] = """[{ "Code": "commoner", "Traits": [] }, { "Code": "hunter", "Traits": ["bowyer"] }]""";
         SchematicsTests.AddAssets(assets);
         return game.Start(world =>
