@@ -6,10 +6,6 @@ using Vintagestory.API.MathTools;
 
 namespace IndustrialStory;
 
-public class IndustrialStorySystem : ModSystem
-{
-}
-
 // A block that takes a chimney on top: a click with a chimney in hand places it above.
 public abstract class BlockChimneyBase : Block
 {
