@@ -45,11 +45,9 @@ public class MachinePartsTests
         return machine;
     }
 
-    static void Tick(BlockEntity machine)
-    {
-        if (machine is BlockEntitySawmill sawmill) sawmill.OnServerTick(1f);
-        else ((BlockEntityChopper)machine).OnServerTick(1f);
-    }
+    // One second of the machine's server tick.
+    static void Tick(BlockEntity machine) =>
+        Server.ServerEvent.TickListeners.Values.Single(listener => listener.Handler.Target == machine).Handler(1f);
 
     // What breaking the block drops, each with its durability, sorted.
     static string[] Break(BlockEntity machine, IPlayer breaker)

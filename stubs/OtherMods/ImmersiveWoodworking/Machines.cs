@@ -42,7 +42,7 @@ public class BlockEntitySawmill : BlockEntityContainer
     public bool hasCrankshaft;
     public bool hasLevers;
     public bool hasCarriage;
-    public float progress;
+    float progress;
 
     public BlockEntitySawmill()
     {
@@ -73,7 +73,14 @@ public class BlockEntitySawmill : BlockEntityContainer
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float EffectiveSawSpeed() => hasSash && hasCrankshaft && hasLevers && hasCarriage ? 1f : 0f;
 
-    public void OnServerTick(float dt) => progress = Machine.Work(this, progress + EffectiveSawSpeed() * dt, CompletePass);
+    // The server works the machine on a tick listener.
+    public override void Initialize(ICoreAPI api)
+    {
+        base.Initialize(api);
+        if (api.Side == EnumAppSide.Server) RegisterGameTickListener(OnServerTick, 100);
+    }
+
+    void OnServerTick(float dt) => progress = Machine.Work(this, progress + EffectiveSawSpeed() * dt, CompletePass);
 
     // One cut: one item of the input goes to the output.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -85,7 +92,7 @@ public class BlockEntityChopper : BlockEntityContainer
 {
     public bool hasDrive;
     public bool hasArm;
-    public float progress;
+    float progress;
 
     public BlockEntityChopper()
     {
@@ -114,7 +121,14 @@ public class BlockEntityChopper : BlockEntityContainer
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float EffectiveChopSpeed() => hasDrive && hasArm ? 1f : 0f;
 
-    public void OnServerTick(float dt) => progress = Machine.Work(this, progress + EffectiveChopSpeed() * dt, CompletePass);
+    // The server works the machine on a tick listener.
+    public override void Initialize(ICoreAPI api)
+    {
+        base.Initialize(api);
+        if (api.Side == EnumAppSide.Server) RegisterGameTickListener(OnServerTick, 100);
+    }
+
+    void OnServerTick(float dt) => progress = Machine.Work(this, progress + EffectiveChopSpeed() * dt, CompletePass);
 
     // One swing: one item of the input goes to the output.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -12,24 +12,24 @@ public class ChiselToolsModSystem : ModSystem
 
 public class BEDecoAnvil : BlockEntity
 {
-    public MeshData Mesh = new MeshData(24, 36) { VerticesCount = 24, IndicesCount = 36 };
+    readonly MeshData mesh = new MeshData(24, 36) { VerticesCount = 24, IndicesCount = 36 };
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator)
     {
-        mesher.AddMeshData(Mesh);
+        mesher.AddMeshData(mesh);
         return true;
     }
 }
 
 public class BEDecoBarrel : BlockEntity
 {
-    public MeshData Mesh = new MeshData(24, 36) { VerticesCount = 24, IndicesCount = 36 };
+    readonly MeshData mesh = new MeshData(24, 36) { VerticesCount = 24, IndicesCount = 36 };
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tessThreadTesselator)
     {
-        mesher.AddMeshData(Mesh);
+        mesher.AddMeshData(mesh);
         return true;
     }
 }
