@@ -71,6 +71,9 @@ public class DecoStationsTests
         Assert.False(station.Broken);
         // Counted as the game's iron anvil, which needs certification: this one has it.
         Assert.Equal((300f, 512), (station.Durability, station.MaxDurability));
+        // An uncertified anvil gives an uncertified chiseled iron anvil, with the game's iron anvil's reduced durability.
+        var anvil = PlaceStack(Craft(Block("chiseltools:chiseledanvil-iron"), Block("game:anvil-copper")), NewPlayer("Smith"));
+        Assert.Equal((false, 256), (anvil.Broken, anvil.MaxDurability));
     }
 
     [Fact]
@@ -82,9 +85,6 @@ public class DecoStationsTests
         // Crafted from no station it is tracked all the same, and whole.
         var barrel = PlaceStack(Craft(Block("chiseltools:chiseledbarrel"), Stack("game:firewood")), NewPlayer("Builder"));
         Assert.Equal((false, 64f), (barrel.Broken, barrel.Durability));
-        // An uncertified anvil gives an uncertified chiseled iron anvil, with the game's iron anvil's reduced durability.
-        var anvil = PlaceStack(Craft(Block("chiseltools:chiseledanvil-iron"), Block("game:anvil-copper")), NewPlayer("Smith"));
-        Assert.Equal((false, 256), (anvil.Broken, anvil.MaxDurability));
     }
 
     [Fact]
