@@ -16,7 +16,7 @@ public class BlockSawmill : Block
     public override ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f)
     {
         var mill = world.BlockAccessor.GetBlockEntity(pos) as BlockEntitySawmill;
-        return Machine.WithParts(world, base.GetDrops(world, pos, byPlayer, dropQuantityMultiplier),
+        return WoodworkingMachine.WithParts(world, base.GetDrops(world, pos, byPlayer, dropQuantityMultiplier),
             ("sawmillsash", mill?.hasSash), ("sawmillcrankshaft", mill?.hasCrankshaft), ("sawmilllevers", mill?.hasLevers), ("sawmillcarriage", mill?.hasCarriage));
     }
 }
@@ -30,33 +30,28 @@ public class BlockChopper : Block
     public override ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f)
     {
         var chopper = world.BlockAccessor.GetBlockEntity(pos) as BlockEntityChopper;
-        return Machine.WithParts(world, base.GetDrops(world, pos, byPlayer, dropQuantityMultiplier),
+        return WoodworkingMachine.WithParts(world, base.GetDrops(world, pos, byPlayer, dropQuantityMultiplier),
             ("chopperdrive", chopper?.hasDrive), ("chopperarm", chopper?.hasArm));
     }
 }
 
-// Slot 0 is the input (logs to saw), slot 1 the output.
-public class BlockEntitySawmill : BlockEntityContainer
+public class BlockEntitySawmill : WoodworkingMachine
 {
     public bool hasSash;
     public bool hasCrankshaft;
     public bool hasLevers;
     public bool hasCarriage;
-    float progress;
 
-    public BlockEntitySawmill()
+    public BlockEntitySawmill() : base("sawmill")
     {
-        Inventory = new InventoryGeneric(2, "sawmill", null);
     }
 
-    public ItemSlot InputSlot => Inventory[0];
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool OnInteract(IPlayer byPlayer) => Machine.Interact(this, byPlayer, TryAddPart);
+    public bool OnInteract(IPlayer byPlayer) => Interact(byPlayer);
 
     // A held sash, crankshaft, levers or carriage is fitted where none is yet; one item is used.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TryAddPart(ItemSlot slot, IPlayer byPlayer)
+    public override bool TryAddPart(ItemSlot slot, IPlayer byPlayer)
     {
         switch (slot?.Itemstack?.Collectible?.Code?.Path)
         {
@@ -66,47 +61,35 @@ public class BlockEntitySawmill : BlockEntityContainer
             case "sawmillcarriage" when !hasCarriage: hasCarriage = true; break;
             default: return false;
         }
-        return Machine.Fitted(this, slot);
+        return Fitted(slot);
     }
 
     // Full speed once all four parts are in, none otherwise.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float EffectiveSawSpeed() => hasSash && hasCrankshaft && hasLevers && hasCarriage ? 1f : 0f;
 
-    // The server works the machine on a tick listener.
-    public override void Initialize(ICoreAPI api)
-    {
-        base.Initialize(api);
-        if (api.Side == EnumAppSide.Server) RegisterGameTickListener(OnServerTick, 100);
-    }
-
-    void OnServerTick(float dt) => progress = Machine.Work(this, progress + EffectiveSawSpeed() * dt, CompletePass);
+    protected override float Speed() => EffectiveSawSpeed();
 
     // One cut: one item of the input goes to the output.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CompletePass() => Machine.Pass(this);
+    public override void CompletePass() => Pass();
 }
 
-// Slot 0 is the input (logs to chop), slot 1 the output.
-public class BlockEntityChopper : BlockEntityContainer
+public class BlockEntityChopper : WoodworkingMachine
 {
     public bool hasDrive;
     public bool hasArm;
-    float progress;
 
-    public BlockEntityChopper()
+    public BlockEntityChopper() : base("chopper")
     {
-        Inventory = new InventoryGeneric(2, "chopper", null);
     }
 
-    public ItemSlot InputSlot => Inventory[0];
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool OnInteract(IPlayer byPlayer) => Machine.Interact(this, byPlayer, TryAddPart);
+    public bool OnInteract(IPlayer byPlayer) => Interact(byPlayer);
 
     // A held drive or arm is fitted where none is yet; one item is used.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TryAddPart(ItemSlot slot, IPlayer byPlayer)
+    public override bool TryAddPart(ItemSlot slot, IPlayer byPlayer)
     {
         switch (slot?.Itemstack?.Collectible?.Code?.Path)
         {
@@ -114,42 +97,64 @@ public class BlockEntityChopper : BlockEntityContainer
             case "chopperarm" when !hasArm: hasArm = true; break;
             default: return false;
         }
-        return Machine.Fitted(this, slot);
+        return Fitted(slot);
     }
 
     // Full speed once drive and arm are in, none otherwise.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float EffectiveChopSpeed() => hasDrive && hasArm ? 1f : 0f;
 
-    // The server works the machine on a tick listener.
+    protected override float Speed() => EffectiveChopSpeed();
+
+    // One swing: one item of the input goes to the output.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void CompletePass() => Pass();
+}
+
+// Slot 0 is the input (logs), slot 1 the output. The server works the machine on a tick listener.
+public abstract class WoodworkingMachine : BlockEntityContainer
+{
+    float progress;
+
+    protected WoodworkingMachine(string name)
+    {
+        Inventory = new InventoryGeneric(2, name, null);
+    }
+
+    public ItemSlot InputSlot => Inventory[0];
+
+    public abstract bool TryAddPart(ItemSlot slot, IPlayer byPlayer);
+
+    protected abstract float Speed();
+
+    public abstract void CompletePass();
+
     public override void Initialize(ICoreAPI api)
     {
         base.Initialize(api);
         if (api.Side == EnumAppSide.Server) RegisterGameTickListener(OnServerTick, 100);
     }
 
-    void OnServerTick(float dt) => progress = Machine.Work(this, progress + EffectiveChopSpeed() * dt, CompletePass);
+    // Each whole unit of progress is one pass while there is input; the rest carries over.
+    void OnServerTick(float dt)
+    {
+        for (progress += Speed() * dt; progress >= 1f && !InputSlot.Empty; progress -= 1f) CompletePass();
+        if (InputSlot.Empty) progress = 0f;
+    }
 
-    // One swing: one item of the input goes to the output.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CompletePass() => Machine.Pass(this);
-}
-
-internal static class Machine
-{
     // A held part is fitted; another held item goes into the input unless it is locked; an empty hand takes the output.
-    public static bool Interact(BlockEntityContainer machine, IPlayer byPlayer, Func<ItemSlot, IPlayer, bool> tryAddPart)
+    protected bool Interact(IPlayer byPlayer)
     {
         ItemSlot hand = byPlayer?.InventoryManager?.ActiveHotbarSlot;
         if (hand == null) return false;
-        ItemSlot input = machine.Inventory[0], output = machine.Inventory[1];
+        ItemSlot input = Inventory[0], output = Inventory[1];
         if (hand.Empty)
         {
             if (output.Itemstack != null && byPlayer.InventoryManager.TryGiveItemstack(output.Itemstack)) output.Itemstack = null;
             return true;
         }
-        if (tryAddPart(hand, byPlayer)) return true;
-        if (machine.Inventory.PutLocked || input.Itemstack != null && input.Itemstack.Collectible != hand.Itemstack.Collectible) return false;
+        if (TryAddPart(hand, byPlayer)) return true;
+        if (Inventory.PutLocked || input.Itemstack != null && input.Itemstack.Collectible != hand.Itemstack.Collectible) return false;
         ItemStack taken = hand.TakeOut(hand.StackSize);
         if (input.Itemstack == null) input.Itemstack = taken;
         else input.Itemstack.StackSize += taken.StackSize;
@@ -158,31 +163,24 @@ internal static class Machine
         return true;
     }
 
-    public static bool Fitted(BlockEntity machine, ItemSlot slot)
+    protected bool Fitted(ItemSlot slot)
     {
         slot.TakeOut(1);
         slot.MarkDirty();
-        machine.MarkDirty(true);
+        MarkDirty(true);
         return true;
     }
 
-    // Each whole unit of progress is one pass while there is input; the rest carries over.
-    public static float Work(BlockEntityContainer machine, float progress, Action completePass)
+    protected void Pass()
     {
-        for (; progress >= 1f && !machine.Inventory[0].Empty; progress -= 1f) completePass();
-        return machine.Inventory[0].Empty ? 0f : progress;
-    }
-
-    public static void Pass(BlockEntityContainer machine)
-    {
-        ItemSlot input = machine.Inventory[0], output = machine.Inventory[1];
+        ItemSlot input = Inventory[0], output = Inventory[1];
         ItemStack piece = input.TakeOut(1);
         if (piece == null) return;
         if (output.Itemstack == null) output.Itemstack = piece;
         else output.Itemstack.StackSize += piece.StackSize;
         input.MarkDirty();
         output.MarkDirty();
-        machine.MarkDirty();
+        MarkDirty();
     }
 
     // The block's drops and one item of each fitted part.
