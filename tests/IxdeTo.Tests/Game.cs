@@ -19,7 +19,6 @@ public static class Game
         var game = new GameStarter(DataPath, Assembly.Load("OtherMods"), typeof(IxdeToModSystem).Assembly);
         var assets = (AssetManager)game.ServerApi.Assets;
         assets.Texts["game:config/traits.json"] = """[{ "Code": "bowyer", "Type": "Positive" }]""";
-        assets.Texts["lhbalancesync:config/compactbook.json"] = """{ "VariantRules": [{ "Groups": ["color"], "Codes": ["wool-*"] }] }""";
         StationsTests.AddGameTypes(assets);
         MachinePartsTests.AddTypes(assets);
         DecoStationsTests.AddTypes(assets);

@@ -6,7 +6,7 @@ using Vintagestory.GameContent;
 
 namespace IxdeTo.Tests;
 
-// Wool colours fold by the config rule (Game.cs), nine flags by the stack count; one thin wool,
+// Wool colours fold by the shipped config rule, nine flags by the stack count; one thin wool,
 // eight ropes (not more than 8) and a mod item stay apart.
 public class HandbookTests
 {

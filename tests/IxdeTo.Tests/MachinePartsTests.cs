@@ -156,7 +156,7 @@ public class MachinePartsTests
     {
         var owner = NewPlayer("Owner");
         var helve = (BEHelveHammer)Place("game:helvehammerbase", NewPos(), owner);
-        var toggle = Place("game:stationpart", NewPos(), owner);
+        var toggle = Place("game:toggle", NewPos(), owner);
         helve.mptoggle = new BEBehaviorMPToggle(toggle);
         Station(toggle).WearBy(1020);
         Station(helve).WearBy(4);

@@ -21,6 +21,10 @@ public class SchematicsTests
         assets.Texts["game:itemtypes/paper.json"] = """{ "code": "paper", "variantgroups": [{ "code": "type", "states": ["parchment"] }] }""";
         assets.Texts["game:itemtypes/inkandquill.json"] = """{ "code": "inkandquill" }""";
         assets.Texts["game:blocktypes/sail.json"] = """{ "code": "sail" }""";
+        assets.Texts["game:shapes/block/clutter/drafting-table-stuff.json"] = """
+            { "elements": [{ "name": "origin", "from": [0, 0, 0], "to": [16, 16, 16], "children": [
+                { "name": "table", "from": [0, 15, 14], "to": [16, 16, 22], "rotationOrigin": [0, 15, 14], "rotationX": -90 }] }] }
+            """;
         assets.Texts["maltiezfirearms:itemtypes/schematic.json"] = """{ "code": "schematic", "variantgroups": [{ "code": "type", "states": ["flintlock"] }] }""";
         assets.Texts["game:itemtypes/lootrandomizer.json"] = """
             { "code": "lootrandomizer", "class": "ItemStackRandomizer", "attributes": { "stacks": [

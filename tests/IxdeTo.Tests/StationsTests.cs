@@ -26,7 +26,7 @@ public class StationsTests
             ("blocktypes/wood/mechanics/helvehammerbase", """{ "code": "helvehammerbase", "class": "BlockHelveHammer", "entityClass": "BEHelveHammer" }"""),
             ("blocktypes/stone/quern", """{ "code": "quern", "class": "BlockQuern", "entityClass": "BlockEntityQuern", "variantgroups": [{ "code": "rock", "states": ["granite"] }] }"""),
             ("blocktypes/wood/mechanics/pulverizerframe", """{ "code": "pulverizerframe", "class": "BlockPulverizer", "entityClass": "BEPulverizer", "entityBehaviors": [{ "name": "BEBehaviorMPPulverizer" }] }"""),
-            ("blocktypes/test/stationpart", """{ "code": "stationpart", "entityClass": "BlockEntity", "behaviors": [{ "name": "IxdeToOwnedStation", "properties": { "station": "helvehammer", "part": true } }], "entityBehaviors": [{ "name": "IxdeToOwnedStation" }] }"""),
+            ("blocktypes/wood/mechanics/toggle", """{ "code": "toggle", "entityClass": "BlockEntity" }"""),
             ("itemtypes/tool/hammer", """{ "code": "hammer", "tool": "hammer", "durability": 400, "variantgroups": [{ "code": "metal", "states": ["copper"] }] }"""),
             ("itemtypes/tool/helvehammer", """{ "code": "helvehammer", "variantgroups": [{ "code": "metal", "states": ["copper", "iron"] }] }"""),
             ("itemtypes/resource/ingot", """{ "code": "ingot", "variantgroups": [{ "code": "metal", "states": ["copper", "iron"] }] }"""),
@@ -122,6 +122,9 @@ public class StationsTests
         Assert.Equal([L("station-owner", "Owner"), L("station-durability", 1024, 1024),
             L("station-nonowner-wear")], Info(quern, NewPlayer("Visitor")));
         Assert.Equal(2, Info(quern, owner).Length);
+        // The client shows the durability of the server's final type.
+        OnClient(quern.Pos);
+        Assert.Contains(L("station-durability", 1024, 1024), Client.World.BlockAccessor.GetBlock(quern.Pos).GetPlacedBlockInfo(Client.World, quern.Pos, NewClientPlayer()));
 
         // A barrel, a liquid container, shows it through the block rather than its block entity.
         Assert.Equal([L("station-owner", "Owner"), L("station-durability", 64, 64)], Info(Place("game:barrel", NewPos(), owner), owner));
@@ -380,7 +383,7 @@ public class StationsTests
         var part = NewPos();
         Broken(Place("game:barrel", barrel, NewPlayer("Owner")));
         Place("game:quern-granite", quern);
-        Place("game:stationpart", part);
+        Place("game:toggle", part);
         var player = NewClientPlayer();
         var hammer = player.Entity.RightHandItemSlot = new DummySlot(Game.Stack(Client.World, "game:hammer-copper"));
         var kit = player.Entity.LeftHandItemSlot = new DummySlot(Game.Stack(Client.World, "lhbalancesync:repairkit-mason"));

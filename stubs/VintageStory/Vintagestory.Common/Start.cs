@@ -407,7 +407,7 @@ public class GameStarter : IDisposable
         var client = Load(ClientApi);
         client.ForEach(system => system.Start(ClientApi));
         client.ForEach(system => system.StartClientSide(ClientApi));
-        LoadAssets(ClientApi, client, loadAssets);
+        LoadAssets(ClientApi, client, loadAssets, ServerApi.World);
         ClientApi.ClientEvent.TriggerBlockTexturesLoaded();
 
         ServerPlayer = new ServerPlayer(ServerApi.Server, "player-1", "Player", 1);
@@ -424,10 +424,16 @@ public class GameStarter : IDisposable
         foreach (ModSystem system in ServerApi.ModLoader.Systems.Concat(ClientApi.ModLoader.Systems)) system.Dispose();
     }
 
-    private static void LoadAssets(ICoreAPI api, List<ModSystem> systems, Action<IWorldAccessor> loadAssets)
+    // The client's types take the durability of the server's final types (server), as the game sends them.
+    private static void LoadAssets(ICoreAPI api, List<ModSystem> systems, Action<IWorldAccessor> loadAssets, IWorldAccessor server = null)
     {
         loadAssets?.Invoke(api.World);
         TypeLoader.Load((CoreAPIBase)api, (AssetManager)api.Assets);
+        if (server != null)
+        {
+            foreach (Block block in api.World.Blocks) block.Durability = server.GetBlock(block.Code)?.Durability ?? block.Durability;
+            foreach (Item item in api.World.Items) item.Durability = server.GetItem(item.Code)?.Durability ?? item.Durability;
+        }
         for (int i = 0; i < api.World.Blocks.Count; i++) api.World.Blocks[i].Id = i;
         for (int i = 0; i < api.World.Items.Count; i++) api.World.Items[i].Id = i + 1;
         foreach (GridRecipe recipe in api.World.GridRecipes.Where(recipe => recipe.ResolvedIngredients == null)) recipe.ResolveIngredients(api.World);
