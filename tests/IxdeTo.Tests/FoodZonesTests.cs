@@ -89,7 +89,7 @@ public class FoodZonesTests
             world.GridRecipes.Add(recipe);
         }
         var game = world.Api.ModLoader.GetModSystem<RecipeRegistrySystem>();
-        game.BarrelRecipes.Add(new BarrelRecipe { Code = "zones:wine", Ingredients = [new() { Code = juice.Code }], Output = new() { Code = wine.Code, ResolvedItemStack = new(wine) } });
+        game.BarrelRecipes.Add(new BarrelRecipe { Code = "zones:wine", Ingredients = [new() { Code = juice.Code }], Output = new() { Code = wine.Code, ResolvedItemstack = new(wine) } });
         game.CookingRecipes.Add(new CookingRecipe { Code = "zones:stew", Ingredients = [P(cooked), P(juice)], CooksInto = Into(stew) });
         game.CookingRecipes.Add(new CookingRecipe { Code = "zones:porridge", Ingredients = [P(grain)], CooksInto = Into(porridge) });
         game.CookingRecipes.Add(new CookingRecipe { Code = "zones:meatstew", Ingredients = [P(stew)] });

@@ -97,7 +97,7 @@ public class StationsTests
     internal static bool Craft(BlockEntityBarrel barrel)
     {
         barrel.Inventory[0].Itemstack = Stack("game:firewood", 2);
-        var recipe = new BarrelRecipe { Ingredients = [new() { Code = new AssetLocation("game:firewood"), StackSize = 2 }], Output = new() { ResolvedItemStack = Stack("game:stone-granite") } };
+        var recipe = new BarrelRecipe { Ingredients = [new() { Code = new AssetLocation("game:firewood"), StackSize = 2 }], Output = new() { ResolvedItemstack = Stack("game:stone-granite") } };
         return recipe.TryCraftNow(Server, 0, [barrel.Inventory[0], barrel.Inventory[1]]);
     }
 

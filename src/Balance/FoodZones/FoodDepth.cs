@@ -105,7 +105,7 @@ public class FoodDepth
     {
         foreach (var r in Registry("Vintagestory.GameContent.RecipeRegistrySystem", "BarrelRecipes"))
         {
-            var o = Code(Get(Get(r, "Output"), "ResolvedItemStack") as ItemStack); if (o is null) continue;
+            var o = Code(Get(Get(r, "Output"), "ResolvedItemstack") as ItemStack); if (o is null) continue;
             Routes.Add(new(o, Barrel, ((IEnumerable)Get(r, "Ingredients") ?? Array.Empty<object>()).Cast<object>()
                 .Select(i => new Slot(Match(i), 1, 1)).ToList(), Get(r, "Code")?.ToString() ?? ""));
         }

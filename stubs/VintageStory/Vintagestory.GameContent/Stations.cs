@@ -100,12 +100,8 @@ public class BarrelRecipeIngredient : JsonItemStack
 {
 }
 
-public class BarrelOutputStack
+public class BarrelOutputStack : JsonItemStack
 {
-    public AssetLocation Code;
-    public EnumItemClass Type;
-    public int StackSize = 1;
-    public ItemStack ResolvedItemStack;
 }
 
 public class BarrelRecipe
@@ -119,7 +115,7 @@ public class BarrelRecipe
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryCraftNow(ICoreAPI api, double nowSealedHours, ItemSlot[] inputSlots)
     {
-        if (inputSlots == null || inputSlots.Length == 0 || Output?.ResolvedItemStack == null) return false;
+        if (inputSlots == null || inputSlots.Length == 0 || Output?.ResolvedItemstack == null) return false;
         var takes = new List<(ItemSlot Slot, int Quantity)>();
         foreach (var ingredient in Ingredients)
         {
@@ -135,7 +131,7 @@ public class BarrelRecipe
             slot.TakeOut(quantity);
             slot.MarkDirty();
         }
-        inputSlots[0].Itemstack = Output.ResolvedItemStack.Clone();
+        inputSlots[0].Itemstack = Output.ResolvedItemstack.Clone();
         inputSlots[0].MarkDirty();
         return true;
     }
