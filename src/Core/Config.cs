@@ -4,6 +4,7 @@
  * current field. A failure to write is logged as a warning and does not stop loading.
  */
 using System.Collections.Generic;
+using Newtonsoft.Json;
 using Vintagestory.API.Common;
 
 namespace IxdeTo.Core;
@@ -14,9 +15,10 @@ public class Config
 
     public bool DisableVanillaClasses = true;
     /// <summary>
-    /// Default mapping from one trait code to another. Entries in the file replace these defaults
-    /// through deserialisation.
+    /// Default mapping from one trait code to another. The file's entries replace these defaults as
+    /// a whole, so an entry removed from the file stays removed.
     /// </summary>
+    [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
     public Dictionary<string, string> TraitRemap = new()
     {
         { "bowyer", "hunter" },

@@ -21,6 +21,8 @@ public class FoodSteps
     /// so modifying a returned one changes the tree for every later query.
     /// </summary>
     private readonly Dictionary<string, Dictionary<string, double>> memo = new();
+    // Codes on the current path that a cycle ran back into, in the order they were reached.
+    private readonly List<string> cycleHits = new();
 
     public FoodSteps(
         Dictionary<string, (double, string[])> nodes,
@@ -61,8 +63,11 @@ public class FoodSteps
         // contributes nothing and is not cached, so the walk stops there.
         if (!visiting.Add(code))
         {
+            this.cycleHits.Add(code);
             return result;
         }
+
+        var hitsBefore = this.cycleHits.Count;
 
         // The result is keyed by code, so an ancestor reached along several branches counts once.
         // A (2) made of B (1) and C (1), both made of D (0.5), gives {A, B, C, D} and a tree of
@@ -77,9 +82,11 @@ public class FoodSteps
         }
 
         // Leaving the path lets a sibling branch reach this code again without it being mistaken
-        // for a cycle.
+        // for a cycle. A tree that ran into a cycle through a code still above it misses part of
+        // that cycle, so it is not cached.
         visiting.Remove(code);
-        return this.memo[code] = result;
+        this.cycleHits.RemoveAll(hit => hit == code);
+        return this.cycleHits.Count > hitsBefore ? result : this.memo[code] = result;
     }
 
     public void AddSteps(string code, Dictionary<string, double> into)

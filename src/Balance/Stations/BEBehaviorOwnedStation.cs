@@ -134,7 +134,7 @@ public class BEBehaviorOwnedStation : BlockEntityBehavior
     public bool NeedsRepair => Broken
         || Durability < MaxDurability
         || InstalledParts.Any(part => PartDurability(part.Key) < MaxDurability)
-        || LinkedParts.Any(part => part.Durability < MaxDurability);
+        || LinkedParts.Any(part => part.Durability < part.MaxDurability);
 
     /// <summary>
     /// A key with no recorded value counts as full. Recorded values are measured against the
