@@ -164,31 +164,31 @@ public class FoodDepth
             // Every property of this collectible gives a one-input route that shares this single
             // slot, with the input code as its source.
             var one = new List<Slot> { new(new() { input }, 1, 1) };
-            void dh(string? output, string kind)
+            void AddRoute(string? output, string kind)
             {
                 // A result equal to the input would give a self-loop, so it is skipped.
                 if (output is not null && output != input) Routes.Add(new(output, kind, one, input));
             }
-            dh(Code(c.CombustibleProps?.SmeltedStack?.ResolvedItemstack), Fire);
-            dh(Code(c.GrindingProps?.GroundStack?.ResolvedItemstack), Quern);
-            dh(Code(c.CrushingProps?.CrushedStack?.ResolvedItemstack), Pulverizer);
+            AddRoute(Code(c.CombustibleProps?.SmeltedStack?.ResolvedItemstack), Fire);
+            AddRoute(Code(c.GrindingProps?.GroundStack?.ResolvedItemstack), Quern);
+            AddRoute(Code(c.CrushingProps?.CrushedStack?.ResolvedItemstack), Pulverizer);
             foreach (var p in c.TransitionableProps ?? Array.Empty<TransitionableProperties>())
-                if (p.Type != EnumTransitionType.Perish) dh(Code(p.TransitionedStack?.ResolvedItemstack), Time);
+                if (p.Type != EnumTransitionType.Perish) AddRoute(Code(p.TransitionedStack?.ResolvedItemstack), Time);
 
             var a = c.Attributes;
             if (a is not null)
             {
                 var bake = a["bakingProperties"];
                 // A result code without a domain is placed in this collectible's domain.
-                if (bake.Exists) { var r = bake["resultCode"].AsString(null); if (r is not null) dh((r.Contains(':') ? new AssetLocation(r) : new AssetLocation(c.Code.Domain, r)).ToString(), Oven); }
+                if (bake.Exists) { var r = bake["resultCode"].AsString(null); if (r is not null) AddRoute((r.Contains(':') ? new AssetLocation(r) : new AssetLocation(c.Code.Domain, r)).ToString(), Oven); }
                 var pressedCode = a["juiceableProperties"]["pressedStack"]["code"].AsString(null);
                 // Pressed and liquid codes are parsed as written, so a bare code takes
                 // AssetLocation's default domain.
-                if (pressedCode is not null) dh(new AssetLocation(pressedCode).ToString(), Press);
+                if (pressedCode is not null) AddRoute(new AssetLocation(pressedCode).ToString(), Press);
                 var liquidCode = a["juiceableProperties"]["liquidStack"]["code"].AsString(null);
-                if (liquidCode is not null) dh(new AssetLocation(liquidCode).ToString(), Press);
+                if (liquidCode is not null) AddRoute(new AssetLocation(liquidCode).ToString(), Press);
                 var distilled = a["distillationProps"]["distilledStack"]["code"].AsString(null);
-                if (distilled is not null) dh((distilled.Contains(':') ? new AssetLocation(distilled) : new AssetLocation(c.Code.Domain, distilled)).ToString(), Distill);
+                if (distilled is not null) AddRoute((distilled.Contains(':') ? new AssetLocation(distilled) : new AssetLocation(c.Code.Domain, distilled)).ToString(), Distill);
             }
         }
     }
@@ -323,9 +323,9 @@ public class FoodDepth
         // A missing system or member adds a problem entry and yields nothing, so collection goes
         // on with the other sources.
         var system = api.ModLoader.GetModSystem(systemType); if (system is null) { Problems.Add("нет системы " + systemType); return Array.Empty<object>(); }
-        if (Get(system, field) is not IEnumerable raw) { Problems.Add("нет " + systemType + "." + field); return Array.Empty<object>(); }
+        if (Get(system, field) is not IEnumerable entries) { Problems.Add("нет " + systemType + "." + field); return Array.Empty<object>(); }
         // Entries without a bool Enabled are kept; only an explicit false drops them.
-        return raw.Cast<object>().Where(r => Get(r, "Enabled") is not bool b || b).ToList();
+        return entries.Cast<object>().Where(r => Get(r, "Enabled") is not bool b || b).ToList();
     }
 
     private Dictionary<string, List<CollectibleObject>> byDomain = new();

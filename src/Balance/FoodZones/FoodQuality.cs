@@ -95,27 +95,27 @@ public static class FoodQuality
         return new FoodVerdict(score >= FoodZoneSystem.ConfigFor(world).GoodScore, score, "глубина блюда");
     }
 
-    private static string MealKind(FoodSteps depth, ItemStack? meal)
+    private static string MealKind(FoodSteps steps, ItemStack? meal)
     {
         if (meal?.Collectible is BlockPie)
         {
-            return "oven";
+            return FoodDepth.Oven;
         }
 
-        return depth.MealKind(meal?.Attributes?.GetString("recipeCode"));
+        return steps.MealKind(meal?.Attributes?.GetString("recipeCode"));
     }
 
     // Порция: сам код и всё, из чего стек сделан (атрибут madeWith).
-    private static void AddPortion(FoodSteps depth, ItemStack stack, Dictionary<string, double> steps)
+    private static void AddPortion(FoodSteps steps, ItemStack stack, Dictionary<string, double> portion)
     {
-        depth.AddSteps(stack.Collectible.Code.ToString(), steps);
+        steps.AddSteps(stack.Collectible.Code.ToString(), portion);
         if (stack.Attributes?["madeWith"] is StringArrayAttribute madeWith && madeWith.value != null)
         {
             foreach (var code in madeWith.value)
             {
                 if (!string.IsNullOrEmpty(code))
                 {
-                    depth.AddSteps(code, steps);
+                    steps.AddSteps(code, portion);
                 }
             }
         }

@@ -41,7 +41,7 @@ public class FoodSteps
 
     // Посуда рецепта; у неизвестного рецепта — горшок
     public string MealKind(string? recipeCode) =>
-        recipeCode != null && this.mealKinds.TryGetValue(recipeCode, out var kind) ? kind : "cookingpot";
+        recipeCode != null && this.mealKinds.TryGetValue(recipeCode, out var kind) ? kind : FoodDepth.CookingPot;
 
     public Dictionary<string, double> Steps(string code) => this.Steps(code, null);
 

@@ -32,12 +32,12 @@ public static class FoodZonePatches
         /// Always targets the core tryEatStop, and adds the expanded-food OnHeldInteractStop only
         /// when that type resolves at runtime.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        private static IEnumerable<MethodBase> TargetMethods()
         {
             yield return AccessTools.Method(typeof(CollectibleObject), nameof(CollectibleObject.tryEatStop));
             var expanded = AccessTools.TypeByName("ACulinaryArtillery.ItemExpandedFood");
-            var mixed = expanded == null ? null : AccessTools.DeclaredMethod(expanded, "OnHeldInteractStop");
-            if (mixed != null) yield return mixed;
+            var interactStop = expanded == null ? null : AccessTools.DeclaredMethod(expanded, "OnHeldInteractStop");
+            if (interactStop != null) yield return interactStop;
         }
 
         [HarmonyPrefix, HarmonyPriority(Priority.First)]
@@ -77,7 +77,7 @@ public static class FoodZonePatches
         /// Counts as food if it has nutrition properties or carries an expandedSats attribute.
         /// </summary>
         private static bool IsFood(EntityAgent eater, ItemStack stack) =>
-            stack.Collectible.GetNutritionProperties(eater.World, stack, eater as Entity) != null
+            stack.Collectible.GetNutritionProperties(eater.World, stack, eater) != null
             || stack.Attributes?.HasAttribute("expandedSats") == true;
     }
 
@@ -266,7 +266,7 @@ public static class FoodZonePatches
         private static MethodBase TargetMethod() => Target();
 
         [HarmonyPrefix]
-        public static bool Prefix(Vintagestory.API.Common.Entities.EntityBehavior __instance, ref float amount)
+        public static bool Prefix(EntityBehavior __instance, ref float amount)
         {
             if (!FoodZoneSystem.Active || amount <= 0f) return true;
             if (__instance.entity is not EntityPlayer || __instance.entity.World.Side != EnumAppSide.Server) return true;

@@ -186,8 +186,8 @@ public static class FoodZoneTooltip
 				EntityPlayer actor = (world.Api as ICoreClientAPI)?.World.Player?.Entity;
 				List<string> lines = FoodZoneTooltip.Describe(world, inSlot, actor);
 				// Жидкостям и контейнерам с ними пустые строки питательности ни к чему.
-				CollectibleObject licensed = inSlot?.Itemstack?.Collectible;
-				if (licensed is BlockLiquidContainerBase || FoodQuality.IsLiquid(licensed))
+				CollectibleObject collectible = inSlot?.Itemstack?.Collectible;
+				if (collectible is BlockLiquidContainerBase || FoodQuality.IsLiquid(collectible))
 					FoodZoneTooltip.HideEmptyNutrition(dsc);
 				// Starts the zone lines on a new line when the description does not already end
 				// with one.

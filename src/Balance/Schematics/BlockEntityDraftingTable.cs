@@ -50,8 +50,8 @@ namespace IxdeTo.Balance.Schematics
         public const int CellCount = Width * Height;
 
         /// <summary>
-        /// Grid origin on the table element in 1/16-block units; CellBoxes repeats 1 and 3 as
-        /// literals, so the drawn cells and the clickable boxes only line up while both agree.
+        /// Grid origin on the table element in 1/16-block units, shared by the drawn cells and
+        /// the clickable boxes of CellBoxes.
         /// </summary>
         private const int SheetX = 1;
         private const int SheetY = 3;
@@ -202,11 +202,11 @@ namespace IxdeTo.Balance.Schematics
             var tier = SchematicCatalog.Tier(settings);
             if (tier == null) return;
 
-            var durability = _schematic.Collectible;
+            var collectible = _schematic.Collectible;
             string mode;
             // Any lost durability means repair; only a schematic at full durability can be copied,
             // and never a copy or a secret one.
-            if (durability.GetRemainingDurability(_schematic) < durability.GetMaxDurability(_schematic))
+            if (collectible.GetRemainingDurability(_schematic) < collectible.GetMaxDurability(_schematic))
             {
                 mode = ModeRepair;
             }
@@ -239,7 +239,7 @@ namespace IxdeTo.Balance.Schematics
             _blots = 0;
             _allowedBlots = tier.Blots;
             _sway = tier.Sway;
-            _pattern = SchematicPattern.Generate(durability.Code.ToString(), cells, Width, Height);
+            _pattern = SchematicPattern.Generate(collectible.Code.ToString(), cells, Width, Height);
             _cells = new byte[CellCount];
             MarkDirty(true);
         }
@@ -288,15 +288,15 @@ namespace IxdeTo.Balance.Schematics
         /// </summary>
         private bool WearOnFail()
         {
-            var durability = _schematic.Collectible;
-            var damage = Math.Max(1, (int)Math.Ceiling(durability.GetMaxDurability(_schematic) * SchematicCatalog.Config.FailWear));
-            var left = durability.GetRemainingDurability(_schematic) - damage;
+            var collectible = _schematic.Collectible;
+            var damage = Math.Max(1, (int)Math.Ceiling(collectible.GetMaxDurability(_schematic) * SchematicCatalog.Config.FailWear));
+            var left = collectible.GetRemainingDurability(_schematic) - damage;
             if (left <= 0)
             {
                 _schematic = null;
                 return true;
             }
-            durability.SetDurability(_schematic, left);
+            collectible.SetDurability(_schematic, left);
             return false;
         }
 
@@ -337,7 +337,7 @@ namespace IxdeTo.Balance.Schematics
             else
             {
                 var copy = _schematic.Clone();
-                copy.Attributes.SetBool("lhSchematicCopy", true);
+                copy.Attributes.SetBool(SchematicCatalog.CopyAttr, true);
                 copy.Attributes.RemoveAttribute("durability");
                 Give(player, copy);
                 Notify(player, "schematic-copied");
@@ -439,7 +439,7 @@ namespace IxdeTo.Balance.Schematics
 
                 Cuboidf Box(int x, int y)
                 {
-                    var p = Mat4f.MulWithVec4(matrix, (1 + x + 0.5f) / 16f, (3 + y + 0.5f) / 16f, 1.0275f / 16f, 1f);
+                    var p = Mat4f.MulWithVec4(matrix, (SheetX + x + 0.5f) / 16f, (SheetY + y + 0.5f) / 16f, 1.0275f / 16f, 1f);
                     var half = 0.45f / 16f;
                     return new Cuboidf(p[0] - half, p[1] - half, p[2] - half, p[0] + half, p[1] + half, p[2] + half)
                         .RotatedCopy(0, rotateY, 0, center);

@@ -100,8 +100,8 @@ namespace IxdeTo.Balance.Schematics
             }
 
             // Merchants get their sway scaled by MerchantSwayMul.
-            var merchant = MerchantPouch.IsMerchant(player.Entity) ? SchematicCatalog.Config.MerchantSwayMul : 1f;
-            return table.Sway * merchant;
+            var swayMul = MerchantPouch.IsMerchant(player.Entity) ? SchematicCatalog.Config.MerchantSwayMul : 1f;
+            return table.Sway * swayMul;
         }
 
         public override void Dispose()

@@ -33,20 +33,20 @@ public static class SchematicWear {
         }
         int recipes = 0;
         foreach (GridRecipe recipe in api.World.GridRecipes) {
-            bool cost = recipe.Name?.Domain == "lhbalancesync";
+            bool ownRecipe = recipe.Name?.Domain == "lhbalancesync";
             // Only resolved ingredients are seen, so this must run after recipes resolve; a recipe
             // without them is left unchanged.
             foreach (CraftingRecipeIngredient? ingredient in recipe.ResolvedIngredients ?? System.Array.Empty<CraftingRecipeIngredient>()) {
                 if (ingredient?.ResolvedItemStack == null || SchematicCatalog.Find(ingredient.ResolvedItemStack.Collectible) == null) continue;
                 // В своих рецептах износ — по стоимости из рецепта (не меньше 1), в чужих — 1.
-                int cost1 = cost ? System.Math.Max(1, ingredient.ToolDurabilityCost) : 1;
+                int cost = ownRecipe ? System.Math.Max(1, ingredient.ToolDurabilityCost) : 1;
                 // With Consume false and a negative DurabilityChange, the schematic is not used up
-                // and loses cost1 durability instead; an own recipe with ToolDurabilityCost 0
+                // and loses cost durability instead; an own recipe with ToolDurabilityCost 0
                 // still costs 1.
                 ingredient.IsTool = false;
                 ingredient.Consume = false;
-                ingredient.DurabilityChange = -cost1;
-                ingredient.ToolDurabilityCost = cost1;
+                ingredient.DurabilityChange = -cost;
+                ingredient.ToolDurabilityCost = cost;
                 ingredient.Break = false;
                 ingredient.ReturnedStack = null;
                 // This counts ingredients, so a recipe with two schematics adds 2.
