@@ -32,12 +32,12 @@ public static class AnvilPatches
         // True when the player is not sneaking and the held item is not a hammer, an empty hand
         // included. Only then is a broken anvil still usable, so sneaking at it or hammering it is
         // refused.
-        bool smithing = !byPlayer.Entity.Controls.ShiftKey
+        bool plainUse = !byPlayer.Entity.Controls.ShiftKey
             && slot.Itemstack?.Collectible.GetTool(slot) != EnumTool.Hammer;
 
         var station = StationRules.Get(world, blockSel.Position);
 
-        if (!StationRules.AllowInteract(station, byPlayer, allowedWhenBroken: smithing))
+        if (!StationRules.AllowInteract(station, byPlayer, allowedWhenBroken: plainUse))
         {
             __result = false;
             return false;

@@ -55,7 +55,7 @@ public class BEBehaviorOwnedStation : BlockEntityBehavior
     private float _durabilityMul = 1f;
 
     // Remaining durability of installed parts, by part key.
-    private readonly Dictionary<string, float> _parts = new();
+    private readonly Dictionary<string, float> _partDurability = new();
 
     // Set when the saved data had no durability entry; untracked decorative stations
     // are broken in Initialize.
@@ -141,7 +141,7 @@ public class BEBehaviorOwnedStation : BlockEntityBehavior
     /// station's MaxDurability.
     /// </summary>
     public float PartDurability(string key)
-        => _parts.TryGetValue(key, out var value) ? value : MaxDurability;
+        => _partDurability.TryGetValue(key, out var value) ? value : MaxDurability;
 
     public BEBehaviorOwnedStation(BlockEntity blockentity) : base(blockentity)
     {
@@ -235,7 +235,7 @@ public class BEBehaviorOwnedStation : BlockEntityBehavior
         // Only a station at full multiplier tags its dropped stack as certified, and only for
         // collectibles that the catalog says need certification.
         if (Certified && SchematicCatalog.NeedsCertification(stack.Collectible))
-            stack.Attributes.SetBool("lhbalancesync:certified", true);
+            stack.Attributes.SetBool(SchematicCatalog.CertifiedAttr, true);
     }
 
     // True when the player may work the station. Claims unowned stations, and refuses
@@ -323,7 +323,7 @@ public class BEBehaviorOwnedStation : BlockEntityBehavior
         // A stack with tracked durability keeps its remaining value. A null or untracked stack
         // installs at full MaxDurability. Installing again under the same key overwrites the old
         // value.
-        _parts[key] = stack?.Collectible.GetMaxDurability(stack) > 1
+        _partDurability[key] = stack?.Collectible.GetMaxDurability(stack) > 1
             ? stack.Collectible.GetRemainingDurability(stack)
             : MaxDurability;
         Blockentity.MarkDirty();
@@ -358,7 +358,7 @@ public class BEBehaviorOwnedStation : BlockEntityBehavior
         // Starts from Durability, not _durability, so an unset -1 wears down from full.
         _durability = Math.Max(0f, Durability - amount);
         foreach (var part in InstalledParts.ToList())
-            _parts[part.Key] = Math.Max(0f, PartDurability(part.Key) - amount);
+            _partDurability[part.Key] = Math.Max(0f, PartDurability(part.Key) - amount);
         // Each linked part wears through its own WearBy, which checks that part's own Active and
         // Broken state and can break it as well.
         foreach (var part in LinkedParts.ToList())
@@ -387,7 +387,7 @@ public class BEBehaviorOwnedStation : BlockEntityBehavior
         // unlocks the input.
         _durability = Math.Min(MaxDurability, Durability + amount);
         foreach (var part in InstalledParts.ToList())
-            _parts[part.Key] = Math.Min(MaxDurability, PartDurability(part.Key) + amount);
+            _partDurability[part.Key] = Math.Min(MaxDurability, PartDurability(part.Key) + amount);
         foreach (var part in LinkedParts.ToList())
             part.Repair(amount);
         Broken = false;
@@ -459,7 +459,7 @@ public class BEBehaviorOwnedStation : BlockEntityBehavior
 
         // Parts are saved in a nested tree, one float per part key.
         var parts = new TreeAttribute();
-        foreach (var (key, value) in _parts)
+        foreach (var (key, value) in _partDurability)
             parts.SetFloat(key, value);
         tree["lhbalancesync:parts"] = parts;
     }
@@ -483,11 +483,11 @@ public class BEBehaviorOwnedStation : BlockEntityBehavior
 
         // Cleared first so parts missing from the new data don't stay behind; entries that aren't
         // floats are skipped.
-        _parts.Clear();
+        _partDurability.Clear();
         if (tree["lhbalancesync:parts"] is ITreeAttribute parts)
             foreach (var (key, attribute) in parts)
                 if (attribute is FloatAttribute value)
-                    _parts[key] = value.value;
+                    _partDurability[key] = value.value;
 
         // Applied again after every load or sync, so the inventory lock always matches the Broken
         // value just read.

@@ -69,7 +69,7 @@ public class BlockBehaviorFusedPart : BlockBehavior
         handling = EnumHandling.PreventDefault;
         // Falls back to the block itself when no north variant exists; otherwise every rotation
         // drops the same north-facing block.
-        var item = world.GetBlock(block.CodeWithVariant("side", "north")) ?? block;
-        return new[] { new ItemStack(item, 1) };
+        var dropBlock = world.GetBlock(block.CodeWithVariant("side", "north")) ?? block;
+        return new[] { new ItemStack(dropBlock, 1) };
     }
 }

@@ -286,12 +286,12 @@ public class BlockBehaviorOwnedStation(Block block) : BlockBehavior(block)
     private ItemStack[] BrokenDrops(IWorldAccessor world, float dropChanceMultiplier)
     {
         // No settings, or an empty BrokenDrop, means the station leaves nothing.
-        var station = StationRules.Settings(StationType);
-        if (string.IsNullOrEmpty(station?.BrokenDrop))
+        var settings = StationRules.Settings(StationType);
+        if (string.IsNullOrEmpty(settings?.BrokenDrop))
         {
             return [];
         }
-        var brokenDrop = station.BrokenDrop;
+        var brokenDrop = settings.BrokenDrop;
         foreach (var (key, value) in block.Variant)
         {
             // Example: BrokenDrop "game:scrap-{rock}" with variant rock=granite becomes
@@ -301,7 +301,7 @@ public class BlockBehaviorOwnedStation(Block block) : BlockBehavior(block)
         var location = new AssetLocation(brokenDrop);
         // Example: BrokenDropQuantity 4 with multiplier 0.6 gives Math.Round(2.4) = 2; with 0.1 it
         // gives 0 and nothing drops.
-        var quantity = (int)Math.Round(station.BrokenDropQuantity * dropChanceMultiplier);
+        var quantity = (int)Math.Round(settings.BrokenDropQuantity * dropChanceMultiplier);
         // Items are looked up before blocks, so an item wins when both share the code.
         var output = world.GetItem(location) ?? (CollectibleObject?)world.GetBlock(location);
         if (output == null || quantity <= 0)

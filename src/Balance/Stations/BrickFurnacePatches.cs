@@ -135,11 +135,11 @@ public static class BrickFurnacePatches
 
             // Drops the north-facing variant, falling back to the broken block itself when that
             // variant does not exist.
-            var side = world.GetBlock(block.CodeWithVariant("side", "north")) ?? block;
-            var itemStack = new ItemStack(side);
+            var dropBlock = world.GetBlock(block.CodeWithVariant("side", "north")) ?? block;
+            var itemStack = new ItemStack(dropBlock);
 
             // Rounded up, so 12.3 remaining gives 13.
-            side.SetDurability(itemStack, (int)Math.Ceiling(durability));
+            dropBlock.SetDurability(itemStack, (int)Math.Ceiling(durability));
             world.SpawnItemEntity(itemStack, at.ToVec3d().Add(0.5, 0.25, 0.5));
         }
     }

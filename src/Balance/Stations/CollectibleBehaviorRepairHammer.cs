@@ -44,8 +44,8 @@ public class CollectibleBehaviorRepairHammer(CollectibleObject collObj) : Collec
         {
             return false;
         }
-        var carried = entityPlayer.RightHandItemSlot?.Itemstack?.Collectible.HasBehavior<CollectibleBehaviorRepairHammer>() == true;
-        return carried && Kit(entityPlayer) != null;
+        var holdsHammer = entityPlayer.RightHandItemSlot?.Itemstack?.Collectible.HasBehavior<CollectibleBehaviorRepairHammer>() == true;
+        return holdsHammer && Kit(entityPlayer) != null;
     }
 
     public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection? blockSel,

@@ -1,4 +1,5 @@
 using HarmonyLib;
+using IxdeTo.Balance.Schematics;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 
@@ -75,11 +76,11 @@ public static class DecoStations
                 output.Attributes[DurabilityAttr] = input.Attributes[DurabilityAttr].Clone();
             }
             // The certified flag passes on only when the input has it set.
-            if (!input.Attributes.GetBool("lhbalancesync:certified"))
+            if (!input.Attributes.GetBool(SchematicCatalog.CertifiedAttr))
             {
                 break;
             }
-            output.Attributes.SetBool("lhbalancesync:certified", true);
+            output.Attributes.SetBool(SchematicCatalog.CertifiedAttr, true);
             break;
         }
         // Set even when no station input was found, so IsUntracked no longer matches this output.

@@ -32,13 +32,13 @@ public static class FruitPressPatches
         var station = __instance.GetBehavior<BEBehaviorOwnedStation>();
 
         // Unscrewing and empty-handed use still work on a broken press.
-        bool usingPower = section == EnumFruitPressSection.Screw
+        bool harmlessUse = section == EnumFruitPressSection.Screw
             ? __instance.CanUnscrew
             : byPlayer.InventoryManager.ActiveHotbarSlot.Empty;
 
-        // usingPower is passed as allowedWhenBroken, so a broken press refuses screw use when it
+        // harmlessUse is passed as allowedWhenBroken, so a broken press refuses screw use when it
         // cannot unscrew, and refuses any use with an item in hand.
-        if (!StationRules.AllowInteract(station, byPlayer, usingPower))
+        if (!StationRules.AllowInteract(station, byPlayer, harmlessUse))
         {
             __result = false;
             return false;

@@ -163,7 +163,7 @@ public static class HelveHammerPatches
         // A failure while applying wear is logged, and the strike still goes ahead.
         try
         {
-            station.Wear(automated: true, station.OwnerNearby, HelveHammerPatches.TierMultiplier(anvil, helve));
+            station.Wear(automated: true, station.OwnerNearby, TierMultiplier(anvil, helve));
         }
         catch (System.Exception failure)
         {

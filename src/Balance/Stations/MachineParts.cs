@@ -63,16 +63,16 @@ public class MachinePart
             return Array.Empty<ItemStack>();
         }
 
-        var spelled = Scrap;
+        var scrapCode = Scrap;
         // Each variant of the broken piece replaces its {key} placeholder, so
         // "game:metalbit-{metal}" on a head whose metal variant is copper becomes
         // "game:metalbit-copper".
         foreach (var (key, value) in part.Collectible.Variant)
         {
-            spelled = spelled.Replace("{" + key + "}", value);
+            scrapCode = scrapCode.Replace("{" + key + "}", value);
         }
 
-        var code = new AssetLocation(spelled);
+        var code = new AssetLocation(scrapCode);
         // Math.Round uses banker's rounding, so 20 × 0.5 gives 10, while 1 × 0.5 and 1 × 0.4 both
         // give 0 and therefore no drop.
         var quantity = (int)Math.Round(ScrapQuantity * dropQuantityMultiplier);
@@ -133,7 +133,7 @@ public static class MachineParts
                 // Counts as installed when the block directly above has a path starting with
                 // "brickfurnacechimney"; with a null Api the comparison is false. It never leaves
                 // scrap.
-                Key = "chimney", ItemCode = new AssetLocation("industrialstory:brickfurnacechimney-*"),
+                Key = BrickFurnacePatches.ChimneyKey, ItemCode = new AssetLocation("industrialstory:brickfurnacechimney-*"),
                 IsInstalled = be => be.Api?.World.BlockAccessor.GetBlock(be.Pos.UpCopy())?.Code?
                     .Path.StartsWith("brickfurnacechimney") == true,
                 Scrap = null, ScrapQuantity = 0,
@@ -169,9 +169,9 @@ public static class MachineParts
 
         // Reads the private mptoggle field by reflection; a missing toggle or behaviour yields
         // nothing.
-        var anchor = Traverse.Create(helve).Field("mptoggle").GetValue<BEBehaviorMPToggle>()?.Blockentity;
+        var toggle = Traverse.Create(helve).Field("mptoggle").GetValue<BEBehaviorMPToggle>()?.Blockentity;
         // A toggle is yielded only when its behaviour is marked as a part.
-        if (anchor?.GetBehavior<BEBehaviorOwnedStation>() is { IsPart: true } part)
+        if (toggle?.GetBehavior<BEBehaviorOwnedStation>() is { IsPart: true } part)
         {
             yield return part;
         }
@@ -185,8 +185,5 @@ public static class MachineParts
     /// counts as not installed.
     /// </summary>
     private static Func<BlockEntity, bool> Field(string name) => be =>
-    {
-        var value = Traverse.Create(be).Field(name).GetValue();
-        return value is true;
-    };
+        Traverse.Create(be).Field(name).GetValue() is true;
 }

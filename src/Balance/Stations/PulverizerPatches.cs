@@ -43,7 +43,7 @@ public static class PulverizerPatches
     }
 
     [HarmonyPostfix]
-    [HarmonyPatch(typeof(Vintagestory.GameContent.Mechanics.BEBehaviorMPBase), "AngleRad", MethodType.Getter)]
+    [HarmonyPatch(typeof(BEBehaviorMPBase), "AngleRad", MethodType.Getter)]
     public static void Stalled(BEBehaviorMPBase __instance, ref float __result)
     {
         // The getter belongs to the shared mechanical power base class, so only pulverizer

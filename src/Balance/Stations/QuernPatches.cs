@@ -31,13 +31,8 @@ public static class QuernPatches
 
         var station = StationRules.Get(world, blockSel.Position);
 
-        bool allowed = true;
-
         // A broken quern still lets through interactions on every selection box except index 1.
         if (!StationRules.AllowInteract(station, byPlayer, blockSel.SelectionBoxIndex != 1))
-            allowed = false;
-
-        if (!allowed)
         {
             __result = false;
             return false;
@@ -89,12 +84,12 @@ public static class QuernPatches
 
         // With no players grinding, the wear counts as automated and ownership depends on
         // OwnerNearby; otherwise it is enough that any grinding player's UID belongs to the owner.
-        bool manual = ___quantityPlayersGrinding == 0;
+        bool automated = ___quantityPlayersGrinding == 0;
 
-        bool owner = manual
+        bool owner = automated
             ? station.OwnerNearby
             : ___playersGrinding.Keys.Any(station.IsOwner);
 
-        station.Wear(automated: manual, owner);
+        station.Wear(automated, owner);
     }
 }

@@ -34,17 +34,17 @@ public static class StationRules
 
 	public static BEBehaviorOwnedStation Get(IWorldAccessor world, BlockPos pos)
 	{
-		var block = world.BlockAccessor.GetBlockEntity(pos);
+		var blockEntity = world.BlockAccessor.GetBlockEntity(pos);
 
-		var behavior = block?.GetBehavior<BEBehaviorOwnedStation>();
+		var behavior = blockEntity?.GetBehavior<BEBehaviorOwnedStation>();
 
 		if (behavior != null) return behavior;
 
 		// A multiblock piece without a behavior of its own is followed to its controller, through
 		// IMultiblockOffset or a mechanical-power multiblock's Principal.
-		var control = block is IMultiblockOffset offset
+		var control = blockEntity is IMultiblockOffset offset
 			? offset.GetControlBlockPos(pos)
-			: (block as BEMPMultiblock)?.Principal;
+			: (blockEntity as BEMPMultiblock)?.Principal;
 
 		// A controller at the same position would be the entity already checked, so the lookup
 		// gives null.
@@ -90,7 +90,7 @@ public static class StationRules
 			if (settings != null) block.Durability = settings.MaxDurability;
 		}
 
-		var machines = MachineParts.All().ToList();
+		var parts = MachineParts.All().ToList();
 
 		foreach (var item in api.World.Collectibles)
 		{
@@ -98,7 +98,7 @@ public static class StationRules
 
 			// The first part whose code pattern matches decides; a match with no configured
 			// settings also stops the search.
-			foreach (var (stationType, part) in machines)
+			foreach (var (stationType, part) in parts)
 			{
 				if (!WildcardUtil.Match(part.ItemCode, item.Code)) continue;
 
