@@ -32,7 +32,7 @@ public static class ChunkUnloadDespawn
 
         // The list is created only when the first entity qualifies, so chunks with nothing to
         // despawn send no packet.
-        System.Collections.Generic.List<EntityDespawn> despawns = null;
+        List<EntityDespawn> despawns = null;
         for (int i = 0; i < chunk.EntitiesCount; i++)
         {
             Entity entity = chunk.Entities[i];

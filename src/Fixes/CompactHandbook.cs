@@ -241,7 +241,7 @@ public class CompactHandbook : ModSystem
 
         var allPages = (List<GuiHandbookPage>)AccessTools.Field(typeof(GuiDialogHandbook), "allHandbookPages").GetValue(dialog);
         var repPage = new Dictionary<VariantGroup, GuiHandbookItemStackPage>();
-        var extra = new Dictionary<VariantGroup, HashSet<string>>();
+        var hiddenTitles = new Dictionary<VariantGroup, HashSet<string>>();
         var aliases = new List<(GuiHandbookItemStackPage page, VariantGroup g)>();
         foreach (var page in allPages)
         {
@@ -257,12 +257,12 @@ public class CompactHandbook : ModSystem
             // The alias page code leads to the representative page code, which OpenDetailPrefix
             // applies.
             Redirect[page.PageCode] = g.RepPageCode;
-            if (!extra.TryGetValue(g, out var set)) extra[g] = set = new HashSet<string>();
+            if (!hiddenTitles.TryGetValue(g, out var set)) hiddenTitles[g] = set = new HashSet<string>();
             set.Add(page.TextCacheTitle);
         }
         foreach (var (g, rep) in repPage)
         {
-            if (!extra.TryGetValue(g, out var set)) continue;
+            if (!hiddenTitles.TryGetValue(g, out var set)) continue;
             set.Remove(rep.TextCacheTitle); // свой из списка уже в строке
             // Both strings are kept so that Apply can switch back and forth; families with no
             // alias pages get no entry.
@@ -382,8 +382,8 @@ public class CompactHandbook : ModSystem
         list.Add(new RichTextComponent(capi, Lang.Get("lhbalancesync:handbook-variants", g.Members.Count) + "\n", CairoFont.WhiteSmallText().WithWeight(FontWeight.Bold)));
         list.Add(new RichTextComponent(capi, Lang.Get("lhbalancesync:handbook-variants-hint") + "\n", CairoFont.WhiteDetailText()));
         // The representative comes first in the icons because it was the first member added.
-        foreach (var other in g.Members.Take(MaxVariantIcons))
-            list.Add(new ItemstackTextComponent(capi, other, 40, 2, EnumFloat.Left, openDetailPageFor == null ? null : cs => OpenExact(openDetailPageFor, cs)));
+        foreach (var member in g.Members.Take(MaxVariantIcons))
+            list.Add(new ItemstackTextComponent(capi, member, 40, 2, EnumFloat.Left, openDetailPageFor == null ? null : cs => OpenExact(openDetailPageFor, cs)));
         // For example, 70 members show 64 icons and then a line reporting 6 more.
         if (g.Members.Count > MaxVariantIcons)
         {

@@ -14,6 +14,7 @@ using System.Linq;
 using ProtoBuf;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Server;
 using Vintagestory.Client.NoObf;
 using Vintagestory.Server;
@@ -34,7 +35,7 @@ public class PhantomResyncSystem : ModSystem
     /// Last request time in seconds per PlayerUID. Manual and automatic requests keep separate
     /// maps, so each has its own limit, and both entries are removed on disconnect.
     /// </summary>
-    private readonly Dictionary<string, double> _lastUse = new();
+    private readonly Dictionary<string, double> _lastManual = new();
     private readonly Dictionary<string, double> _lastAuto = new();
     private ICoreClientAPI _capi;
     private ICoreServerAPI _sapi;
@@ -73,7 +74,7 @@ public class PhantomResyncSystem : ModSystem
         channel.SetMessageHandler<ResyncRequest>(OnRequest);
         api.Event.PlayerDisconnect += player =>
         {
-            _lastUse.Remove(player.PlayerUID);
+            _lastManual.Remove(player.PlayerUID);
             _lastAuto.Remove(player.PlayerUID);
         };
     }
@@ -124,7 +125,7 @@ public class PhantomResyncSystem : ModSystem
     {
         Packet_EntityDespawn packet = new();
         packet.SetEntityId(ids);
-        packet.SetDespawnReason(Enumerable.Repeat(2, ids.Length).ToArray());
+        packet.SetDespawnReason(Enumerable.Repeat((int)EnumDespawnReason.OutOfRange, ids.Length).ToArray());
         packet.SetDeathDamageSource(new int[ids.Length]);
         ((ClientMain)_capi.World).PacketHandlers[36]
             (new Packet_Server { Id = 36, EntityDespawn = packet });
@@ -134,7 +135,7 @@ public class PhantomResyncSystem : ModSystem
     {
         IServerNetworkChannel ch = _sapi.Network.GetChannel(ChannelName);
         double now = _sapi.World.ElapsedMilliseconds / 1000.0;
-        Dictionary<string, double> last = msg.Auto ? _lastAuto : _lastUse;
+        Dictionary<string, double> last = msg.Auto ? _lastAuto : _lastManual;
         if (last.TryGetValue(player.PlayerUID, out double at))
         {
             if (now - at < (msg.Auto ? AutoMinGapSeconds : CooldownSeconds))
@@ -160,21 +161,21 @@ public class PhantomResyncSystem : ModSystem
         HashSet<long> tracked = client.TrackedEntities;
         // Ids the client reports but the server does not track for it. These are the phantoms sent
         // back as Remove.
-        long[] resend = msg.EntityIds.Where(id => id != own && !tracked.Contains(id)).ToArray();
+        long[] phantoms = msg.EntityIds.Where(id => id != own && !tracked.Contains(id)).ToArray();
         HashSet<long> clientIds = msg.EntityIds.ToHashSet();
         // Entities the server believes this client has but that are missing from the client's
         // list.
-        long[] remove = tracked.Where(id => id != own && !clientIds.Contains(id)).ToArray();
+        long[] missing = tracked.Where(id => id != own && !clientIds.Contains(id)).ToArray();
         int resent;
         if (msg.Auto)
         {
-            foreach (long id in remove)
+            foreach (long id in missing)
             {
                 // Dropping an entry from TrackedEntities lets the server treat the entity as
                 // unsent, so only the missing ones are resent.
                 tracked.Remove(id);
             }
-            resent = remove.Length;
+            resent = missing.Length;
         }
         else
         {
@@ -184,13 +185,13 @@ public class PhantomResyncSystem : ModSystem
             tracked.RemoveWhere(id => id != own);
         }
 
-        if (resend.Length > 0 || remove.Length > 0)
+        if (phantoms.Length > 0 || missing.Length > 0)
         {
             _sapi.Logger.Audit("[IxdeTo] {0}: {1} — убрано фантомов {2}, дослано {3}",
-                player.PlayerName, msg.Auto ? "сверка" : ".resync", resend.Length, resent);
+                player.PlayerName, msg.Auto ? "сверка" : ".resync", phantoms.Length, resent);
         }
 
-        ch.SendPacket(new ResyncResponse { Remove = resend, Resent = resent, Auto = msg.Auto }, player);
+        ch.SendPacket(new ResyncResponse { Remove = phantoms, Resent = resent, Auto = msg.Auto }, player);
     }
 
     /// <summary>

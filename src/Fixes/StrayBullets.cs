@@ -67,13 +67,13 @@ public class StrayBullets : ModSystem
             }
 
             // A null chunk at the bullet's block position means it has left the loaded area.
-            bool uncharted = _sapi.World.BlockAccessor.GetChunkAtBlockPos(bullet.ServerPos.AsBlockPos) == null;
-            if (bullet.State != EnumEntityState.Active || uncharted)
+            bool inUnloadedChunk = _sapi.World.BlockAccessor.GetChunkAtBlockPos(bullet.ServerPos.AsBlockPos) == null;
+            if (bullet.State != EnumEntityState.Active || inUnloadedChunk)
             {
                 _bullets.Remove(bullet);
                 Mod.Logger.Debug("Пуля {0} убрана в {1}: {2}",
                     bullet.EntityId, bullet.ServerPos.AsBlockPos,
-                    uncharted ? "незагруженный чанк" : "вне симуляции");
+                    inUnloadedChunk ? "незагруженный чанк" : "вне симуляции");
                 NotifyShooter(bullet);
                 _sapi.World.DespawnEntity(bullet, new EntityDespawnData { Reason = EnumDespawnReason.Removed });
             }
@@ -82,14 +82,9 @@ public class StrayBullets : ModSystem
 
     private void NotifyShooter(Entity bullet)
     {
-        long shooterId;
         // ShooterId is read by reflection. If the property is missing or its value is not a long,
         // no message is sent.
-        if (AccessTools.Property(bullet.GetType(), "ShooterId")?.GetValue(bullet) is long id)
-        {
-            shooterId = id;
-        }
-        else
+        if (AccessTools.Property(bullet.GetType(), "ShooterId")?.GetValue(bullet) is not long shooterId)
         {
             return;
         }
