@@ -22,7 +22,7 @@ public static class DeadEmptyCorpse
 
     public const string EmptySinceKey = "lhbalancesync:deadEmptySince";
 
-    private static MethodInfo? isEmpty;
+    private static MethodInfo? isEmptyMethod;
 
     private static Type? ExpireType => AccessTools.TypeByName("Dead.Behaviors.EntityBehaviorDeadExpire");
 
@@ -47,13 +47,13 @@ public static class DeadEmptyCorpse
             }
             // IsEmpty is resolved from the first contents behaviour met and cached for every later
             // call.
-            isEmpty ??= AccessTools.Method(behavior.GetType(), "IsEmpty");
-            if (isEmpty == null)
+            isEmptyMethod ??= AccessTools.Method(behavior.GetType(), "IsEmpty");
+            if (isEmptyMethod == null)
             {
                 return;
             }
             SyncedTreeAttribute attrs = entity.Attributes;
-            if (!(bool)isEmpty.Invoke(behavior, null)!)
+            if (!(bool)isEmptyMethod.Invoke(behavior, null)!)
             {
                 attrs.RemoveAttribute(EmptySinceKey);
                 return;
@@ -71,14 +71,14 @@ public static class DeadEmptyCorpse
             {
                 return;
             }
-            Traverse conf = Traverse.Create(__instance);
-            float expireDays = conf.Field("deadMod").Property("Config").Property("BodyExpireDays").GetValue<float>();
-            double emptyHours = conf.Method("TargetRotHours", expireDays).GetValue<double>();
+            Traverse expire = Traverse.Create(__instance);
+            float expireDays = expire.Field("deadMod").Property("Config").Property("BodyExpireDays").GetValue<float>();
+            double targetRotHours = expire.Method("TargetRotHours", expireDays).GetValue<double>();
             // The result is only ever raised to the target rot hours for the configured
             // BodyExpireDays, so a corpse already past that value is never pulled back.
-            if (__result < emptyHours)
+            if (__result < targetRotHours)
             {
-                __result = emptyHours;
+                __result = targetRotHours;
             }
         }
     }

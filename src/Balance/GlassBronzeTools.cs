@@ -29,10 +29,10 @@ public class GlassBronzeTools : ModSystem
     /// <summary>Находится по имени класса.</summary>
     private static void Apply(ICoreAPI api)
     {
-        Type? glass = AccessTools.TypeByName("GlassMaking.GlassblowingTools.ToolUse");
-        if (glass == null || api.World?.Items == null) return;
-        MethodInfo? get = AccessTools.PropertyGetter(glass, "MinTier");
-        MethodInfo? set = AccessTools.PropertySetter(glass, "MinTier");
+        Type? toolUseType = AccessTools.TypeByName("GlassMaking.GlassblowingTools.ToolUse");
+        if (toolUseType == null || api.World?.Items == null) return;
+        MethodInfo? getMinTier = AccessTools.PropertyGetter(toolUseType, "MinTier");
+        MethodInfo? setMinTier = AccessTools.PropertySetter(toolUseType, "MinTier");
         int lowered = 0;
         foreach (Item item in api.World.Items)
         {
@@ -40,8 +40,8 @@ public class GlassBronzeTools : ModSystem
             foreach (CollectibleBehavior behavior in item.CollectibleBehaviors)
             {
                 // Actions already at tier 3 or below are skipped, so a lower tier is never raised.
-                if (!glass.IsInstanceOfType(behavior) || (int)get!.Invoke(behavior, null)! <= BronzeTier) continue;
-                set!.Invoke(behavior, [BronzeTier]);
+                if (!toolUseType.IsInstanceOfType(behavior) || (int)getMinTier!.Invoke(behavior, null)! <= BronzeTier) continue;
+                setMinTier!.Invoke(behavior, [BronzeTier]);
                 lowered++;
             }
         }

@@ -33,7 +33,7 @@ public static class MechPower
             float mul = metal ? Config.MetalWindMul : Config.WoodWindMul;
             // The speed is wind speed times the multiplier, capped at the maximum. Example: wind
             // 0.6 with multiplier 2 and cap 1 gives min(1, 1.2) = 1.
-            __result = (float)System.Math.Min(max, ___windSpeed * mul);
+            __result = (float)Math.Min(max, ___windSpeed * mul);
         }
     }
 
@@ -45,7 +45,7 @@ public static class MechPower
             if (Config.Enabled)
             {
                 // The wheel turns at the water flow rate, capped by WheelMaxSpeed.
-                __result = System.Math.Min(Config.WheelMaxSpeed, ___flowRate);
+                __result = Math.Min(Config.WheelMaxSpeed, ___flowRate);
             }
         }
     }

@@ -55,7 +55,7 @@ public static class ToolsmithReforge
     /// <summary>
     /// Режет верхний занятый воксель случайной колонки первого непустого слоя, пока вокселей не останется столько, сколько нужно.
     /// </summary>
-    public static void TrimTo(bool[,,] voxels, int target, System.Random rand)
+    public static void TrimTo(bool[,,] voxels, int target, Random rand)
     {
         int filled = 0;
         foreach (bool voxel in voxels)

@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -85,17 +86,17 @@ public class FoodHealing : ModSystem
     [HarmonyPatch]
     public static class Eating
     {
-        static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
-            var list = new List<System.Reflection.MethodBase>
+            var list = new List<MethodBase>
             {
                 AccessTools.Method(typeof(CollectibleObject), nameof(CollectibleObject.tryEatStop)),
                 AccessTools.Method(typeof(BlockLiquidContainerBase), nameof(BlockLiquidContainerBase.tryEatStop)),
                 AccessTools.Method(typeof(BlockMeal), "Consume"),
             };
-            var cae = AccessTools.TypeByName("ACulinaryArtillery.ItemExpandedFood");
-            if (cae != null)
-                list.Add(AccessTools.Method(cae, nameof(CollectibleObject.OnHeldInteractStop)));
+            var expandedFoodType = AccessTools.TypeByName("ACulinaryArtillery.ItemExpandedFood");
+            if (expandedFoodType != null)
+                list.Add(AccessTools.Method(expandedFoodType, nameof(CollectibleObject.OnHeldInteractStop)));
             // Methods that were not found are dropped, and the rest are logged by type and name.
             list.RemoveAll(m => m == null);
             IxdeToModSystem.Api?.Logger.Notification("[IxdeTo] FoodHealing: перехват еды — {0}",

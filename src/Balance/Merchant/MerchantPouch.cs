@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -214,7 +215,7 @@ public class MerchantPouch : ModSystem
     [HarmonyPatch]
     public static class SkipCombatOverhaulBagSave
     {
-        static System.Reflection.MethodBase Target =>
+        static MethodBase Target =>
             AccessTools.Method("CombatOverhaul.Integration.HarmonyPatches:BagInventory_SaveSlotIntoBag");
 
         /// <summary>
@@ -222,7 +223,7 @@ public class MerchantPouch : ModSystem
         /// </summary>
         static bool Prepare() => Target != null;
 
-        static System.Reflection.MethodBase TargetMethod() => Target;
+        static MethodBase TargetMethod() => Target;
 
         public static bool Prefix(ItemSlotBagContent slot, ref bool __result)
         {
@@ -242,11 +243,11 @@ public class MerchantPouch : ModSystem
     [HarmonyPatch]
     public static class DropOnDeath
     {
-        static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
             yield return AccessTools.Method(typeof(InventoryPlayerBackpacks), "DropAll");
-            var cmbt = AccessTools.TypeByName("CombatOverhaul.Armor.InventoryPlayerBackPacksCombatOverhaul");
-            if (cmbt != null) yield return AccessTools.Method(cmbt, "DropAll");
+            var combatOverhaulInventoryType = AccessTools.TypeByName("CombatOverhaul.Armor.InventoryPlayerBackPacksCombatOverhaul");
+            if (combatOverhaulInventoryType != null) yield return AccessTools.Method(combatOverhaulInventoryType, "DropAll");
         }
 
         public static void Postfix(InventoryPlayerBackpacks __instance, Vec3d pos)
@@ -268,11 +269,11 @@ public class MerchantPouch : ModSystem
     [HarmonyPatch]
     public static class DeadCorpse
     {
-        static System.Type ModType => AccessTools.TypeByName("Dead.DeadModSystem");
+        static Type ModType => AccessTools.TypeByName("Dead.DeadModSystem");
 
         static bool Prepare() => ModType != null;
 
-        static System.Reflection.MethodBase TargetMethod() =>
+        static MethodBase TargetMethod() =>
             AccessTools.Method(ModType, "CaptureContents");
 
         /// <summary>
@@ -334,12 +335,12 @@ public class MerchantPouch : ModSystem
     [HarmonyPatch]
     public static class CanEventsBackup
     {
-        static System.Type ModType => AccessTools.TypeByName(
+        static Type ModType => AccessTools.TypeByName(
             "canevents.src.EventManagers.PlayerInventoryBackup");
 
         static bool Prepare() => ModType != null;
 
-        static System.Reflection.MethodBase TargetMethod() =>
+        static MethodBase TargetMethod() =>
             AccessTools.Method(ModType, "IsBagContent");
 
         public static void Postfix(ItemSlot slot, ref bool __result)

@@ -28,8 +28,8 @@ public static class MerchantTravel
         var seats = vehicle?.GetBehavior<EntityBehaviorSeatable>()?.Seats;
         if (seats == null) return false;
         foreach (var seat in seats)
-            if (seat is { Config.Controllable: true, Passenger: { } pass })
-                return MerchantPouch.IsMerchant(pass);
+            if (seat is { Config.Controllable: true, Passenger: { } passenger })
+                return MerchantPouch.IsMerchant(passenger);
         return false;
     }
 
@@ -56,8 +56,8 @@ public static class MerchantTravel
         static IEnumerable<MethodBase> TargetMethods()
         {
             yield return AccessTools.Method(typeof(EntityBoat), "SeatsToMotion");
-            var pat = AccessTools.TypeByName("shipwright.EntityShipwrightBoat");
-            if (pat != null) yield return AccessTools.Method(pat, "SeatsToMotion");
+            var shipwrightBoatType = AccessTools.TypeByName("shipwright.EntityShipwrightBoat");
+            if (shipwrightBoatType != null) yield return AccessTools.Method(shipwrightBoatType, "SeatsToMotion");
         }
 
         public static void Postfix(Entity __instance, Vec2d __result)
@@ -67,7 +67,7 @@ public static class MerchantTravel
             __result.X *= SailSpeed;
         }
 
-        static readonly ConcurrentDictionary<System.Type, FieldInfo> SailsField = new();
+        static readonly ConcurrentDictionary<Type, FieldInfo> SailsField = new();
 
         /// <summary>
         /// The field lookup is cached per runtime boat type, a null result included; a type without

@@ -170,23 +170,23 @@ public static class IndustrialStoryApparatusFix
             object gas = Traverse.Create(recipe).Field("gasInput").GetValue();
             // A recipe without gasInput costs one unit per portion; a zero or negative quantity
             // would break the division below, so absorption stops here.
-            int gasPerDrink = gas == null ? 1 : Traverse.Create(gas).Field("Quantity").GetValue<int>();
-            if (gasPerDrink <= 0)
+            int gasPerPortion = gas == null ? 1 : Traverse.Create(gas).Field("Quantity").GetValue<int>();
+            if (gasPerPortion <= 0)
                 return false;
 
             // Zero water per portion means the recipe uses no water, so water sets no limit below.
-            int waterPerDrink = Resolved(recipe, "endInput")?.StackSize ?? 0;
+            int waterPerPortion = Resolved(recipe, "endInput")?.StackSize ?? 0;
             // The product goes through Own so that anything placed in the slot uses the registered
             // collectible.
             ItemStack product = Own(api.World, Resolved(recipe, "product"));
-            int productPerDrink = product?.StackSize ?? 0;
+            int productPerPortion = product?.StackSize ?? 0;
 
             // Example: 7 gas units at 2 per portion give 3 portions; 5 water at 2 per portion
             // allow 2. The smallest of the gas, water and product limits is used.
-            int desiredDrinks = gasUnits / gasPerDrink;
-            int waterDrinks = waterPerDrink > 0 ? waterSlot.StackSize / waterPerDrink : desiredDrinks;
-            int productDrinks = desiredDrinks;
-            if (productPerDrink > 0)
+            int desiredPortions = gasUnits / gasPerPortion;
+            int waterPortions = waterPerPortion > 0 ? waterSlot.StackSize / waterPerPortion : desiredPortions;
+            int productPortions = desiredPortions;
+            if (productPerPortion > 0)
             {
                 // The product slot holds up to 10 litres, converted to items through the product's
                 // liquid props, and a product without liquid props counts as one item per litre.
@@ -196,33 +196,33 @@ public static class IndustrialStoryApparatusFix
                 float outItemsPerLitre = BlockLiquidContainerBase.GetContainableProps(product)?.ItemsPerLitre ?? 1f;
                 int capacity = (int)(10f * outItemsPerLitre);
                 int occupied = productSlot.Empty ? 0 : productSlot.StackSize;
-                productDrinks = productSlot.Empty || SameCode(productSlot.Itemstack.Collectible, product.Collectible)
-                    ? (capacity - occupied) / productPerDrink
+                productPortions = productSlot.Empty || SameCode(productSlot.Itemstack.Collectible, product.Collectible)
+                    ? (capacity - occupied) / productPerPortion
                     : 0;
             }
 
-            int drinks = Math.Min(desiredDrinks, Math.Min(waterDrinks, productDrinks));
-            if (drinks <= 0)
+            int portions = Math.Min(desiredPortions, Math.Min(waterPortions, productPortions));
+            if (portions <= 0)
                 return false;
 
             // The water removed and the product added are both whole multiples of the same portion
             // count, so they stay in step.
-            if (waterPerDrink > 0)
-                waterSlot.TakeOut(drinks * waterPerDrink);
+            if (waterPerPortion > 0)
+                waterSlot.TakeOut(portions * waterPerPortion);
 
-            if (productPerDrink > 0)
+            if (productPerPortion > 0)
             {
                 if (productSlot.Empty)
                 {
                     // Cloned because product may be the recipe's own resolved stack, which must
                     // not be placed in the slot and then changed.
-                    ItemStack reaction = product.Clone();
-                    reaction.StackSize = drinks * productPerDrink;
-                    productSlot.Itemstack = reaction;
+                    ItemStack newProduct = product.Clone();
+                    newProduct.StackSize = portions * productPerPortion;
+                    productSlot.Itemstack = newProduct;
                 }
                 else
                 {
-                    productSlot.Itemstack.StackSize += drinks * productPerDrink;
+                    productSlot.Itemstack.StackSize += portions * productPerPortion;
                 }
             }
 

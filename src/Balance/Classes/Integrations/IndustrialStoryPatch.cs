@@ -46,14 +46,14 @@ public static class IndustrialStoryPatch
                 if (b == null || !behaviorType.IsInstanceOfType(b) || !seen.Add(b))
                     continue;
 
-                Traverse ps = Traverse.Create(b);
-                object tool = ps.Property("ProcessingTool").GetValue();
-                if (tool is not EnumTool || (EnumTool)tool != EnumTool.Hammer)
+                Traverse traverse = Traverse.Create(b);
+                object tool = traverse.Property("ProcessingTool").GetValue();
+                if (tool is not EnumTool.Hammer)
                     continue;
 
-                Traverse pt = ps.Field("processTime");
+                Traverse processTime = traverse.Field("processTime");
                 // Example: a 6 second crush becomes 2 seconds.
-                pt.SetValue(pt.GetValue<float>() / HammerCrushSpeed);
+                processTime.SetValue(processTime.GetValue<float>() / HammerCrushSpeed);
                 count++;
             }
         }
@@ -84,7 +84,7 @@ public static class IndustrialStoryPatch
                 return;
 
             object tool = Traverse.Create(__instance).Property("ProcessingTool").GetValue();
-            if (tool is not EnumTool || (EnumTool)tool != EnumTool.Hammer)
+            if (tool is not EnumTool.Hammer)
                 return;
 
             secondsUsed *= 1.96f;
